@@ -1,0 +1,198 @@
+using LorriNix.Contracts;
+using System.Text.Json;
+
+namespace LorriNix.Installation;
+
+public sealed class ProductUpdateTransaction
+{
+    readonly ProductPaths _paths;
+    readonly UpdateManifestVerifier _verifier;
+    readonly UpdateStagingManager _staging;
+    readonly IUpdateStateStore _stateStore;
+    readonly IProductUpdateRuntime _runtime;
+    readonly IProductRegistrationService _registration;
+    readonly InstalledProductResolver _installedProducts;
+    readonly ProductMigrationInventoryWriter _migrationInventory;
+    readonly IProductUpdateFinalizer _finalizer;
+    readonly IProductShortcutService _shortcuts;
+    readonly UpdateTransactionJournalStore _journal;
+    readonly Func<DateTimeOffset> _utcNow;
+    public ProductUpdateTransaction(ProductPaths paths, UpdateManifestVerifier verifier, IUpdateStateStore? stateStore = null, IProductUpdateRuntime? runtime = null, Func<DateTimeOffset>? utcNow = null, IProductRegistrationService? registration = null, InstalledProductResolver? installedProducts = null, ProductMigrationInventoryWriter? migrationInventory = null, IProductUpdateFinalizer? finalizer = null, IProductShortcutService? shortcuts = null)
+    {
+        _paths = paths ?? throw new ArgumentNullException(nameof(paths));
+        _verifier = verifier ?? throw new ArgumentNullException(nameof(verifier));
+        _staging = new UpdateStagingManager(paths);
+        _stateStore = stateStore ?? new JsonUpdateStateStore(paths);
+        _runtime = runtime ?? new WindowsProductUpdateRuntime();
+        _registration = registration ?? new NullProductRegistrationService();
+        _installedProducts = installedProducts ?? new InstalledProductResolver();
+        _migrationInventory = migrationInventory ?? new ProductMigrationInventoryWriter();
+        _finalizer = finalizer ?? new NullProductUpdateFinalizer();
+        _shortcuts = shortcuts ?? new NullProductShortcutService();
+        _journal = new UpdateTransactionJournalStore(paths);
+        _utcNow = utcNow ?? (() => DateTimeOffset.UtcNow);
+    }
+    async Task<UpdateTransactionResult> RefuseBeforeMovingAsync(StagedUpdatePackage staged, string previousProductRoot, UpdateTransactionResult result, CancellationToken cancellationToken)
+    {
+        _journal.Delete();
+        _staging.Cleanup(staged);
+        try { await _runtime.RestartAsync(previousProductRoot, cancellationToken).ConfigureAwait(false); }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException) { }
+        return result;
+    }
+    public static string? ReadInterruptedOperationId(ProductPaths paths)
+    {
+        ArgumentNullException.ThrowIfNull(paths);
+        try { return new UpdateTransactionJournalStore(paths).Read()?.OperationId; }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or UnauthorizedAccessException) { return null; }
+    }
+    public async Task<bool> RecoverInterruptedAsync(CancellationToken cancellationToken = default)
+    {
+        using var maintenanceLease = ProductMaintenanceLock.Acquire(_paths);
+        if (File.Exists(Path.Combine(_paths.UpdatesRoot, "setup-transaction.json")))
+            throw new IOException("Setup transaction must finish or recover before updating.");
+        return await RecoverInterruptedUnderLockAsync(cancellationToken).ConfigureAwait(false);
+    }
+    async Task<bool> RecoverInterruptedUnderLockAsync(CancellationToken cancellationToken)
+    {
+        var journal = _journal.Read();
+        if (journal is null) return false;
+        var previousRoot = PreviousProductRoot(journal);
+        var currentState = await _stateStore.LoadAsync(cancellationToken).ConfigureAwait(false);
+        var operationRoot = SafePath.ResolveChild(_paths.StagingRoot, journal.OperationId);
+        var rollbackPath = SafePath.ResolveChild(_paths.RollbackRoot, journal.RollbackDirectoryName);
+        if (currentState is not null && string.Equals(currentState.LastManifestId, journal.ManifestId, StringComparison.OrdinalIgnoreCase) && string.Equals(currentState.Installed.ProductVersion, journal.Target.ProductVersion, StringComparison.Ordinal) && string.Equals(currentState.Installed.BuildVersion, journal.Target.BuildVersion, StringComparison.Ordinal))
+        {
+            await _finalizer.CommitAsync(_paths, cancellationToken).ConfigureAwait(false);
+            _shortcuts.CreateOrReplaceOwnedShortcut(_paths.InstallRoot);
+            _registration.RegisterInstalled(_paths);
+            if (Directory.Exists(operationRoot)) Directory.Delete(operationRoot, recursive: true);
+            ProductMaintenance.QueueSetupRetention(_paths, currentState.Rollback is null ? null : SafePath.ResolveChild(_paths.RollbackRoot, currentState.Rollback.DirectoryName));
+            _journal.Delete();
+            return true;
+        }
+        bool productWasMoved = Directory.Exists(rollbackPath);
+        var promotedProductExists = productWasMoved && Directory.Exists(_paths.InstallRoot);
+        if (promotedProductExists || (!journal.HadPreviousProduct && (int)journal.Phase >= (int)UpdateTransactionPhase.ProductPromoted && Directory.Exists(_paths.InstallRoot)))
+            await _finalizer.RollbackAsync(_paths, _paths.InstallRoot, cancellationToken).ConfigureAwait(false);
+        if (promotedProductExists || (!journal.HadPreviousProduct && (int)journal.Phase >= (int)UpdateTransactionPhase.ProductPromoted && Directory.Exists(_paths.InstallRoot)))
+        {
+            await _runtime.StopOwnedAsync(_paths.InstallRoot, cancellationToken).ConfigureAwait(false);
+            _ = Directory.CreateDirectory(operationRoot);
+            var interruptedProductPath = Path.Combine(operationRoot, "interrupted-product");
+            if (Directory.Exists(interruptedProductPath))
+                throw new InvalidDataException("Interrupted update recovery target already exists.");
+            await MoveDirectoryWithRetryAsync(_paths.InstallRoot, interruptedProductPath, cancellationToken).ConfigureAwait(false);
+        }
+        if (productWasMoved && !Directory.Exists(_paths.InstallRoot))
+        {
+            await MoveDirectoryWithRetryAsync(rollbackPath, previousRoot, cancellationToken).ConfigureAwait(false);
+            _shortcuts.CreateOrReplaceOwnedShortcut(previousRoot);
+            await _runtime.RestartAsync(previousRoot, cancellationToken).ConfigureAwait(false);
+            if (!journal.PreviousProductWasLegacy)
+            {
+                var health = await _runtime.CheckHealthAsync(previousRoot, cancellationToken).ConfigureAwait(false);
+                if (!health.IsHealthy) throw new InvalidDataException("Recovered product failed its health check.");
+                _registration.RegisterInstalled(_paths);
+            }
+        }
+        else if (journal.HadPreviousProduct && !productWasMoved && (int)journal.Phase >= (int)UpdateTransactionPhase.ProductMoved && Directory.Exists(previousRoot))
+        {
+            _shortcuts.CreateOrReplaceOwnedShortcut(previousRoot);
+            await _runtime.RestartAsync(previousRoot, cancellationToken).ConfigureAwait(false);
+            if (!journal.PreviousProductWasLegacy)
+            {
+                var health = await _runtime.CheckHealthAsync(previousRoot, cancellationToken).ConfigureAwait(false);
+                if (!health.IsHealthy) throw new InvalidDataException("Recovered product failed its health check.");
+                _registration.RegisterInstalled(_paths);
+            }
+        }
+        else if (!journal.HadPreviousProduct)
+        {
+            _shortcuts.RemoveOwnedShortcuts();
+            _registration.Unregister(_paths);
+        }
+        if (Directory.Exists(operationRoot)) Directory.Delete(operationRoot, recursive: true);
+        _journal.Delete();
+        return true;
+    }
+    async Task RestorePreviousAsync(UpdateTransactionJournal journal, StagedUpdatePackage staged, CancellationToken cancellationToken)
+    {
+        await _runtime.StopOwnedAsync(_paths.InstallRoot, cancellationToken).ConfigureAwait(false);
+        await _finalizer.RollbackAsync(_paths, _paths.InstallRoot, cancellationToken).ConfigureAwait(false);
+        var rollbackPath = SafePath.ResolveChild(_paths.RollbackRoot, journal.RollbackDirectoryName);
+        if (Directory.Exists(_paths.InstallRoot))
+        {
+            var quarantinePath = Path.Combine(staged.OperationRoot, "failed-product");
+            if (Directory.Exists(quarantinePath))
+                throw new InvalidDataException("Failed update quarantine already exists.");
+            await MoveDirectoryWithRetryAsync(_paths.InstallRoot, quarantinePath, cancellationToken).ConfigureAwait(false);
+        }
+        if (journal.HadPreviousProduct)
+        {
+            if (!Directory.Exists(rollbackPath)) throw new InvalidDataException("Last known-good product is missing.");
+            var previousRoot = PreviousProductRoot(journal);
+            await MoveDirectoryWithRetryAsync(rollbackPath, previousRoot, cancellationToken).ConfigureAwait(false);
+            _shortcuts.CreateOrReplaceOwnedShortcut(previousRoot);
+            await _runtime.RestartAsync(previousRoot, cancellationToken).ConfigureAwait(false);
+            if (!journal.PreviousProductWasLegacy)
+            {
+                var health = await _runtime.CheckHealthAsync(previousRoot, cancellationToken).ConfigureAwait(false);
+                if (!health.IsHealthy) throw new InvalidDataException("Rollback health check failed.");
+                _registration.RegisterInstalled(_paths);
+            }
+        }
+        else
+        {
+            _shortcuts.RemoveOwnedShortcuts();
+            _registration.Unregister(_paths);
+        }
+        _journal.Delete();
+        _staging.Cleanup(staged);
+    }
+    async Task<ResolvedInstalledProduct?> ResolveInstalledProductAsync(CancellationToken cancellationToken) => await InstalledUpdateState.ResolveAsync(_paths, _stateStore, cancellationToken, _installedProducts).ConfigureAwait(false);
+    string PreviousProductRoot(UpdateTransactionJournal journal) => InstalledProductResolver.ResolveRoot(_paths, journal.SchemaVersion == 1 ? "LorriNix" : journal.PreviousProductDirectoryName);
+    static void EnsureSameVolume(params string[] paths)
+    {
+        var roots = paths.Select(path => Path.GetPathRoot(Path.GetFullPath(path))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        if (roots.Length != 1) throw new InvalidDataException("Atomic update requires staging, product and rollback on the same volume.");
+    }
+    void TryCleanupStaging(StagedUpdatePackage staged)
+    {
+        try { _staging.Cleanup(staged); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+    }
+    static readonly TimeSpan PromotionRetryWindow = HeldFileRetry.PromotionWindow;
+    static async Task MoveDirectoryWithRetryAsync(string source, string destination, CancellationToken cancellationToken, TimeSpan? retryWindow = null)
+    {
+        try
+        {
+        await HeldFileRetry.RunAsync(() => Directory.Move(source, destination), retryWindow ?? HeldFileRetry.DefaultWindow, exception => exception is IOException or UnauthorizedAccessException, cancellationToken: cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            var detail = (ex.Message + " " + DescribeFileInUse(source)).Trim();
+            if (ex is UnauthorizedAccessException) throw new UnauthorizedAccessException(detail, ex);
+            throw new IOException(detail, ex);
+        }
+    }
+    internal static string DescribeFileInUse(string root, IProductFileHolderProbe? probe = null)
+    {
+        try
+        {
+            foreach (var path in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Take(4096))
+            {
+                try { using var opened = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    var holders = (probe ?? new RestartManagerFileHolderProbe()).FindHolders(new HeldFileQuery<string>(path));
+                    var names = holders is null ? Array.Empty<string>() : ProductFileHolders.DisplayNames(holders);
+                    var holder = names.Length == 0 ? "" : " Held by " + string.Join(", ", names) + ".";
+                    return "File in use: " + Path.GetRelativePath(root, path) + "." + holder;
+                }
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        return string.Empty;
+    }
+}

@@ -1,0 +1,9 @@
+namespace LorriNix.Installation;
+
+public enum GameAdapterUpdatePolicy
+{
+ NoChange,
+ OptionalUpdate,
+ RequiredUpdate,
+ Incompatible
+}

@@ -1,0 +1,10 @@
+namespace LorriNix.Installation;
+
+public enum BeamNgModsState 
+{ 
+    Unknown, 
+    On, 
+    OffAfterUpdate, 
+    OffAtNextStart, 
+    LorriNixModOff 
+}

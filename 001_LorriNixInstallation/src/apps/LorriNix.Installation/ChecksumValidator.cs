@@ -1,0 +1,15 @@
+using System.Text.Json;
+
+namespace LorriNix.Installation;
+
+public interface IInstallationFileHasher
+{
+    string HashFile(string path);
+}
+
+public enum ProductFilesReleaseState
+{
+    Released,
+    Blocked,
+    Unknown
+}

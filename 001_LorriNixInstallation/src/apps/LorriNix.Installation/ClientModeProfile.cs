@@ -1,0 +1,6 @@
+namespace LorriNix.Installation;
+
+public interface IAuthenticodeVerifier
+{
+ bool IsSignedBy(string path, string expectedSubject);
+}

@@ -1,0 +1,11 @@
+namespace LorriNix.Installation;
+
+public enum ElevatedVerb
+{
+    ConfigureWindowsNetwork,
+    PrepareAndroidUsb,
+    RemoveAndroidUsb,
+    AndroidUsbSwitch,
+    Assetto,
+    Uninstall
+}

@@ -1,0 +1,15 @@
+using System.Text.Json;
+using LorriNix.Contracts;
+
+namespace LorriNix.Installation;
+
+public enum InstallationHealth
+{
+    Unknown,
+    Healthy,
+    UpdateAvailable,
+    MissingFiles,
+    CorruptedFiles,
+    LegacyInstallation,
+    Error
+}

@@ -1,0 +1,6 @@
+namespace LorriNix.Installation;
+
+public interface IProductFileHolderProbe
+{
+    IReadOnlyList<ProductFileHolder> FindHolders(IReadOnlyList<string> files);
+}

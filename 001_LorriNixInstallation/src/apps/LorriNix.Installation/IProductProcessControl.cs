@@ -1,0 +1,13 @@
+using System.Security.Principal;
+using Microsoft.Win32;
+
+namespace LorriNix.Installation;
+
+public interface IProductProcessControl
+{
+    int CurrentProcessId { get; }
+    IReadOnlyList<ProductProcessSnapshot> Snapshot();
+    void RequestClose(int processId);
+    Task<bool> WaitForExitAsync(int processId, TimeSpan timeout, CancellationToken cancellationToken);
+    void KillProcess(int processId);
+}

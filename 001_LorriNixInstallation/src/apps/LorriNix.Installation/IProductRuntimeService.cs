@@ -1,0 +1,15 @@
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using LorriNix.PackageContract;
+
+namespace LorriNix.Installation;
+
+public interface IProductUninstallRuntime
+{
+    Task<bool> StopOwnedAsync(string installRoot, CancellationToken cancellationToken = default);
+}
+
+public interface IProductUninstallSystemCleanup
+{
+    Task RemoveOwnedNetworkConfigurationAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,7 @@
+namespace LorriNix.Installation;
+
+public interface IProductShortcutService
+{
+    void CreateOrReplaceOwnedShortcut(string productRoot);
+    void RemoveOwnedShortcuts();
+}

@@ -1,0 +1,6 @@
+namespace LorriNix.Installation;
+
+public interface IProductTreeCleaner
+{
+    ProductTreeCleanupResult RemoveOwnedFiles(string productRoot, ProductManifest manifest);
+}

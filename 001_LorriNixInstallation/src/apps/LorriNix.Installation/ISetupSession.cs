@@ -1,0 +1,25 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.Win32.SafeHandles;
+using LorriNix.ConfigurationContracts;
+
+namespace LorriNix.Installation;
+
+public enum SetupSignInFailureKind
+{
+    SignIn,
+    Network,
+    InstallerOutOfDate,
+    Entitlement,
+    ReleaseUnavailable,
+    ServiceUnavailable,
+    GrantExpired
+}
+
+[Flags]
+public enum SetupSignInActions
+{
+    None = 0,
+    Retry = 1 << 0,
+    GetLatest = 1 << 1
+}

@@ -1,0 +1,8 @@
+using System.Text.Json;
+
+namespace LorriNix.Installation;
+
+public interface IWindowsUserProfileStore
+    {
+        string? ReadProfileImagePath(string userSid);
+    }

@@ -1,0 +1,11 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using LorriNix.ConfigurationContracts;
+using LorriNix.Contracts;
+using LorriNix.PackageContract;
+
+namespace LorriNix.Installation;
+
+internal enum SetupProductPromotionPhase { Prepared, PreviousMoved, Promoted, Completed }

@@ -1,0 +1,7 @@
+using LorriNix.ConfigurationContracts;
+using LorriNix.Contracts;
+using LorriNix.PackageContract;
+
+namespace LorriNix.Installation;
+
+internal enum UpdateTransactionPhase { Prepared, ProductStopped, PreviousMoved, Promoted, Restarted }

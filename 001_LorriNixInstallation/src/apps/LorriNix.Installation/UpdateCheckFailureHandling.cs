@@ -1,0 +1,3 @@
+namespace LorriNix.Installation;
+
+public enum NetworkUpdateStatus { UpToDate, Available }

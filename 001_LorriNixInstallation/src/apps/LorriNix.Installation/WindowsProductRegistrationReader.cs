@@ -1,0 +1,8 @@
+using LorriNix.PackageContract;
+
+namespace LorriNix.Installation;
+
+public interface IProductRegistrationReader
+{
+    ProductRegistrationSnapshot Read();
+}

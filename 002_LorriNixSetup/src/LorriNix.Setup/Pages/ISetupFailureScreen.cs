@@ -1,0 +1,6 @@
+namespace LorriNix.Setup;
+
+internal interface ISetupFailureScreen
+{
+    void ShowUnexpectedFailure(Exception exception);
+}

@@ -1,0 +1,9 @@
+namespace LorriNix.Setup;
+
+internal enum SetupStep
+{
+    Access = 1,
+    License = 2,
+    Games = 3,
+    Ready = 4,
+}

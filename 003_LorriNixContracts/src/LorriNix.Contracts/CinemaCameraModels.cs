@@ -1,0 +1,14 @@
+namespace LorriNix.Contracts;
+
+public enum CameraRigCurve
+{
+    Gain,
+    Rate,
+    Position
+}
+
+public enum AssettoWalkProfile
+{
+    Grounded,
+    Kinetic
+}

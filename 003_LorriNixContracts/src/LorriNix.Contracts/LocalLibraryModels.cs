@@ -1,0 +1,1 @@
+namespace LorriNix.Contracts;

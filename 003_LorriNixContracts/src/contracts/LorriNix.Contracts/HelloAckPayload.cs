@@ -1,0 +1,5 @@
+namespace LorriNix.Contracts;
+
+public sealed record HelloAckPayload(
+    int SelectedProtocolVersion,
+    string CoreVersion);

@@ -1,0 +1,5 @@
+namespace LorriNix.Contracts;
+
+public sealed record PongPayload(
+    DateTimeOffset SentAtUtc,
+    DateTimeOffset ReceivedAtUtc);

@@ -1,0 +1,4 @@
+namespace LorriNix.Contracts;
+
+public sealed record ShutdownRequestPayload(
+    string Reason);

@@ -1,0 +1,5 @@
+namespace LorriNix.Contracts;
+
+public sealed record ShutdownResultPayload(
+    bool Accepted,
+    string Message);

@@ -1,0 +1,4 @@
+using LorriNix.Contracts;
+namespace LorriNix.Contracts;
+/// <summary>Empty video command input.</summary>
+public sealed record VideoCommandPayload;

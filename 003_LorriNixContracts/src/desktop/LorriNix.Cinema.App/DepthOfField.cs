@@ -1,0 +1,23 @@
+using System.IO.Pipes;
+using System.Security.Principal;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace LorriNix.Contracts;
+
+public sealed record DepthOfFieldSettingsPayload(
+    bool Enabled,
+    double BlurStrength,
+    double MinimumFocusDistanceMeters,
+    double MaximumFocusDistanceMeters);
+
+public sealed record BeamNgDepthOfFieldSettingsPayload(
+    double NearBlurStrength,
+    double FarBlurStrength,
+    double FocusWidthMeters,
+    double FalloffSharpness);
+
+public sealed record CameraFxSettingsPayload(
+    int Version,
+    DepthOfFieldSettingsPayload DepthOfField,
+    BeamNgDepthOfFieldSettingsPayload? BeamNgDepthOfField = null);

@@ -1,0 +1,3 @@
+namespace LorriNix.Contracts;
+
+public sealed record GetAccountSnapshotPayload;
