@@ -81,7 +81,7 @@ public sealed record TrackingSettingsPayload(
     double PositionSmoothing,
     double RotationSmoothing,
     bool LevelHorizonOnReset = true,
-    double PositionGain = DefaultPositionGain)
+    double PositionGain = TrackingSettingsPayload.DefaultPositionGain)
 {
     public const double DefaultPositionGain = 1.0;
     public const double MinimumPositionGain = 0.5;
