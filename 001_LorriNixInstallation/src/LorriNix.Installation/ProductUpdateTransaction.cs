@@ -185,7 +185,7 @@ public sealed class ProductUpdateTransaction
                 try { using var opened = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
-                    var holders = (probe ?? new RestartManagerFileHolderProbe()).FindHolders(new HeldFileQuery<string>(path));
+                    var holders = (probe ?? new RestartManagerFileHolderProbe()).FindHolders(new[] { path });
                     var names = holders is null ? Array.Empty<string>() : ProductFileHolders.DisplayNames(holders);
                     var holder = names.Length == 0 ? "" : " Held by " + string.Join(", ", names) + ".";
                     return "File in use: " + Path.GetRelativePath(root, path) + "." + holder;

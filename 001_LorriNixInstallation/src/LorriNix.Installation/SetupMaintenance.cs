@@ -103,13 +103,13 @@ public sealed record SetupPrivateReleaseMetadata(
 }
 
 public sealed record SetupProductPromotion(
-    InstalledProductSnapshot PreviousProduct,
-    string RollbackPath,
+    InstalledProductSnapshot? PreviousProduct,
+    string? RollbackPath,
     string InstallRoot,
     string OperationId,
     string? SetAsidePath = null);
 
-public sealed record SetupPromotionWait(string Status, string Detail)
+public sealed record SetupPromotionWait(string? Status, string Detail)
 {
     public bool Waiting => Status is not null;
 }

@@ -32,3 +32,19 @@ public sealed record SupportEnvironmentSnapshot(
         SupportElevatedComponent.NotCollected,
         SupportBridgeProbe.NotCollected);
 }
+
+public sealed record SupportProcessInfo(
+    string Name,
+    string Kind,
+    int ProcessId,
+    DateTimeOffset? StartedUtc,
+    bool? UnderInstallRoot,
+    bool? Elevated,
+    string? Integrity);
+
+public sealed record SupportPortRange(int Start, int End);
+
+public sealed record SupportExcludedPorts(string Status, IReadOnlyList<SupportPortRange> Tcp, IReadOnlyList<SupportPortRange> Udp)
+{
+    public static SupportExcludedPorts NotCollected { get; } = new("not_collected", [], []);
+}

@@ -64,3 +64,17 @@ public sealed class WindowsUserProfileResolver
         }
     }
 }
+
+/// <summary>One Windows user's LorriNix: its profile and product folders, and its Start menu programs folder.</summary>
+public sealed record WindowsUserProductContext(string UserSid, string ProfileRoot, ProductPaths Paths, string StartMenuProgramsPath);
+
+/// <summary>Reads a user's profile folder from the registry's profile list.</summary>
+public sealed class WindowsRegistryUserProfileStore : IWindowsUserProfileStore
+{
+    public string? ReadProfileImagePath(string userSid)
+    {
+        if (!OperatingSystem.IsWindows()) return null;
+        using var key = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{userSid}");
+        return key?.GetValue("ProfileImagePath", null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
+    }
+}

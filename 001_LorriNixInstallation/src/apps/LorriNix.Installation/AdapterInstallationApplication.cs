@@ -29,7 +29,7 @@ public enum AdapterOperationStage
     Validate,
     Backup,
     Install,
-    Verify,
+    Verification,
     Rollback,
     Done
 }

@@ -6,5 +6,6 @@ public enum BeamNgModsState
     On, 
     OffAfterUpdate, 
     OffAtNextStart, 
-    LorriNixModOff 
+    LorriNixModOff,
+    Clear
 }

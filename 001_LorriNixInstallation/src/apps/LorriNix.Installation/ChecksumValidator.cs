@@ -9,7 +9,7 @@ public interface IInstallationFileHasher
 
 public enum ProductFilesReleaseState
 {
-    Released,
+    Free,
     Blocked,
     Unknown
 }

@@ -10,7 +10,7 @@ public interface IUpdateDeltaSource
  Task<Stream> OpenPackageRangeAsync(UpdateManifest manifest, long offset, long length, CancellationToken cancellationToken = default);
 }
 
-public enum UpdateResultSendStatus { Sent, RetryLater, Rejected }
+public enum UpdateResultSendStatus { Accepted, RetryLater, Rejected }
 
 public interface IUpdateSource
 {

@@ -6,7 +6,7 @@ namespace LorriNix.Installation;
 public enum InstallationHealth
 {
     Unknown,
-    Healthy,
+    InstalledUpToDate,
     UpdateAvailable,
     MissingFiles,
     CorruptedFiles,

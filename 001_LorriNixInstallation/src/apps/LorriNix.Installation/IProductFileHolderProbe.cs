@@ -2,5 +2,5 @@ namespace LorriNix.Installation;
 
 public interface IProductFileHolderProbe
 {
-    IReadOnlyList<ProductFileHolder> FindHolders(IReadOnlyList<string> files);
+    IReadOnlyList<ProductFileHolder>? FindHolders(IReadOnlyList<string> files);
 }

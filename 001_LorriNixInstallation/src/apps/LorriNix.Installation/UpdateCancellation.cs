@@ -4,4 +4,4 @@ using LorriNix.PackageContract;
 
 namespace LorriNix.Installation;
 
-internal enum UpdateTransactionPhase { Prepared, ProductStopped, PreviousMoved, Promoted, Restarted }
+internal enum UpdateTransactionPhase { Prepared, ProductStopped, ProductMoved, ProductPromoted, Restarted }

@@ -41,3 +41,26 @@ internal sealed record PendingProductRetention(string ActiveManifestSha256,strin
 internal sealed record OwnedBackupFile(string Path,string Sha256);
 internal sealed record CompanionBackupReceipt(int SchemaVersion,string GameId,IReadOnlyList<OwnedBackupFile> Files);
 internal sealed record CompanionRetentionReceipt(string ActiveManifestSha256,IReadOnlyList<CompanionRollbackEntry> Entries);
+
+public static class ProductMaintenance
+{
+    /// <summary>
+    /// Queues the rollback folder of the version just replaced for retention, bound to the installed manifest:
+    /// <c>&lt;UpdatesRoot&gt;\retention-candidate.json</c>. With no rollback folder, any earlier candidate is dropped.
+    /// </summary>
+    public static void QueueSetupRetention(ProductPaths paths, string? rollbackPath)
+    {
+        var candidate = Path.Combine(paths.UpdatesRoot, "retention-candidate.json");
+        Directory.CreateDirectory(paths.UpdatesRoot);
+        if (rollbackPath is null)
+        {
+            File.Delete(candidate);
+            return;
+        }
+        var backup = Path.GetFileName(Path.TrimEndingDirectorySeparator(rollbackPath));
+        if (!SafePath.ResolveChild(paths.RollbackRoot, backup).Equals(Path.GetFullPath(rollbackPath), StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("The rollback folder is not in the rollback root.");
+        var manifest = ProductManifestSerializer.HashFile(Path.Combine(paths.InstallRoot, "Manifests", "product-manifest.json"));
+        File.WriteAllText(candidate, JsonSerializer.Serialize(new PendingProductRetention(manifest, backup)));
+    }
+}

@@ -32,6 +32,14 @@ public sealed class SetupAccessException : Exception
     public int Attempts { get; internal set; }
     public bool NothingReceived { get; internal set; }
     public SetupUpdateOffer? SetupUpdate { get; init; }
+
+    public SetupAccessException(string message) : base(message) { }
+
+    public SetupAccessException(string message, HttpStatusCode? statusCode, string? code) : base(message) =>
+        (StatusCode, Code) = (statusCode, code);
+
+    public SetupAccessException(string? message, string code, Exception innerException, SetupDownloadTransfer? transfer = null)
+        : base(message, innerException) => (Code, Transfer) = (code, transfer);
 }
 
 public sealed partial class SetupAccessClient : IDisposable

@@ -78,7 +78,7 @@ public sealed class HttpsUpdateSource : IUpdateSource, IUpdateDeltaSource
         _manifest = UpdateManifestSerializer.Read(bytes);
         if (_manifest.Channel is not null &&
             (_offer.Channel == UpdateChannel.Auto ||
-             !string.Equals(_manifest.Channel, UpdateChannelPolicy.Name(_offer.Channel), StringComparison.Ordinal)))
+             !string.Equals(_manifest.Channel, NetworkUpdateClient.ChannelName(_offer.Channel), StringComparison.Ordinal)))
         {
             throw new InvalidDataException("Downloaded update manifest is signed for a different channel.");
         }
