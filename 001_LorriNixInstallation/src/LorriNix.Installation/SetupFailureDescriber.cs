@@ -318,7 +318,7 @@ public sealed record SetupReportContext(
         var elevatedTask = Task.Run(() => WindowsSupportEnvironmentProbe.ReadElevatedSafe());
         try
         {
-            Task.WaitAll([antivirusTask, elevatedTask], TimeSpan.FromSeconds(6));
+            Task.WaitAll(new Task[] { antivirusTask, elevatedTask }, TimeSpan.FromSeconds(6));
         }
         catch (AggregateException)
         {

@@ -283,7 +283,7 @@ public static class SetupAttemptReceipts
             Directory.CreateDirectory(installationLogsRoot);
             var json = System.Text.Json.JsonSerializer.Serialize(new
             {
-                timestamp = stamp,
+                timestampUtc = stamp,
                 operation = record.Operation,
                 succeeded = record.Succeeded,
                 stage = record.Stage?.ToString(),

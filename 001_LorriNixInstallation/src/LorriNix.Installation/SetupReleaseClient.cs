@@ -72,8 +72,8 @@ public sealed partial class SetupReleaseClient : IDisposable
     {
         ArgumentNullException.ThrowIfNull(offer);
         ArgumentNullException.ThrowIfNull(claims);
-        SetupReleaseIdentity identity = new(Enum.Parse<UpdateChannel>(claims.Channel, ignoreCase: false),
-            claims.Version, claims.BuildVersion, offer.Package.Sha256, offer.Package.Size);
+        SetupReleaseIdentity identity = new(Enum.Parse<UpdateChannel>(claims.Channel, ignoreCase: true),
+            claims.ProductVersion, claims.BuildVersion, offer.SetupSize, offer.SetupSha256);
         ValidateRequest(grant, installId, identity);
         if (offer.DownloadTicket.Length is <= 0 or > 8192 ||
             offer.DownloadTicketExpiresIn is <= 0 or > 120)
@@ -87,10 +87,9 @@ public sealed partial class SetupReleaseClient : IDisposable
             directory,
             progress,
             cancellationToken,
-            endpoint: "/api/setup/releases/update-package",
+            endpoint: offer.Endpoint,
             ticket: offer.DownloadTicket).ConfigureAwait(false);
-        return new SetupUpdateDownload(downloaded, claims.ReleaseSequence, claims.KeyId,
-            offer.DownloadTicket, offer.DownloadTicketExpiresIn);
+        return new SetupUpdateDownload(downloaded.Path, claims);
     }
 
     private static void ValidateRequest(SetupAccessGrant grant, string installId, SetupReleaseIdentity identity)
@@ -185,9 +184,7 @@ public sealed partial class SetupReleaseClient : IDisposable
             HttpCompletionOption.ResponseHeadersRead,
             cancellationToken).ConfigureAwait(false);
         if (response.IsSuccessStatusCode) return response;
-        HttpStatusCode status = response.StatusCode;
-        response.Dispose();
-        throw new SetupReleaseApiException(status, default);
+        using (response) throw await ApiErrorAsync(response, cancellationToken).ConfigureAwait(false);
     }
 
     private static async Task<byte[]> ReadBoundedAsync(

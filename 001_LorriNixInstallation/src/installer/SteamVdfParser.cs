@@ -6,6 +6,32 @@ namespace LorriNix.Installation;
 
 public static class SteamVdfParser
 {
+    /// <summary>
+    /// The Steam root and each library that <c>steamapps/libraryfolders.vdf</c> lists, once each: the current form
+    /// (<c>"libraryfolders" { "0" { "path" "…" } }</c>) and the older one (<c>"LibraryFolders" { "1" "…" }</c>).
+    /// </summary>
+    public static IEnumerable<string> ReadLibraryPaths(string steamRoot)
+    {
+        List<string> libraries = [Path.GetFullPath(steamRoot)];
+        IReadOnlyList<string> tokens;
+        try { tokens = Tokenize(File.ReadAllText(Path.Combine(steamRoot, "steamapps", "libraryfolders.vdf"))); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException) { return libraries; }
+        var depth = 0;
+        for (var index = 0; index < tokens.Count; index++)
+        {
+            if (tokens[index] == "{") { depth++; continue; }
+            if (tokens[index] == "}") { depth--; continue; }
+            if (index + 1 >= tokens.Count || tokens[index + 1] is "{" or "}") continue;
+            var value = tokens[++index];
+            var library = depth == 2 && tokens[index - 1].Equals("path", StringComparison.OrdinalIgnoreCase) ||
+                depth == 1 && tokens[index - 1].All(char.IsAsciiDigit);
+            if (library && Path.IsPathFullyQualified(value) &&
+                !libraries.Contains(Path.GetFullPath(value), StringComparer.OrdinalIgnoreCase))
+                libraries.Add(Path.GetFullPath(value));
+        }
+        return libraries;
+    }
+
     internal static IReadOnlyList<string> Tokenize(string text)
     {
         List<string> tokens = [];

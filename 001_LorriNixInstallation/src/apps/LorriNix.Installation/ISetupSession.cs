@@ -13,7 +13,11 @@ public enum SetupSignInFailureKind
     Entitlement,
     ReleaseUnavailable,
     ServiceUnavailable,
-    GrantExpired
+    GrantExpired,
+    Timeout,
+    Service,
+    SessionReused,
+    AccountMismatch
 }
 
 [Flags]

@@ -2,7 +2,7 @@ namespace LorriNix.Installation;
 
 public enum SetupStage
 {
-    Launch, SignIn, SessionReuse, ReleaseCheck, Preparation, InterruptedRecovery, Download,
-    Verification, Extraction, Promotion, Shortcut, Companions, Registration, StateFiles,
+    Launch, SignIn, SessionReuse, ReleaseCheck, OfferCheck, Preparation, InterruptedRecovery, Download,
+    Hashing, AppxSignature, Verification, Extraction, Promotion, Shortcut, Companions, Registration, StateFiles,
     AdministratorStep, NetworkConfiguration, HubSessionHandoff, OpenHub, Report, Unexpected
 }

@@ -50,7 +50,7 @@ internal sealed class WindowsComNetworkProfileStore : IWindowsNetworkProfileStor
             var name = SafeName(Convert.ToString(network.GetName()));
             if (!(name.Equals(target.Name, StringComparison.OrdinalIgnoreCase) &&
                 CarriesDefaultRoute(network, gatewayAdapters) == target.CarriesDefaultRoute)) return;
-            network.GetType().InvokeMember("SetCategory", System.Reflection.BindingFlags.InvokeMethod, null, network, [(int)category]);
+            network.GetType().InvokeMember("SetCategory", System.Reflection.BindingFlags.InvokeMethod, null, network, new object[] { (int)category });
             ++changed;
         });
         if (changed == 0) throw new InvalidOperationException("The approved connected Windows network profile is no longer available.");
