@@ -23,7 +23,8 @@ public static class ProductProcessCoordinator
     private static readonly string[] KnownProcessNames = ["LorriNix.Desktop", "LorriNix.Core"];
 
     public static bool IsKnownProcessName(string processName) =>
-        KnownProcessNames.Contains(Path.GetFileNameWithoutExtension(processName), StringComparer.OrdinalIgnoreCase);
+        KnownProcessNames.Contains(processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? processName[..^4] : processName,
+            StringComparer.OrdinalIgnoreCase);
 
     public static bool IsInsideRoot(string? path, string root) =>
         !string.IsNullOrWhiteSpace(path) && Path.GetFullPath(path).StartsWith(
