@@ -18,7 +18,11 @@ public class PhysicalInstallationFileSystem : IInstallationFileSystem
     public virtual void DeleteFile(string path) => File.Delete(path);
     public virtual IEnumerable<string> EnumerateFiles(string path) => Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories);
     public virtual string ReadAllText(string path) => File.ReadAllText(path);
-    public virtual void WriteAllText(string path, string content) => File.WriteAllText(path, content);
+    public virtual void WriteAllText(string path, string content)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+    }
 }
 
 /// <summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Media.Imaging;
 
 namespace LorriNix.Setup;
