@@ -136,6 +136,8 @@ public sealed class SetupInstallRunTests : IDisposable
     {
         _folder.Write("Programs/LorriNix/Manifests/product-manifest.json", "{}");
         Assert.Equal(11, SetupInstallRun.ConfigureWindowsNetwork(_folder["elsewhere"]));
-        Assert.Equal(12, SetupInstallRun.ConfigureWindowsNetwork(_paths.InstallRoot, new WindowsMulticastPolicy(isWindows: () => false)));
+        var log = new SetupLog(_paths.InstallationLogsRoot);
+        Assert.Equal(12, SetupInstallRun.ConfigureWindowsNetwork(_paths.InstallRoot, new WindowsMulticastPolicy(isWindows: () => false), log: log));
+        Assert.Contains("stopped with code 12", log.ReadRecentLines(1)[0]);
     }
 }

@@ -181,7 +181,7 @@ public sealed class SetupInstallRun(ProductPaths paths, SetupInstallSource sourc
     /// Returns the exit code <see cref="SetupFailureDescriber.DescribeAdministratorExit"/> describes.
     /// </summary>
     public static int ConfigureWindowsNetwork(string installRoot, WindowsMulticastPolicy? multicast = null,
-        WindowsFirewallPolicy? firewall = null, WindowsNetworkProfilePolicy? profile = null)
+        WindowsFirewallPolicy? firewall = null, WindowsNetworkProfilePolicy? profile = null, SetupLog? log = null)
     {
         if (!File.Exists(Path.Combine(installRoot, "Manifests", "product-manifest.json"))) return 11;
         var steps = new (int Exit, Action Apply)[]
@@ -195,7 +195,7 @@ public sealed class SetupInstallRun(ProductPaths paths, SetupInstallSource sourc
             try { apply(); }
             catch (Exception error) when (error is not OutOfMemoryException)
             {
-                SetupLog.Current.Error($"The Windows network set-up stopped with code {exit}.", error);
+                (log ?? SetupLog.Current).Error($"The Windows network set-up stopped with code {exit}.", error);
                 return exit;
             }
         }
