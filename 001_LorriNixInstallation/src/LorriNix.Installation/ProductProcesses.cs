@@ -1,5 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
 
 namespace LorriNix.Installation;
 
@@ -31,26 +33,59 @@ public static class ProductProcessCoordinator
             Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 }
 
-/// <summary>Programs whose working folder lies inside a folder, as the system reports it (<c>/proc/&lt;id&gt;/cwd</c>).</summary>
+/// <summary>
+/// Programs whose working folder lies inside a folder, as the system reports it: on Windows from each process's
+/// own parameters block, elsewhere from <c>/proc/&lt;id&gt;/cwd</c>.
+/// </summary>
 public static class ProcessCurrentFolders
 {
     public static IReadOnlyList<string> FindProgramsInside(string root)
     {
-        if (!Directory.Exists("/proc")) return [];
         var names = new List<string>();
         foreach (var process in Process.GetProcesses())
             using (process)
             {
                 try
                 {
-                    if (new DirectoryInfo($"/proc/{process.Id}/cwd").LinkTarget is { } folder &&
-                        (ProductProcessCoordinator.IsInsideRoot(folder, root) || Path.GetFullPath(folder).Equals(Path.GetFullPath(root), StringComparison.OrdinalIgnoreCase)))
+                    var folder = OperatingSystem.IsWindows() ? WindowsCurrentFolder(process) : new DirectoryInfo($"/proc/{process.Id}/cwd").LinkTarget;
+                    if (folder is not null && (ProductProcessCoordinator.IsInsideRoot(folder, root) ||
+                            Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)).Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)), StringComparison.OrdinalIgnoreCase)))
                         names.Add(process.ProcessName);
                 }
-                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException) { }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or Win32Exception) { }
             }
         return names.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
     }
+
+    /// <summary>The current directory in the process's RTL_USER_PROCESS_PARAMETERS (64-bit layout), or null when unreadable.</summary>
+    private static string? WindowsCurrentFolder(Process process)
+    {
+        var basic = new ProcessBasicInformation();
+        if (NtQueryInformationProcess(process.Handle, 0, ref basic, Marshal.SizeOf<ProcessBasicInformation>(), out _) != 0) return null;
+        var pointer = new byte[16];
+        if (!ReadProcessMemory(process.Handle, basic.PebBaseAddress + 0x20, pointer, 8, out _)) return null;
+        var parameters = (IntPtr)BitConverter.ToInt64(pointer, 0);
+        if (parameters == IntPtr.Zero || !ReadProcessMemory(process.Handle, parameters + 0x38, pointer, 16, out _)) return null;
+        var text = new byte[BitConverter.ToUInt16(pointer, 0)];
+        return ReadProcessMemory(process.Handle, (IntPtr)BitConverter.ToInt64(pointer, 8), text, text.Length, out _) ? Encoding.Unicode.GetString(text) : null;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct ProcessBasicInformation
+    {
+        public IntPtr ExitStatus;
+        public IntPtr PebBaseAddress;
+        public IntPtr AffinityMask;
+        public IntPtr BasePriority;
+        public IntPtr UniqueProcessId;
+        public IntPtr InheritedFromUniqueProcessId;
+    }
+
+    [DllImport("ntdll.dll")]
+    private static extern int NtQueryInformationProcess(IntPtr process, int informationClass, ref ProcessBasicInformation information, int length, out int returned);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool ReadProcessMemory(IntPtr process, IntPtr address, byte[] buffer, int size, out IntPtr read);
 }
 
 public sealed class WindowsProductProcessControl : IProductProcessControl
