@@ -46,8 +46,11 @@ public sealed class JsonUpdateStateStore(ProductPaths paths) : IUpdateStateStore
         return UpdateManifestSerializer.Deserialize<UpdateInstallationState>(bytes, "Update state");
     }
 
-    public Task SaveAsync(UpdateInstallationState state, CancellationToken cancellationToken = default) =>
-        JsonFiles.WriteAsync(FilePath, state, cancellationToken);
+    public Task SaveAsync(UpdateInstallationState state, CancellationToken cancellationToken = default)
+    {
+        JsonFiles.Write(FilePath, state);
+        return Task.CompletedTask;
+    }
 }
 
 public sealed record UpdateChannelEnrollment(UpdateChannel Channel, string Source, DateTimeOffset EnrolledAtUtc);
@@ -58,7 +61,7 @@ public sealed class UpdateChannelEnrollmentStore(string updatesRoot)
     private string FilePath => Path.Combine(updatesRoot, "channel.json");
 
     public void Save(UpdateChannel channel, string source, DateTimeOffset enrolledAtUtc) =>
-        JsonFiles.WriteAsync(FilePath, new UpdateChannelEnrollment(channel, source, enrolledAtUtc), default).GetAwaiter().GetResult();
+        JsonFiles.Write(FilePath, new UpdateChannelEnrollment(channel, source, enrolledAtUtc));
 
     public UpdateChannelEnrollment? Load()
     {
@@ -83,11 +86,11 @@ public static class InstalledUpdateState
 internal static class JsonFiles
 {
     /// <summary>Writes beside the destination and moves it over, so a reader never sees a torn file.</summary>
-    public static async Task WriteAsync<T>(string path, T value, CancellationToken cancellationToken)
+    public static void Write<T>(string path, T value)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temporary = $"{path}.{Guid.NewGuid():N}.tmp";
-        await File.WriteAllBytesAsync(temporary, JsonSerializer.SerializeToUtf8Bytes(value, UpdateManifestSerializer.JsonOptions), cancellationToken).ConfigureAwait(false);
+        File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(value, UpdateManifestSerializer.JsonOptions));
         File.Move(temporary, path, overwrite: true);
     }
 }

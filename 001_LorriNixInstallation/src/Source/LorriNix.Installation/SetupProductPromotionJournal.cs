@@ -17,7 +17,7 @@ internal sealed class SetupProductPromotionJournalStore(ProductPaths paths)
     private readonly string _path = Path.Combine(paths.UpdatesRoot, "setup-transaction.json");
     public bool Exists => File.Exists(_path);
     public SetupProductPromotionJournal? Read() => JournalFile.Read<SetupProductPromotionJournal>(_path);
-    public void Write(SetupProductPromotionJournal journal) => JsonFiles.WriteAsync(_path, journal, default).GetAwaiter().GetResult();
+    public void Write(SetupProductPromotionJournal journal) => JsonFiles.Write(_path, journal);
     public void Delete() => File.Delete(_path);
 }
 
@@ -75,8 +75,8 @@ public sealed class ProductMigrationInventoryWriter
             .Take(100_000)
             .Select(file => new { Path = Path.GetRelativePath(previous.ProductRoot, file).Replace('\\', '/'), Size = new FileInfo(file).Length })
             .ToArray();
-        JsonFiles.WriteAsync(Path.Combine(paths.UpdatesRoot, $"migration-{operationId}.json"),
-            new { SchemaVersion = 1, OperationId = operationId, previous.DirectoryName, Files = files }, default).GetAwaiter().GetResult();
+        JsonFiles.Write(Path.Combine(paths.UpdatesRoot, $"migration-{operationId}.json"),
+            new { SchemaVersion = 1, OperationId = operationId, previous.DirectoryName, Files = files });
     }
 }
 
