@@ -75,7 +75,8 @@ public sealed class SetupInstallRun(ProductPaths paths, SetupInstallSource sourc
             Enter(SetupStage.Preparation, "Checking this PC and your games…", 0);
             if (CheckWindows() is { } unsupported)
                 return Refused(stage, unsupported, "Update Windows, then run LorriNix Setup again.", "UnsupportedWindows");
-            var scan = SetupCompanionPlan.Scan(GameOptions, ForzaOptions, paths.DataRoot, includeCarX: source.Inventory.CarX);
+            var gameOptions = GameOptions ?? OptionsFromOverrides();
+            var scan = SetupCompanionPlan.Scan(gameOptions, ForzaOptions, paths.DataRoot, includeCarX: source.Inventory.CarX);
             Log.Info(SetupCompanionPlan.DescribeScan(scan));
             if (SetupCompanionPlan.BlockingIssue(source.Inventory, scan) is { } blocking)
                 return Refused(stage, blocking, "Scan again, or get the current LorriNix Setup.", "CompanionInventory");
@@ -134,7 +135,7 @@ public sealed class SetupInstallRun(ProductPaths paths, SetupInstallSource sourc
             try
             {
                 Enter(SetupStage.Companions, "Installing the game companions…", 80);
-                companions.AddRange(await SynchronizeCompanionsAsync(scan, cancellationToken).ConfigureAwait(false));
+                companions.AddRange(await SynchronizeCompanionsAsync(gameOptions, scan, cancellationToken).ConfigureAwait(false));
                 foreach (var result in companions) Log.Info(SetupCompanionPlan.DescribeResult(result));
                 Enter(SetupStage.StateFiles, "Recording the installation…", 90);
                 await Promoter.CompleteAsync(paths, promotion, Finalizer, installed, cancellationToken).ConfigureAwait(false);
@@ -202,15 +203,17 @@ public sealed class SetupInstallRun(ProductPaths paths, SetupInstallSource sourc
         return 0;
     }
 
-    private async Task<IReadOnlyList<CompanionSynchronizationResult>> SynchronizeCompanionsAsync(SetupGameScanResult scan, CancellationToken cancellationToken)
+    /// <summary>The game folders chosen in LorriNix, as the scan and the companions both read them.</summary>
+    private GameDetectionOptions OptionsFromOverrides()
     {
-        var options = GameOptions;
-        if (options is null)
-        {
-            var overrides = new GamePathOverridesStore(paths.DataRoot).Load();
-            overrides.TryGetValue(GameIds.BeamNgCompanionPathOverride, out var beamNgCompanionPath);
-            options = new GameDetectionOptions(null, beamNgCompanionPath, null, overrides, null);
-        }
+        var overrides = new GamePathOverridesStore(paths.DataRoot).Load();
+        overrides.TryGetValue(GameIds.BeamNgCompanionPathOverride, out var beamNgCompanionPath);
+        return new GameDetectionOptions(null, beamNgCompanionPath, null, overrides, null);
+    }
+
+    private async Task<IReadOnlyList<CompanionSynchronizationResult>> SynchronizeCompanionsAsync(GameDetectionOptions options, SetupGameScanResult scan,
+        CancellationToken cancellationToken)
+    {
         var games = new GameInstallationDetector().Detect(options);
         var results = new List<CompanionSynchronizationResult>();
         foreach (var (gameId, folder, processes) in new (string, string, string[])[]
