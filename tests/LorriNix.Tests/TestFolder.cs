@@ -18,13 +18,18 @@ public sealed class TestFolder : IDisposable
         return path;
     }
 
+    /// <summary>Every entry carries one fixed time, so the same entries always make the same bytes.</summary>
     public static byte[] Zip(params (string Name, string Text)[] entries)
     {
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
             foreach (var (name, text) in entries)
-                using (var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false)))
-                    writer.Write(text);
+            {
+                var entry = zip.CreateEntry(name);
+                entry.LastWriteTime = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                using var writer = new StreamWriter(entry.Open(), new UTF8Encoding(false));
+                writer.Write(text);
+            }
         return buffer.ToArray();
     }
 
