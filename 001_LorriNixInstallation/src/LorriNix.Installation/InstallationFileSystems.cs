@@ -98,7 +98,7 @@ public sealed class WindowsProcessProbe : IProcessProbe
     public bool IsAnyRunning(IEnumerable<string> processNames) =>
         processNames.Any(name =>
         {
-            var processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(name));
+            var processes = Process.GetProcessesByName(name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name[..^4] : name);
             foreach (var process in processes) process.Dispose();
             return processes.Length > 0;
         });

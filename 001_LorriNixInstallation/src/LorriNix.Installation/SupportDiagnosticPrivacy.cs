@@ -13,8 +13,8 @@ public static partial class SupportDiagnosticPrivacy
     public static string Redact(string? value, int maximumLength)
     {
         if (string.IsNullOrEmpty(value) || maximumLength <= 0) return string.Empty;
-        var text = SecretPattern().Replace(value, "$1=[REDACTED]");
-        text = BearerPattern().Replace(text, "$1 [REDACTED]");
+        var text = BearerPattern().Replace(value, "$1 [REDACTED]");
+        text = SecretPattern().Replace(text, "$1=[REDACTED]");
         text = JwtPattern().Replace(text, "[TOKEN]");
         text = EmailPattern().Replace(text, "[EMAIL]");
         text = ProfilePathPattern().Replace(text, "$1[USER]");
@@ -22,7 +22,7 @@ public static partial class SupportDiagnosticPrivacy
         text = Ipv6Pattern().Replace(text, "[IP]");
         text = LongKeyPattern().Replace(text, "[KEY]");
         var user = Environment.UserName;
-        if (user.Length >= 3) text = text.Replace(user, "[USER]", StringComparison.OrdinalIgnoreCase);
+        if (user.Length >= 3) text = Regex.Replace(text, $@"(?<!\w){Regex.Escape(user)}(?!\w)", "[USER]", RegexOptions.IgnoreCase);
         return text.Length <= maximumLength ? text : text[..maximumLength];
     }
 

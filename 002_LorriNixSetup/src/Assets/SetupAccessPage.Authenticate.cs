@@ -35,7 +35,7 @@ internal sealed partial class SetupAccessPage
                 SetupLog.Current.Enter(SetupStage.SignIn, _lastMethod.ToString());
             var (grant, session) = await authenticate(attempt.Token);
             session ??= await TryCreateDesktopSessionAsync(grant);
-            _lease = new SetupGrantLease(grant, session!, DateTimeOffset.UtcNow);
+            _lease = new SetupGrantLease(grant, session!, _lease?.Grant == grant ? _lease.ObtainedAtUtc : DateTimeOffset.UtcNow);
             if (_release is not null)
             {
                 releaseCheck = true;

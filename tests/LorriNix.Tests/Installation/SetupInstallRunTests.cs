@@ -15,6 +15,15 @@ public sealed class SetupInstallRunTests : IDisposable
         public Task DeleteAsync(CancellationToken cancellationToken) { Saved = null; return Task.CompletedTask; }
     }
 
+    /// <summary>Holds the download progress a run posts, as a busy thread pool may deliver it late; runs everything else.</summary>
+    private sealed class LateDownloadReports : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state)
+        {
+            if (callback.Target is not IProgress<SetupDownloadProgress>) base.Post(callback, state);
+        }
+    }
+
     private static readonly (string Path, string Text)[] Companion = [("Adapters/Assetto/files/rcarkit.lua", "companion")];
     private readonly TestFolder _folder = new();
     private readonly ProductPaths _paths;
@@ -43,7 +52,8 @@ public sealed class SetupInstallRunTests : IDisposable
     public void Dispose() => _folder.Dispose();
 
     private SetupInstallRun Run(SetupInstallSource source, Accounts? accounts = null, SetupGrantLease? lease = null, SetupReleaseClient? releases = null,
-        Func<CancellationToken, Task<int>>? administrator = null, string? windows = null, string[]? running = null) => new(_paths, source)
+        Func<CancellationToken, Task<int>>? administrator = null, string? windows = null, string[]? running = null,
+        Func<CancellationToken, Task<SetupGrantLease>>? renew = null) => new(_paths, source)
     {
         GameOptions = new GameDetectionOptions([GameFolders.Steam(_folder)], LocalAppData: _folder["Local"]),
         ForzaOptions = new ForzaSetupDetectionOptions([], [], []),
@@ -54,6 +64,7 @@ public sealed class SetupInstallRunTests : IDisposable
         DownloadDirectory = _folder["download"],
         InstallId = WorkerHandler.InstallId,
         Lease = lease,
+        RenewLease = renew,
         Releases = releases,
         AdministratorStep = administrator,
     };
@@ -79,12 +90,20 @@ public sealed class SetupInstallRunTests : IDisposable
         var session = JsonSerializer.Deserialize<SetupDesktopSession>(JsonSerializer.Serialize(WorkerHandler.Session(WorkerHandler.InstallId)))!;
         var accounts = new Accounts();
         var administrator = 0;
-        var stages = new List<SetupStage>();
+        var reports = new List<SetupInstallProgress>();
         using var releases = new SetupReleaseClient(WorkerHandler.BaseUri, keys, worker);
+        var renewed = new SetupGrantLease(WorkerHandler.ParsedGrant(), session with { RefreshToken = "refresh-3" }, DateTimeOffset.UtcNow);
+        var run = Run(new SetupInstallSource(release, null, new SetupPackageInventory(true, false, false)), accounts,
+            new SetupGrantLease(WorkerHandler.ParsedGrant(), session, DateTimeOffset.UtcNow), releases, _ => { administrator++; return Task.FromResult(0); },
+            renew: _ => Task.FromResult(renewed));
 
-        var outcome = await Run(new SetupInstallSource(release, null, new SetupPackageInventory(true, false, false)), accounts,
-                new SetupGrantLease(WorkerHandler.ParsedGrant(), session, DateTimeOffset.UtcNow), releases, _ => { administrator++; return Task.FromResult(0); })
-            .RunAsync(new SyncProgress<SetupInstallProgress>(value => stages.Add(value.Stage)));
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new LateDownloadReports());
+        Task<SetupInstallOutcome> running;
+        try { running = run.RunAsync(new SyncProgress<SetupInstallProgress>(reports.Add)); }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
+        var outcome = await running;
+        var stages = reports.Select(report => report.Stage).ToList();
 
         Assert.True(outcome.Succeeded, outcome.Failure?.Reason);
         Assert.Equal(("1.4.0 sta 4.12", "Detected game companions are ready."), (outcome.Version, outcome.Guidance));
@@ -92,7 +111,8 @@ public sealed class SetupInstallRunTests : IDisposable
         Assert.Equal("companion", File.ReadAllText(_folder["SteamLibrary/steamapps/common/assettocorsa/apps/lua/rcarkit/rcarkit.lua"]));
         Assert.Equal([("assetto-corsa", true), ("beamng-drive", false)], outcome.Companions.Select(result => (result.GameId, result.Changed)));
         Assert.Equal(new UpdateVersionIdentity("1.4.0", "sta.4.12", 5), (await new JsonUpdateStateStore(_paths).LoadAsync()).Installed);
-        Assert.Equal((1, "refresh-2"), (administrator, accounts.Saved!.RefreshToken));
+        Assert.Equal((1, "refresh-3"), (administrator, accounts.Saved!.RefreshToken));
+        Assert.Contains(reports.TakeWhile(report => report.Stage != SetupStage.Extraction), report => (report.Stage, report.Percent) == (SetupStage.Download, 50));
         Assert.Equal([SetupStage.Preparation, SetupStage.Download, SetupStage.Extraction, SetupStage.Verification, SetupStage.Promotion,
             SetupStage.Companions, SetupStage.StateFiles, SetupStage.AdministratorStep, SetupStage.HubSessionHandoff, SetupStage.Report], stages.Distinct());
         Assert.Empty(Directory.EnumerateFiles(_folder["download"]));
@@ -112,6 +132,19 @@ public sealed class SetupInstallRunTests : IDisposable
         Assert.Equal("old hub", File.ReadAllText(Path.Combine(_paths.InstallRoot, "Desktop", "LorriNix.Desktop.exe")));
         Assert.False(SetupProductPromoter.HasPendingTransaction(_paths));
         Assert.Contains(Directory.GetFiles(_paths.InstallationLogsRoot, "setup-*.json"), receipt => File.ReadAllText(receipt).Contains("\"succeeded\":false"));
+    }
+
+    [Fact]
+    public async Task An_upgrade_records_the_version_it_replaced()
+    {
+        _folder.Write("Programs/LorriNix/Manifests/product-manifest.json", ProductPackageFixture.Manifest("1.3.0", "sta.3.1"));
+        _folder.Write("Programs/LorriNix/Desktop/LorriNix.Desktop.exe", "old hub");
+        await new JsonUpdateStateStore(_paths).SaveAsync(new UpdateInstallationState(new("1.3.0", "sta.3.1", 4), null, 4, null));
+        var outcome = await Run(new SetupInstallSource(null, () => new MemoryStream(_package), new SetupPackageInventory(true, false, false))).RunAsync();
+
+        Assert.True(outcome.Succeeded, outcome.Failure?.Reason);
+        using var receipt = JsonDocument.Parse(File.ReadAllText(Directory.GetFiles(_paths.InstallationLogsRoot, "setup-*.json").Single()));
+        Assert.Equal(("1.3.0", "1.4.0"), (receipt.RootElement.GetProperty("versionBefore").GetString(), receipt.RootElement.GetProperty("versionAfter").GetString()));
     }
 
     [Fact]

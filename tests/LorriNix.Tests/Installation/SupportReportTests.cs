@@ -22,8 +22,11 @@ public sealed class SetupErrorReportTests
     public void A_setup_error_report_holds_its_bounded_redacted_entries()
     {
         using var folder = new TestFolder();
+        IOException reset;
+        try { throw new IOException("reset"); }
+        catch (IOException thrown) { reset = thrown; }
         SetupAttemptReceipts.Write(folder["logs"], new SetupAttemptRecord("setup-install", false, SetupStage.Download, "Download:IOException",
-            FailureReason: "racer@example.com could not download", Error: new IOException("reset")));
+            FailureReason: "racer@example.com could not download", Error: reset));
         folder.Write("data/Updates/setup-transaction.json", "{\"phase\":2}");
         var context = SetupReportContext.From(SetupStage.Download, new SetupAccessException("x", HttpStatusCode.Forbidden, "setup_download_denied"), "signed-in")
             with { ProductDataRoot = folder["data"], RecentLogLines = ["2026 [ERROR] [Download] failed for 10.0.0.7", "2026 [INFO] [Launch] started"] };
@@ -35,6 +38,7 @@ public sealed class SetupErrorReportTests
         using var updates = JsonDocument.Parse(entries["updates.json"]);
         var attempt = updates.RootElement.GetProperty("attempts")[0];
         Assert.Equal(("Download", "[EMAIL] could not download"), (attempt.GetProperty("stage").GetString(), attempt.GetProperty("failureReason").GetString()));
+        Assert.StartsWith("LorriNix.Tests.Installation.SetupErrorReportTests", attempt.GetProperty("stackFrames")[0].GetString());
         using var runtime = JsonDocument.Parse(entries["runtime.json"]);
         Assert.Equal("setup_download_denied", runtime.RootElement.GetProperty("setupException").GetProperty("code").GetString());
         Assert.Equal(2, runtime.RootElement.GetProperty("journals").GetProperty("setupTransaction").GetProperty("phase").GetInt32());

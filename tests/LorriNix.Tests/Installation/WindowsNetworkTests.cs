@@ -168,6 +168,22 @@ public sealed class ProductProcessAndToolTests
     }
 
     [Fact]
+    public void A_running_program_is_found_by_its_whole_name_with_or_without_exe()
+    {
+        using var folder = new TestFolder();
+        var program = folder["Probe.drive.x64"];
+        File.Copy("/bin/sleep", program);
+        using var running = System.Diagnostics.Process.Start(program, "60");
+        try
+        {
+            Assert.True(new WindowsProcessProbe().IsAnyRunning(["Probe.drive", "Probe.drive.x64"]));
+            Assert.True(new WindowsProcessProbe().IsAnyRunning(["Probe.drive.x64.exe"]));
+            Assert.False(new WindowsProcessProbe().IsAnyRunning(["Probe.drive"]));
+        }
+        finally { running.Kill(); running.WaitForExit(); }
+    }
+
+    [Fact]
     public void PowerShell_is_found_in_the_system_folder_then_on_PATH()
     {
         var system = Path.Combine(Path.GetTempPath(), "System32");

@@ -13,8 +13,8 @@ public static partial class SetupErrorReportBuilder
 			var root = document.RootElement;
 			if (root.ValueKind != JsonValueKind.Object)
 				return null;
-			string? Text(string name, int length = 80) =>
-				root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? Clean(value.GetString(), length) : null;
+			string? Raw(string name) => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+			string? Text(string name, int length = 80) => Clean(Raw(name), length);
 			object? Value(string name) =>
 				root.TryGetProperty(name, out var value) ? value.ValueKind switch
 				{
@@ -39,7 +39,7 @@ public static partial class SetupErrorReportBuilder
 				["errorHResult"] = Text("errorHResult", 16),
 				["errorWin32"] = Value("errorWin32"),
 				["administratorExitCode"] = Value("administratorExitCode"),
-				["stackFrames"] = SetupLog.StackFrames(Text("errorSummary", 8000), 16).Select(frame => Clean(frame, 300)).ToArray()
+				["stackFrames"] = SetupLog.StackFrames(Raw("errorSummary"), 16).Select(frame => Clean(frame, 300)).ToArray()
 			};
 		}
 		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or FormatException)

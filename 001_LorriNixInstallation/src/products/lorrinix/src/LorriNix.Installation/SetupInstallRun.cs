@@ -98,10 +98,10 @@ public sealed class SetupInstallRun(ProductPaths paths, SetupInstallSource sourc
             {
                 var download = await DownloadRetry.RunAsync(
                     Lease ?? throw new InvalidOperationException("A release Setup installs only after sign-in."),
-                    RenewLease ?? (_ => Task.FromResult(Lease!)),
+                    RenewLease is { } renew ? async token => Lease = await renew(token).ConfigureAwait(false) : _ => Task.FromResult(Lease!),
                     (grant, token) => (Releases ?? throw new InvalidOperationException("No release service was given."))
                         .DownloadVerifiedAsync(grant, InstallId!, release.ToReleaseIdentity(), DownloadDirectory,
-                            new Progress<SetupDownloadProgress>(value => progress?.Report(new(SetupStage.Download, "Downloading LorriNix Hub…",
+                            new InlineProgress<SetupDownloadProgress>(value => progress?.Report(new(SetupStage.Download, "Downloading LorriNix Hub…",
                                 10 + (int)(40 * value.BytesReceived / Math.Max(1, value.TotalBytes))))), token),
                     cancellationToken).ConfigureAwait(false);
                 (downloaded, verifiedManifest) = (download.Path, download.Manifest);
@@ -126,10 +126,12 @@ public sealed class SetupInstallRun(ProductPaths paths, SetupInstallSource sourc
                 ? SetupInstalledRelease.ForEmbeddedPackage(manifest.BuildVersion)
                 : SetupInstalledRelease.ForPrivateRelease(source.Release, verifiedManifest!);
             version = ProductVersionLabel.Format(manifest.ProductVersion, manifest.BuildVersion);
+            var versionBefore = (await InstalledUpdateState.ResolveAsync(paths, new JsonUpdateStateStore(paths), cancellationToken, new InstalledProductResolver())
+                .ConfigureAwait(false))?.State.Installed.ProductVersion;
 
             Enter(SetupStage.Promotion, "Installing LorriNix Hub…", 70);
             promotion = await Promoter.PromoteAsync(paths, staging, operation,
-                new Progress<SetupPromotionWait>(wait => progress?.Report(new(SetupStage.Promotion, wait.Status ?? "Installing LorriNix Hub…", 70, wait.Detail))),
+                new InlineProgress<SetupPromotionWait>(wait => progress?.Report(new(SetupStage.Promotion, wait.Status ?? "Installing LorriNix Hub…", 70, wait.Detail))),
                 cancellationToken).ConfigureAwait(false);
             staging = null;
             try
@@ -164,7 +166,7 @@ public sealed class SetupInstallRun(ProductPaths paths, SetupInstallSource sourc
 
             Enter(SetupStage.Report, "LorriNix Hub is installed.", 100);
             SetupAttemptReceipts.Write(paths.InstallationLogsRoot, new SetupAttemptRecord("setup-install", true, stage, TargetVersion: manifest.ProductVersion,
-                VersionBefore: promotion.PreviousProduct?.DirectoryName, VersionAfter: manifest.ProductVersion, RollbackPath: promotion.RollbackPath));
+                VersionBefore: versionBefore, VersionAfter: manifest.ProductVersion, RollbackPath: promotion.RollbackPath));
             return new SetupInstallOutcome(true, stage, version, companions, SetupCompanionPlan.CompletionGuidance(companions));
         }
         catch (Exception error) when (error is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
@@ -266,4 +268,10 @@ public sealed class SetupInstallRun(ProductPaths paths, SetupInstallSource sourc
             FailureReason: failure.Reason, Error: error, AdministratorExitCode: administratorExit));
         return new SetupInstallOutcome(false, stage, version, companions, failure.NextAction, failure, error, administratorExit);
     }
+}
+
+/// <summary>Reports on the caller's thread, so no report reaches the page after the stage that follows it.</summary>
+internal sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
 }
