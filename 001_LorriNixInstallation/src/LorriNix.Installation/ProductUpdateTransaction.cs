@@ -32,6 +32,80 @@ public sealed class ProductUpdateTransaction
         _journal = new UpdateTransactionJournalStore(paths);
         _utcNow = utcNow ?? (() => DateTimeOffset.UtcNow);
     }
+    /// <summary>
+    /// Applies the update <paramref name="source"/> offered: verified against the installed state, staged, the product stopped and
+    /// moved to its rollback folder, the staged version promoted, restarted and checked, then recorded. A product that cannot be
+    /// stopped or release its files leaves everything in place; a failure after anything moved puts the previous version back.
+    /// </summary>
+    public async Task<UpdateTransactionResult> ApplyAsync(IUpdateSource source, UpdateManifest manifest, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(source);
+        ArgumentNullException.ThrowIfNull(manifest);
+        using var maintenanceLease = ProductMaintenanceLock.Acquire(_paths);
+        if (File.Exists(Path.Combine(_paths.UpdatesRoot, "setup-transaction.json")))
+            throw new IOException("Setup transaction must finish or recover before updating.");
+        await RecoverInterruptedUnderLockAsync(cancellationToken).ConfigureAwait(false);
+        var installed = await ResolveInstalledProductAsync(cancellationToken).ConfigureAwait(false)
+            ?? throw new InvalidDataException("No installed product with a readable update state was found.");
+        var verified = _verifier.Verify(manifest, new UpdateVerificationContext(installed.State,
+            new UpdateChannelEnrollmentStore(_paths.UpdatesRoot).Load()?.Channel, "win-x64", _utcNow()));
+        var staged = await _staging.StageAsync(source, verified, cancellationToken).ConfigureAwait(false);
+        var previous = installed.Product;
+        var journal = new UpdateTransactionJournal(2, staged.OperationId, manifest.ManifestId, verified.Versions.Available, UpdateTransactionPhase.Prepared,
+            "product-" + staged.OperationId, HadPreviousProduct: true, previous.IsLegacy, previous.DirectoryName);
+        var rollbackPath = SafePath.ResolveChild(_paths.RollbackRoot, journal.RollbackDirectoryName);
+        try { EnsureSameVolume(staged.OperationRoot, _paths.ProgramsRoot, _paths.RollbackRoot); }
+        catch (InvalidDataException) { TryCleanupStaging(staged); throw; }
+        _journal.Write(journal);
+        _journal.Write(journal = journal with { Phase = UpdateTransactionPhase.ProductStopped });
+        if (!await _runtime.StopOwnedAsync(previous.ProductRoot, cancellationToken).ConfigureAwait(false))
+            return await RefuseBeforeMovingAsync(staged, previous.ProductRoot, new(UpdateTransactionStatus.FailedBeforePromotion, "product_not_stopped"), cancellationToken).ConfigureAwait(false);
+        if ((await _runtime.ReleaseProductFilesAsync(previous.ProductRoot, cancellationToken).ConfigureAwait(false)).State == ProductFilesReleaseState.Blocked
+            || (await _runtime.WaitForStagedFilesAsync(staged.PayloadRoot, cancellationToken).ConfigureAwait(false)).State == ProductFilesReleaseState.Blocked)
+            return await RefuseBeforeMovingAsync(staged, previous.ProductRoot, new(UpdateTransactionStatus.FailedBeforePromotion, "product_files_in_use"), cancellationToken).ConfigureAwait(false);
+        _journal.Write(journal = journal with { Phase = UpdateTransactionPhase.ProductMoved });
+        if (previous.IsLegacy) _migrationInventory.Write(_paths, previous, staged.OperationId);
+        Directory.CreateDirectory(_paths.RollbackRoot);
+        try { await MoveDirectoryWithRetryAsync(previous.ProductRoot, rollbackPath, cancellationToken, PromotionRetryWindow).ConfigureAwait(false); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return await RefuseBeforeMovingAsync(staged, previous.ProductRoot, new(UpdateTransactionStatus.FailedBeforePromotion, "product_files_in_use"), cancellationToken).ConfigureAwait(false);
+        }
+        UpdateHealthCheckResult health;
+        try
+        {
+            _journal.Write(journal = journal with { Phase = UpdateTransactionPhase.ProductPromoted });
+            await MoveDirectoryWithRetryAsync(staged.PayloadRoot, _paths.InstallRoot, cancellationToken, PromotionRetryWindow).ConfigureAwait(false);
+            await _finalizer.FinalizeAsync(_paths, _paths.InstallRoot, cancellationToken).ConfigureAwait(false);
+            _journal.Write(journal = journal with { Phase = UpdateTransactionPhase.Restarted });
+            await _runtime.RestartAsync(_paths.InstallRoot, cancellationToken).ConfigureAwait(false);
+            health = await _runtime.CheckHealthAsync(_paths.InstallRoot, cancellationToken).ConfigureAwait(false);
+            if (health.IsHealthy)
+            {
+                var before = installed.State.Installed;
+                await _stateStore.SaveAsync(new UpdateInstallationState(verified.Versions.Available,
+                    new UpdateRollbackState(before.ProductVersion, before.BuildVersion, before.ReleaseSequence, journal.RollbackDirectoryName),
+                    Math.Max(installed.State.HighestAppliedSequence, manifest.ReleaseSequence), manifest.ManifestId), cancellationToken).ConfigureAwait(false);
+                await _finalizer.CommitAsync(_paths, cancellationToken).ConfigureAwait(false);
+                _shortcuts.CreateOrReplaceOwnedShortcut(_paths.InstallRoot);
+                _registration.RegisterInstalled(_paths);
+                ProductMaintenance.QueueSetupRetention(_paths, rollbackPath);
+            }
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            await RestorePreviousAsync(journal, staged, CancellationToken.None).ConfigureAwait(false);
+            return new UpdateTransactionResult(UpdateTransactionStatus.RolledBack, "update_failed");
+        }
+        if (!health.IsHealthy)
+        {
+            await RestorePreviousAsync(journal, staged, cancellationToken).ConfigureAwait(false);
+            return new UpdateTransactionResult(UpdateTransactionStatus.RolledBack, health.ErrorCode ?? "health_check_failed");
+        }
+        _journal.Delete();
+        TryCleanupStaging(staged);
+        return new UpdateTransactionResult(UpdateTransactionStatus.Updated);
+    }
     async Task<UpdateTransactionResult> RefuseBeforeMovingAsync(StagedUpdatePackage staged, string previousProductRoot, UpdateTransactionResult result, CancellationToken cancellationToken)
     {
         _journal.Delete();

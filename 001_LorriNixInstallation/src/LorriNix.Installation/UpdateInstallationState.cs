@@ -40,8 +40,10 @@ public sealed class JsonUpdateStateStore(ProductPaths paths) : IUpdateStateStore
 {
     private string FilePath => Path.Combine(paths.UpdatesRoot, "state.json");
 
-    public async Task<UpdateInstallationState> LoadAsync(CancellationToken cancellationToken = default)
+    /// <summary>The saved state; null when there is none, as for a legacy product.</summary>
+    public async Task<UpdateInstallationState?> LoadAsync(CancellationToken cancellationToken = default)
     {
+        if (!File.Exists(FilePath)) return null;
         var bytes = await File.ReadAllBytesAsync(FilePath, cancellationToken).ConfigureAwait(false);
         return UpdateManifestSerializer.Deserialize<UpdateInstallationState>(bytes, "Update state");
     }
@@ -78,7 +80,7 @@ public static class InstalledUpdateState
     public static async Task<ResolvedInstalledProduct?> ResolveAsync(ProductPaths paths, IUpdateStateStore store, CancellationToken cancellationToken, InstalledProductResolver resolver)
     {
         if (resolver.TryResolve(paths) is not { } product) return null;
-        try { return new ResolvedInstalledProduct(product, await store.LoadAsync(cancellationToken).ConfigureAwait(false)); }
+        try { return await store.LoadAsync(cancellationToken).ConfigureAwait(false) is { } state ? new ResolvedInstalledProduct(product, state) : null; }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException) { return null; }
     }
 }

@@ -110,7 +110,7 @@ public sealed class SetupInstallRunTests : IDisposable
         Assert.Equal("hub", File.ReadAllText(Path.Combine(_paths.InstallRoot, "Desktop", "LorriNix.Desktop.exe")));
         Assert.Equal("companion", File.ReadAllText(_folder["SteamLibrary/steamapps/common/assettocorsa/apps/lua/rcarkit/rcarkit.lua"]));
         Assert.Equal([("assetto-corsa", true), ("beamng-drive", false)], outcome.Companions.Select(result => (result.GameId, result.Changed)));
-        Assert.Equal(new UpdateVersionIdentity("1.4.0", "sta.4.12", 5), (await new JsonUpdateStateStore(_paths).LoadAsync()).Installed);
+        Assert.Equal(new UpdateVersionIdentity("1.4.0", "sta.4.12", 5), (await new JsonUpdateStateStore(_paths).LoadAsync())!.Installed);
         Assert.Equal((1, "refresh-3"), (administrator, accounts.Saved!.RefreshToken));
         Assert.Contains(reports.TakeWhile(report => report.Stage != SetupStage.Extraction), report => (report.Stage, report.Percent) == (SetupStage.Download, 50));
         Assert.Equal([SetupStage.Preparation, SetupStage.Download, SetupStage.Extraction, SetupStage.Verification, SetupStage.Promotion,

@@ -231,7 +231,7 @@ public sealed class SetupPromotionTests
 
         await promoter.CompleteAsync(paths, promotion, new NullProductUpdateFinalizer(), new SetupInstalledRelease(UpdateChannel.Stable, 5, Guid.NewGuid().ToString()));
         Assert.False(SetupProductPromoter.HasPendingTransaction(paths));
-        var state = await new JsonUpdateStateStore(paths).LoadAsync();
+        var state = (await new JsonUpdateStateStore(paths).LoadAsync())!;
         Assert.Equal(new UpdateVersionIdentity("1.4.0", "sta.4.12", 5), state.Installed);
         Assert.Equal(5, state.HighestAppliedSequence);
         Assert.Equal(UpdateChannel.Stable, new UpdateChannelEnrollmentStore(paths.UpdatesRoot).Load()!.Channel);
@@ -320,9 +320,80 @@ public sealed class UpdateTransactionRecoveryTests
     {
         public List<string> Restarted { get; } = [];
         public bool Healthy { get; init; } = true;
-        public Task<bool> StopOwnedAsync(string installRoot, CancellationToken cancellationToken = default) => Task.FromResult(true);
+        /// <summary>The Hub of a version that starts but never becomes healthy.</summary>
+        public string? FailingHub { get; init; }
+        public bool Stops { get; init; } = true;
+        public Task<bool> StopOwnedAsync(string installRoot, CancellationToken cancellationToken = default) => Task.FromResult(Stops);
         public Task RestartAsync(string installRoot, CancellationToken cancellationToken = default) { Restarted.Add(installRoot); return Task.CompletedTask; }
-        public Task<UpdateHealthCheckResult> CheckHealthAsync(string installRoot, CancellationToken cancellationToken = default) => Task.FromResult(new UpdateHealthCheckResult(Healthy));
+        public Task<UpdateHealthCheckResult> CheckHealthAsync(string installRoot, CancellationToken cancellationToken = default) =>
+            Task.FromResult(new UpdateHealthCheckResult(Healthy && File.ReadAllText(Path.Combine(installRoot, "Desktop", "LorriNix.Desktop.exe")) != FailingHub));
+    }
+
+    /// <summary>Version 1.3.0 installed, and a signed 1.4.0 release beside it.</summary>
+    private static (ProductPaths Paths, LocalUpdateSource Source, UpdateManifest Manifest) Installed(TestFolder folder, UpdateManifestFixture keys)
+    {
+        var paths = new ProductPaths(folder["Programs"], folder["Data"]);
+        folder.Write("Programs/LorriNix/Manifests/product-manifest.json", ProductPackageFixture.Manifest("1.3.0", "sta.3.1"));
+        folder.Write("Programs/LorriNix/Desktop/LorriNix.Desktop.exe", "old hub");
+        folder.Write("Data/Updates/state.json", JsonSerializer.Serialize(new UpdateInstallationState(new("1.3.0", "sta.3.1", 4), null, 4, null),
+            new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        var package = ProductPackageFixture.Zip();
+        var manifest = keys.Sign(UpdateManifestFixture.Manifest(size: package.Length,
+            sha256: Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(package))));
+        var manifestPath = folder.Write("release/manifest.json", JsonSerializer.Serialize(manifest, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        File.WriteAllBytes(folder["release/package.zip"], package);
+        return (paths, new LocalUpdateSource(manifestPath), manifest);
+    }
+
+    [Fact]
+    public async Task An_update_is_applied_with_the_previous_version_kept_for_rollback()
+    {
+        using var folder = new TestFolder();
+        using var keys = new UpdateManifestFixture();
+        var (paths, source, manifest) = Installed(folder, keys);
+        var runtime = new Runtime();
+
+        var result = await new ProductUpdateTransaction(paths, new UpdateManifestVerifier(keys), runtime: runtime).ApplyAsync(source, manifest);
+        Assert.Equal(UpdateTransactionStatus.Updated, result.Status);
+        Assert.Equal("hub", File.ReadAllText(Path.Combine(paths.InstallRoot, "Desktop", "LorriNix.Desktop.exe")));
+        var state = (await new JsonUpdateStateStore(paths).LoadAsync())!;
+        Assert.Equal((new UpdateVersionIdentity("1.4.0", "sta.4.12", 5), 5L, manifest.ManifestId), (state.Installed, state.HighestAppliedSequence, state.LastManifestId));
+        Assert.Equal(("1.3.0", "old hub"), (state.Rollback!.ProductVersion,
+            File.ReadAllText(Path.Combine(paths.RollbackRoot, state.Rollback.DirectoryName, "Desktop", "LorriNix.Desktop.exe"))));
+        Assert.Equal([paths.InstallRoot], runtime.Restarted);
+        Assert.Null(ProductUpdateTransaction.ReadInterruptedOperationId(paths));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(paths.StagingRoot));
+    }
+
+    [Fact]
+    public async Task An_update_that_starts_unhealthy_is_rolled_back()
+    {
+        using var folder = new TestFolder();
+        using var keys = new UpdateManifestFixture();
+        var (paths, source, manifest) = Installed(folder, keys);
+
+        var result = await new ProductUpdateTransaction(paths, new UpdateManifestVerifier(keys), runtime: new Runtime { FailingHub = "hub" }).ApplyAsync(source, manifest);
+        Assert.Equal(UpdateTransactionStatus.RolledBack, result.Status);
+        Assert.Equal("old hub", File.ReadAllText(Path.Combine(paths.InstallRoot, "Desktop", "LorriNix.Desktop.exe")));
+        Assert.Equal("1.3.0", (await new JsonUpdateStateStore(paths).LoadAsync())!.Installed.ProductVersion);
+        Assert.Null(ProductUpdateTransaction.ReadInterruptedOperationId(paths));
+    }
+
+    [Fact]
+    public async Task A_product_that_cannot_be_stopped_is_left_in_place()
+    {
+        using var folder = new TestFolder();
+        using var keys = new UpdateManifestFixture();
+        var (paths, source, manifest) = Installed(folder, keys);
+        var runtime = new Runtime { Stops = false };
+
+        var result = await new ProductUpdateTransaction(paths, new UpdateManifestVerifier(keys), runtime: runtime).ApplyAsync(source, manifest);
+        Assert.Equal(UpdateTransactionStatus.FailedBeforePromotion, result.Status);
+        Assert.Equal("old hub", File.ReadAllText(Path.Combine(paths.InstallRoot, "Desktop", "LorriNix.Desktop.exe")));
+        Assert.False(Directory.Exists(paths.RollbackRoot));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(paths.StagingRoot));
+        Assert.Equal([paths.InstallRoot], runtime.Restarted);
+        Assert.Null(ProductUpdateTransaction.ReadInterruptedOperationId(paths));
     }
 
     private static ProductPaths Interrupted(TestFolder folder, int phase, string installedVersion = "1.3.0")
@@ -346,6 +417,7 @@ public sealed class UpdateTransactionRecoveryTests
     {
         using var folder = new TestFolder();
         var paths = Interrupted(folder, phase: 2);
+        File.Delete(folder["Data/Updates/state.json"]);
         var runtime = new Runtime();
         var transaction = new ProductUpdateTransaction(paths, new UpdateManifestVerifier(new UpdateManifestFixture()), runtime: runtime);
         Assert.NotNull(ProductUpdateTransaction.ReadInterruptedOperationId(paths));

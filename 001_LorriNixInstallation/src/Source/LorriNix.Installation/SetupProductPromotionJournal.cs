@@ -37,6 +37,7 @@ internal sealed class UpdateTransactionJournalStore(ProductPaths paths)
 {
     private readonly string _path = Path.Combine(paths.UpdatesRoot, "transaction.json");
     public UpdateTransactionJournal? Read() => JournalFile.Read<UpdateTransactionJournal>(_path);
+    public void Write(UpdateTransactionJournal journal) => JsonFiles.Write(_path, journal);
     public void Delete() => File.Delete(_path);
 }
 

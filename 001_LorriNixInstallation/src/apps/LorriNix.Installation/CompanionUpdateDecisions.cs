@@ -20,7 +20,7 @@ public interface IUpdateSource
 
 public interface IUpdateStateStore
 {
- Task<UpdateInstallationState> LoadAsync(CancellationToken cancellationToken = default);
+ Task<UpdateInstallationState?> LoadAsync(CancellationToken cancellationToken = default);
  Task SaveAsync(UpdateInstallationState state, CancellationToken cancellationToken = default);
 }
 
