@@ -319,14 +319,13 @@ public sealed class UpdateTransactionRecoveryTests
     private sealed class Runtime : IProductUpdateRuntime
     {
         public List<string> Restarted { get; } = [];
-        public bool Healthy { get; init; } = true;
         /// <summary>The Hub of a version that starts but never becomes healthy.</summary>
         public string? FailingHub { get; init; }
         public bool Stops { get; init; } = true;
         public Task<bool> StopOwnedAsync(string installRoot, CancellationToken cancellationToken = default) => Task.FromResult(Stops);
         public Task RestartAsync(string installRoot, CancellationToken cancellationToken = default) { Restarted.Add(installRoot); return Task.CompletedTask; }
         public Task<UpdateHealthCheckResult> CheckHealthAsync(string installRoot, CancellationToken cancellationToken = default) =>
-            Task.FromResult(new UpdateHealthCheckResult(Healthy && File.ReadAllText(Path.Combine(installRoot, "Desktop", "LorriNix.Desktop.exe")) != FailingHub));
+            Task.FromResult(new UpdateHealthCheckResult(File.ReadAllText(Path.Combine(installRoot, "Desktop", "LorriNix.Desktop.exe")) != FailingHub));
     }
 
     /// <summary>Version 1.3.0 installed, and a signed 1.4.0 release beside it.</summary>
@@ -435,7 +434,7 @@ public sealed class UpdateTransactionRecoveryTests
         using var folder = new TestFolder();
         var paths = Interrupted(folder, phase: 2);
         folder.Write("Data/Updates/setup-transaction.json", "{}");
-        var transaction = new ProductUpdateTransaction(paths, new UpdateManifestVerifier(new UpdateManifestFixture()), runtime: new Runtime { Healthy = false });
+        var transaction = new ProductUpdateTransaction(paths, new UpdateManifestVerifier(new UpdateManifestFixture()), runtime: new Runtime { FailingHub = "old hub" });
         await Assert.ThrowsAsync<IOException>(() => transaction.RecoverInterruptedAsync());
         File.Delete(folder["Data/Updates/setup-transaction.json"]);
         Assert.Contains("health check", (await Assert.ThrowsAsync<InvalidDataException>(() => transaction.RecoverInterruptedAsync())).Message);
