@@ -230,9 +230,12 @@ public sealed class GameAdapterService
                 }
                 progress?.Report(new(AdapterOperationStage.Verification, 85, CompanionStrings.VerifyingFiles));
                 var manifest = JsonSerializer.Serialize(package, JsonOptions);
-                _files.WriteAllText(Path.Combine(backup, "installed-manifest.json"), manifest);
                 var installedManifest = Path.Combine(target, InstalledManifestName);
-                _files.CopyFile(Path.Combine(backup, "installed-manifest.json"), installedManifest, overwrite: true);
+                var archivedManifest = Path.Combine(backup, "installed-manifest.json");
+                _files.CreateDirectory(backup);
+                if (_files.FileExists(installedManifest)) _files.CopyFile(installedManifest, archivedManifest, overwrite: false);
+                touched.Add((installedManifest, _files.FileExists(archivedManifest) ? archivedManifest : null));
+                _files.WriteAllText(installedManifest, manifest);
                 var inspection = InspectDetailed(package, packageRoot, gameRoot);
                 if (inspection.Health is not (InstallationHealth.InstalledUpToDate or InstallationHealth.UpdateAvailable))
                     throw new InvalidDataException(CompanionStrings.CompanionPostVerificationFailed);

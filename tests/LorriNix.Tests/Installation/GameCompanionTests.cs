@@ -148,6 +148,8 @@ public sealed class BeamNgModsTests
         Assert.Equal(BeamNgModsState.OffAtNextStart, watch.Inspect(folder["user"], folder["game"]).State);
         File.WriteAllText(folder["user/settings/settings.json"], """{"lastVersion":"0.32.0", "disableModsAfterUpdate": true }""");
         Assert.Equal(BeamNgModsState.OffAfterUpdate, watch.Inspect(folder["user"], folder["game"]).State);
+        File.WriteAllText(folder["user/settings/settings.json"], """{"lastVersion":"0.32.0"}""");
+        Assert.Equal(BeamNgModsState.On, watch.Inspect(folder["user"], folder["game"]).State);
         Assert.Equal(BeamNgModsState.Unknown, watch.Inspect("", null).State);
     }
 }
@@ -341,6 +343,13 @@ public sealed class GameAdapterServiceTests : IDisposable
         Assert.Equal(InstallationHealth.CorruptedFiles, service.Inspect(_package, PackageRoot, GameRoot));
         Assert.True((await service.RepairAsync(_package, PackageRoot, GameRoot, Backups, [])).Succeeded);
         Assert.Equal("main v2", File.ReadAllText(Path.Combine(Target, "rcarkit.lua")));
+        _folder.Write("Product/Adapters/Assetto3/files/rcarkit.lua", "main v3");
+        _folder.Write("Product/Adapters/Assetto3/files/rcarkit.ini", "config");
+        var update = _package with { AdapterVersion = "3.0.0", Files = [new("files/rcarkit.lua", "rcarkit.lua", ProductPackageFixture.Sha256("main v3")), _package.Files[1]] };
+        var updated = await service.RepairAsync(update, _folder["Product/Adapters/Assetto3"], GameRoot, Backups, []);
+        Assert.True(updated.Succeeded, updated.TechnicalDetail);
+        service.RestoreInstalledUpdate(update, GameRoot, Backups, updated.BackupPath!);
+        Assert.Equal(new AdapterInspection(InstallationHealth.InstalledUpToDate, "2.0.0"), service.InspectDetailed(_package, PackageRoot, GameRoot));
         File.Delete(Path.Combine(Target, "rcarkit.ini"));
         Assert.Equal(InstallationHealth.MissingFiles, service.Inspect(_package, PackageRoot, GameRoot));
 

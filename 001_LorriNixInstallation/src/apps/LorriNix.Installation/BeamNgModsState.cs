@@ -6,6 +6,5 @@ public enum BeamNgModsState
     On, 
     OffAfterUpdate, 
     OffAtNextStart, 
-    LorriNixModOff,
-    Clear
+    LorriNixModOff 
 }

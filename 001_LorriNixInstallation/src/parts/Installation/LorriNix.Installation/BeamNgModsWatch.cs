@@ -58,8 +58,8 @@ public sealed class BeamNgModsWatch
 
             var inspection = BeamNgModsInspector.Evaluate(settings, mods, installed);
 
-            // A clear verdict for the same location keeps the last inspection.
-            if (inspection.State == BeamNgModsState.Clear && key == _lastKey)
+            // A clear verdict for the same location keeps the last clear inspection.
+            if (inspection.State == BeamNgModsState.On && key == _lastKey && _last.State == BeamNgModsState.On)
             {
                 return _last;
             }

@@ -75,25 +75,26 @@ public sealed class HttpsUpdateSource : IUpdateSource, IUpdateDeltaSource
             throw new InvalidDataException("Downloaded update manifest SHA-256 does not match the channel pointer.");
         }
 
-        _manifest = UpdateManifestSerializer.Read(bytes);
-        if (_manifest.Channel is not null &&
+        var manifest = UpdateManifestSerializer.Read(bytes);
+        if (manifest.Channel is not null &&
             (_offer.Channel == UpdateChannel.Auto ||
-             !string.Equals(_manifest.Channel, NetworkUpdateClient.ChannelName(_offer.Channel), StringComparison.Ordinal)))
+             !string.Equals(manifest.Channel, NetworkUpdateClient.ChannelName(_offer.Channel), StringComparison.Ordinal)))
         {
             throw new InvalidDataException("Downloaded update manifest is signed for a different channel.");
         }
 
-        if (!string.Equals(_manifest.ProductVersion, _offer.AvailableVersion, StringComparison.Ordinal) ||
-            !string.Equals(_manifest.BuildVersion, _offer.BuildVersion, StringComparison.Ordinal) ||
-            _manifest.ReleaseSequence != _offer.ReleaseSequence ||
-            _manifest.PackageSize != _offer.PackageSize ||
-            !string.Equals(_manifest.PackageSha256, _offer.PackageSha256, StringComparison.OrdinalIgnoreCase) ||
-            !string.Equals(_manifest.KeyId, _offer.KeyId, StringComparison.Ordinal))
+        if (!string.Equals(manifest.ProductVersion, _offer.AvailableVersion, StringComparison.Ordinal) ||
+            !string.Equals(manifest.BuildVersion, _offer.BuildVersion, StringComparison.Ordinal) ||
+            manifest.ReleaseSequence != _offer.ReleaseSequence ||
+            manifest.PackageSize != _offer.PackageSize ||
+            !string.Equals(manifest.PackageSha256, _offer.PackageSha256, StringComparison.OrdinalIgnoreCase) ||
+            !string.Equals(manifest.KeyId, _offer.KeyId, StringComparison.Ordinal))
         {
             throw new InvalidDataException("Downloaded update manifest does not match the authenticated channel pointer.");
         }
 
-        return _manifest;
+        _manifest = manifest;
+        return manifest;
     }
 
     /// <inheritdoc />
