@@ -8,10 +8,6 @@ namespace LorriNix.Contracts;
 /// </summary>
 public static class IpcFrameProtocol
 {
-    private const int LengthPrefixBytes = 4;
-
-    private const int MaximumMessageBytes = 1048576;
-
     /// <summary>
     /// Writes one frame: the JSON body's length as a four-byte little-endian integer, then the
     /// body itself, followed by a flush.
@@ -21,7 +17,7 @@ public static class IpcFrameProtocol
         ArgumentNullException.ThrowIfNull(stream);
         ValidateLength(message.Length);
 
-        byte[] prefix = new byte[LengthPrefixBytes];
+        byte[] prefix = new byte[IpcProtocol.LengthPrefixSize];
         BinaryPrimitives.WriteInt32LittleEndian(prefix, message.Length);
 
         await stream.WriteAsync(prefix, cancellationToken).ConfigureAwait(false);
@@ -37,7 +33,7 @@ public static class IpcFrameProtocol
     {
         ArgumentNullException.ThrowIfNull(stream);
 
-        byte[] prefix = new byte[LengthPrefixBytes];
+        byte[] prefix = new byte[IpcProtocol.LengthPrefixSize];
         if (await stream.ReadAsync(prefix.AsMemory(0, 1), cancellationToken).ConfigureAwait(false) == 0)
         {
             return null; // Clean end of stream at a frame boundary.
@@ -60,7 +56,7 @@ public static class IpcFrameProtocol
         IpcMessageType messageType,
         TPayload payload,
         Guid? requestId = null,
-        int protocolVersion = 4,
+        int protocolVersion = IpcProtocol.CurrentVersion,
         CancellationToken cancellationToken = default)
     {
         byte[] message = IpcMessageCodec.Encode(messageType, payload, requestId, protocolVersion);
@@ -84,9 +80,9 @@ public static class IpcFrameProtocol
             throw new IpcProtocolException("Frame length must be positive.");
         }
 
-        if (length > MaximumMessageBytes)
+        if (length > IpcProtocol.MaximumFrameSize)
         {
-            throw new IpcProtocolException($"Frame length {length} exceeds the {MaximumMessageBytes}-byte limit.");
+            throw new IpcProtocolException($"Frame length {length} exceeds the {IpcProtocol.MaximumFrameSize}-byte limit.");
         }
     }
 

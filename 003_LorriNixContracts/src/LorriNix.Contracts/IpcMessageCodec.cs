@@ -4,7 +4,7 @@ namespace LorriNix.Contracts;
 
 public static class IpcMessageCodec
 {
-    public static byte[] Encode<TPayload>(IpcMessageType messageType, TPayload payload, Guid? requestId = null, int protocolVersion = 4)
+    public static byte[] Encode<TPayload>(IpcMessageType messageType, TPayload payload, Guid? requestId = null, int protocolVersion = IpcProtocol.CurrentVersion)
     {
         ArgumentNullException.ThrowIfNull(payload);
         var envelope = new IpcEnvelope
@@ -552,7 +552,7 @@ public static class IpcMessageCodec
         ValidateEffect(payload.MotionFx.Breathing, 2);
         ValidateEffect(payload.MotionFx.Tremor, 2);
         ValidateEffect(payload.MotionFx.Sway, 2);
-        ValidateEffect(payload.MotionFx.Walking, 4);
+        ValidateEffect(payload.MotionFx.Walking, MotionFxTuning.MaximumWalkingIntensity);
     }
 
     private static void ValidateEffect(MotionEffectSettingsPayload? effect, double maximumIntensity)
@@ -567,7 +567,7 @@ public static class IpcMessageCodec
     {
         if (payload is null || !Unit(payload.PositionSmoothing) ||
             !Unit(payload.RotationSmoothing) || !double.IsFinite(payload.PositionGain) ||
-            payload.PositionGain is < 0.5 or > 3)
+            payload.PositionGain is < TrackingSettingsPayload.MinimumPositionGain or > TrackingSettingsPayload.MaximumPositionGain)
             throw new IpcProtocolException("Tracking settings are invalid.");
     }
 
@@ -696,23 +696,23 @@ public static class IpcMessageCodec
         RequireText(payload.GameId, 64, "gameId");
         if (!ValidStudioCommand(payload.Command))
             throw new IpcProtocolException("command is invalid.");
-        if (payload.Arg is < 0 or > 255 || payload.Move is not null && !ValidStudioMoveId(payload.Move) ||
+        if (payload.Arg is < 0 or > StudioLimits.MaximumArg || payload.Move is not null && !ValidStudioMoveId(payload.Move) ||
             !ValidStudioIndex(payload.Key) || !ValidStudioIndex(payload.Segment) ||
             !ValidStudioIndex(payload.Via) || !ValidStudioIndex(payload.Target) ||
             payload.Revision is < 0 ||
             payload.Values.HasValue &&
-            (payload.Values.Value.ValueKind != JsonValueKind.Object || payload.Values.Value.GetRawText().Length > 16384))
+            (payload.Values.Value.ValueKind != JsonValueKind.Object || payload.Values.Value.GetRawText().Length > StudioLimits.MaximumValuesBytes))
             throw new IpcProtocolException("Studio request is invalid.");
     }
 
     private static void Validate(StudioSnapshotPayload payload)
     {
         var settings = payload.Settings;
-        if (settings is null || !InRange(settings.PreRollS, 0, 5) || !InRange(settings.AfterRollS, 0, 5) ||
-            !ValidStudioDocument(payload.Live, 65536) ||
-            !ValidStudioDocument(payload.Library, 655360) ||
+        if (settings is null || !InRange(settings.PreRollS, 0, StudioLimits.MaximumRollSeconds) || !InRange(settings.AfterRollS, 0, StudioLimits.MaximumRollSeconds) ||
+            !ValidStudioDocument(payload.Live, StudioLimits.MaximumLiveBytes) ||
+            !ValidStudioDocument(payload.Library, StudioLimits.MaximumLibraryBytes) ||
             payload.Library.HasValue && (!payload.LibraryStamp.HasValue || payload.LibraryTooLarge) ||
-            !ValidStudioDocument(payload.View, 262144) ||
+            !ValidStudioDocument(payload.View, StudioLimits.MaximumViewBytes) ||
             payload.View.HasValue && (!payload.ViewStamp.HasValue || payload.ViewTooLarge) ||
             payload.RequestId is not null && !ValidStudioRequestId(payload.RequestId) ||
             payload.GeneratedAtUtc == default)
@@ -720,15 +720,15 @@ public static class IpcMessageCodec
     }
 
     private static bool ValidStudioCommand(string? command) =>
-        command is { Length: > 0 and <= 32 } &&
+        command is { Length: > 0 and <= StudioLimits.MaximumCommandLength } &&
         command.All(static character => character is >= 'a' and <= 'z' or >= '0' and <= '9' or '_') &&
         command[0] is >= 'a' and <= 'z';
 
     private static bool ValidStudioMoveId(string moveId) =>
-        moveId is { Length: > 0 and <= 64 } &&
-        moveId.All(static character => character is > (char)32 and < (char)127);
+        moveId is { Length: > 0 and <= StudioLimits.MaximumMoveIdLength } &&
+        moveId.All(static character => character is > ' ' and < '\u007f');
 
-    private static bool ValidStudioIndex(int? index) => index is null || index is >= 0 and <= 999;
+    private static bool ValidStudioIndex(int? index) => index is null || index is >= 0 and <= StudioLimits.MaximumIndex;
     private static bool ValidStudioRequestId(string value) =>
         value.Length == 32 && value.All(static character => character is >= '0' and <= '9' or >= 'a' and <= 'f');
 
@@ -779,13 +779,13 @@ public static class IpcMessageCodec
     private static void Validate(UpdateSnapshotPayload payload)
     {
         Validate(payload.Settings);
-        RequireText(payload.InstalledVersion, 128, "installedVersion");
+        RequireText(payload.InstalledVersion, UpdateSnapshotLimits.VersionLength, "installedVersion");
         RequireText(payload.PublicMessage, 512, "publicMessage");
         if (!Enum.IsDefined(payload.Stage) ||
-            payload.AvailableVersion?.Length > 128 ||
-            payload.InstalledBuildVersion?.Length > 128 ||
-            payload.AvailableBuildVersion?.Length > 128 ||
-            payload.ReleaseNotes.Length > 8000 ||
+            payload.AvailableVersion?.Length > UpdateSnapshotLimits.VersionLength ||
+            payload.InstalledBuildVersion?.Length > UpdateSnapshotLimits.VersionLength ||
+            payload.AvailableBuildVersion?.Length > UpdateSnapshotLimits.VersionLength ||
+            payload.ReleaseNotes.Length > UpdateSnapshotLimits.ReleaseNotesLength ||
             payload.LastErrorCode?.Length > 128 ||
             payload.ProgressPercent is < 0 or > 100 ||
             payload.BytesReceived < 0 || payload.TotalBytes < 0 ||
@@ -800,12 +800,12 @@ public static class IpcMessageCodec
     {
         if (payload.WhatsNewNotes is not null)
             return !string.IsNullOrWhiteSpace(payload.WhatsNewNotes) &&
-                   payload.WhatsNewNotes.Length <= 8000 &&
+                   payload.WhatsNewNotes.Length <= UpdateSnapshotLimits.ReleaseNotesLength &&
                    !string.IsNullOrWhiteSpace(payload.WhatsNewVersion) &&
-                   payload.WhatsNewVersion.Length <= 128 &&
+                   payload.WhatsNewVersion.Length <= UpdateSnapshotLimits.VersionLength &&
                    (payload.WhatsNewBuildVersion is null ||
                     !string.IsNullOrWhiteSpace(payload.WhatsNewBuildVersion) &&
-                    payload.WhatsNewBuildVersion.Length <= 128);
+                    payload.WhatsNewBuildVersion.Length <= UpdateSnapshotLimits.VersionLength);
         return payload.WhatsNewVersion is null &&
                payload.WhatsNewBuildVersion is null;
     }
