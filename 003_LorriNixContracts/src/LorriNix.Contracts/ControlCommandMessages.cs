@@ -1,5 +1,4 @@
 using System;
-using LorriNix.Contracts;
 namespace LorriNix.Contracts;
 /// <summary>
 /// Empty desired-state input for an engine command.

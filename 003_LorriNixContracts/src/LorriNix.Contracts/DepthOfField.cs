@@ -1,8 +1,3 @@
-using System.IO.Pipes;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace LorriNix.Contracts;
 
 public sealed record DepthOfFieldSettingsPayload(

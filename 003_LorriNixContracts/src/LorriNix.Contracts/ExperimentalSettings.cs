@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace LorriNix.Contracts;
 
 public sealed record ExperimentalSettingsPayload(bool ForzaConvoyMode)

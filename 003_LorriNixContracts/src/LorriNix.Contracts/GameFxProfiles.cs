@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace LorriNix.Contracts;
 
 /// <summary>FX snapshot for one game id (capture + motion).</summary>

@@ -60,7 +60,7 @@ public static class LorriNixWorkerEndpoint
 
     public static string Url { get; } =
         Resolve(typeof(LorriNixWorkerEndpoint).Assembly
-            .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+            .GetCustomAttributes<AssemblyMetadataAttribute>()
             .LastOrDefault(attribute => attribute.Key == BuildMetadataKey)?.Value);
 }
 

@@ -17,7 +17,7 @@ public sealed record UpdateSnapshotPayload(
     long? TotalBytes,
     string PublicMessage,
     string ReleaseNotes,
-    System.DateTimeOffset? LastCheckedAtUtc,
+    DateTimeOffset? LastCheckedAtUtc,
     string LastErrorCode,
     bool RollbackAvailable,
     string? IosPublishedVersion = null,

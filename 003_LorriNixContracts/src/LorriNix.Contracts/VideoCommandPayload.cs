@@ -1,4 +1,3 @@
-using LorriNix.Contracts;
 namespace LorriNix.Contracts;
 /// <summary>Empty video command input.</summary>
 public sealed record VideoCommandPayload;
