@@ -202,9 +202,9 @@ public static class CameraRigChoices
         {
             return FactoryValues;
         }
-        var hasLiveGame = GameCenters.TryGetValue(gameId, out var liveGame);
-        var hasSnapshotGame = GameFactoryValues.TryGetValue(gameId, out var snapshotGame);
-        if (!hasLiveGame && !hasSnapshotGame)
+        var hasCenters = GameCenters.TryGetValue(gameId, out var centers);
+        var hasGameValues = GameFactoryValues.TryGetValue(gameId, out var gameValues);
+        if (!hasCenters && !hasGameValues)
         {
             return FactoryValues;
         }
@@ -226,9 +226,9 @@ public static class CameraRigChoices
         {
             result[scope] = values;
         }
-        if (snapshotGame != null)
+        if (gameValues != null)
         {
-            foreach (var (scope, values) in snapshotGame)
+            foreach (var (scope, values) in gameValues)
             {
                 var target = Scope(scope);
                 foreach (var (key, value) in values)
@@ -237,9 +237,9 @@ public static class CameraRigChoices
                 }
             }
         }
-        if (liveGame != null)
+        if (centers != null)
         {
-            foreach (var (scope, values) in liveGame)
+            foreach (var (scope, values) in centers)
             {
                 var target = Scope(scope);
                 foreach (var key in values.Keys)
@@ -365,7 +365,7 @@ public static class CameraRigChoices
             current.Values ?? new Dictionary<string, IReadOnlyDictionary<string, double>>(),
             StringComparer.Ordinal);
         IReadOnlyDictionary<string, double> existing =
-            values.TryGetValue(scope, out var current2) ? current2 : new Dictionary<string, double>();
+            values.TryGetValue(scope, out var stored) ? stored : new Dictionary<string, double>();
         var scoped = new Dictionary<string, double>(existing, StringComparer.Ordinal);
         if (position.HasValue)
         {

@@ -66,7 +66,7 @@ public sealed class CameraRigChoicesTests
     }
 
     [Fact]
-    public void Factory_values_per_game_lay_snapshot_and_live_centres_over_the_defaults()
+    public void Factory_values_per_game_lay_game_values_and_centres_over_the_defaults()
     {
         Assert.Same(CameraRigChoices.FactoryValues, CameraRigChoices.FactoryValuesFor(null));
         Assert.Same(CameraRigChoices.FactoryValues, CameraRigChoices.FactoryValuesFor("unknown-game"));
