@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Win32.SafeHandles;
-using LorriNix.ConfigurationContracts;
 
 namespace LorriNix.Installation;
 

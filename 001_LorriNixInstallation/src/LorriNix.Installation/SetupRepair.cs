@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using LorriNix.ConfigurationContracts;
 using LorriNix.Contracts;
 using LorriNix.PackageContract;
 

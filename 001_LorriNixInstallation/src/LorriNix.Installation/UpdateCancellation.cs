@@ -1,4 +1,3 @@
-using LorriNix.ConfigurationContracts;
 using LorriNix.Contracts;
 using LorriNix.PackageContract;
 
