@@ -158,7 +158,7 @@ public static partial class OnlineSupportReportBuilder
         if (hub is { ValueKind: JsonValueKind.Object })
         {
             hubRuntime = Scrub(hub.Value);
-            if (!budget.BridgeHealth && hubRuntime is Dictionary<string, object?> map && map.TryGetValue("bridge", out var pipe) && pipe is Dictionary<string, object?> bridge)
+            if (!budget.BridgeHealth && hubRuntime is Dictionary<string, object?> map && map.TryGetValue("bridge", out var bridgeNode) && bridgeNode is Dictionary<string, object?> bridge)
             {
                 bridge["health"] = "omitted: online size budget";
                 truncated.Add("runtime.hub.bridge.health");
@@ -238,7 +238,7 @@ public static partial class OnlineSupportReportBuilder
                 latestRecordId = records.LatestRecordId,
                 lastError = SafeText(records.LastError)
             },
-            hub = (object?)hubRuntime ?? new { unavailable = true, reason = "This local report has no hub.json (older Hub)." },
+            hub = hubRuntime ?? new { unavailable = true, reason = "This local report has no hub.json (older Hub)." },
             gameAccess = gameAccess is { ValueKind: JsonValueKind.Object } ? Scrub(gameAccess.Value) : new { unavailable = true, reason = "This local report has no game-access.json (older Hub)." },
             liveViewSessions = liveViewSessions is { ValueKind: JsonValueKind.Object } ? Scrub(liveViewSessions.Value) : new { unavailable = true, reason = "This local report has no live-view-sessions.json (older Hub)." },
             recordSessions = recordSessions is { ValueKind: JsonValueKind.Object } ? Scrub(recordSessions.Value) : new { unavailable = true, reason = "This local report has no record-sessions.json (older Hub)." },
@@ -525,7 +525,7 @@ public static partial class OnlineSupportReportBuilder
         return items.Select(item =>
         {
             if (item is Dictionary<string, object?> map && map.TryGetValue("detail", out var detailValue) && detailValue is string detail)
-                map["detail"] = Truncate(detail, PlainLinesPerFile);
+                map["detail"] = Truncate(detail, 300);
             return item;
         }).ToArray();
     }
@@ -558,7 +558,7 @@ public static partial class OnlineSupportReportBuilder
     [GeneratedRegex(@"^(?:LorriNix H264 error:|LorriNix Live View timing |LorriNix record capture:|LorriNix record started |LorriNix record ready |LorriNix direct capture: LORRINIX_FORZA_VIDEO_MEMORY )")]
     private static partial Regex VideoWorkerEvidence();
 
-    private static OnlineSupportReportBuilder.ForzaLogSource CollectForzaLogs(ZipArchive zip)
+    private static ForzaLogSource CollectForzaLogs(ZipArchive zip)
     {
         ForzaLogFile[] Newest(Regex pattern, string kind) => zip.Entries
             .Where(entry => entry.FullName.StartsWith("logs/", StringComparison.Ordinal) &&

@@ -57,8 +57,8 @@ public static partial class SetupErrorReportBuilder
 			var path = Path.Combine(updates, name);
 			if (!File.Exists(path))
 				return new { present = false };
-			var attempt = ReadJournalPhase(path);
-			return new { present = true, readable = attempt is not null, phase = attempt };
+			var phase = ReadJournalPhase(path);
+			return new { present = true, readable = phase is not null, phase };
 		}
 		return new
 		{

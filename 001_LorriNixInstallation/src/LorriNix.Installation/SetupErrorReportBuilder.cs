@@ -51,12 +51,10 @@ public static partial class SetupErrorReportBuilder
 				omitted = new[] { "account tokens and access keys", "raw logs (redacted lines only)", "network names", "IP addresses (class only)", "user paths" }
 			}, CompressionLevel.NoCompression);
 
-			var productVersionCopy = productVersion;
-			var productBuildCopy = productBuild;
 			Write(zip, "system.json", new
 			{
-				lorrinixVersion = productVersionCopy,
-				lorrinixBuild = productBuildCopy,
+				lorrinixVersion = productVersion,
+				lorrinixBuild = productBuild,
 				osVersion = Environment.OSVersion.VersionString,
 				windowsVersion = WindowsVersion(),
 				osArchitecture = RuntimeInformation.OSArchitecture.ToString(),

@@ -481,10 +481,10 @@ public sealed class SetupProductPromoter
     private Exception StillHeld(Exception exception, string source, TimeSpan window, string held)
     {
         var open = ProductUpdateTransaction.DescribeFileInUse(source, _fileHolders.Probe);
-        var logging = held == "installed" && open.Length == 0 ? LoadedBy(source) : string.Empty;
-        var worker = held == "installed" && open.Length == 0 ? CurrentFolderIn(source) : string.Empty;
+        var loadedBy = held == "installed" && open.Length == 0 ? LoadedBy(source) : string.Empty;
+        var workingIn = held == "installed" && open.Length == 0 ? CurrentFolderIn(source) : string.Empty;
         var games = held == "installed" ? RunningGames() : string.Empty;
-        var message = FormattableString.Invariant($"Still refused after {window.TotalSeconds:0} s. {(open.Length == 0 ? "" : open + " ")}{logging}{worker}{games}{exception.Message}");
+        var message = FormattableString.Invariant($"Still refused after {window.TotalSeconds:0} s. {(open.Length == 0 ? "" : open + " ")}{loadedBy}{workingIn}{games}{exception.Message}");
         if (exception is UnauthorizedAccessException) return HeldFileRetry.Mark(new UnauthorizedAccessException(message, exception), held);
         var io = new IOException(message, exception.HResult);
         ExceptionDispatchInfo.SetRemoteStackTrace(io, exception.StackTrace ?? string.Empty);

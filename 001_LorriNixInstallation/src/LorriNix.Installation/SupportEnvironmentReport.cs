@@ -185,7 +185,7 @@ public static partial class SupportEnvironmentReport
             {
                 initialization = Safe(Text(bridgeObject, "lorrinix_ios_video_encoder"), 64),
                 attempts = Safe(Text(bridgeObject, "lorrinix_ios_video_encoder_attempts"), 200),
-                properties = Safe(Text(bridgeObject, "lorrinix_ios_video_encoder_options"), MaximumBridgeKeys),
+                properties = Safe(Text(bridgeObject, "lorrinix_ios_video_encoder_options"), 400),
                 log = Safe(Text(bridgeObject, "lorrinix_ios_video_encoder_log"), 1500)
             },
             pairing = new
@@ -231,7 +231,7 @@ public static partial class SupportEnvironmentReport
             last_health_succeeded = engine.LastHealthSucceeded, restart_count = engine.RestartCount,
             next_restart_delay_milliseconds = engine.NextRestartDelayMilliseconds,
             last_exit_code = engine.LastExitCode, last_exit_at_utc = engine.LastExitAtUtc,
-            public_error = Safe(engine.PublicError, MaximumBridgeKeys),
+            public_error = Safe(engine.PublicError, 400),
             private_version = SafeVersion(engine.EngineVersion)
                 ?? Safe(engine.EngineVersion, 40)
         };
@@ -296,7 +296,7 @@ public static partial class SupportEnvironmentReport
             uptime_seconds = video.UptimeMilliseconds / 1000,
             restart_count = video.RestartCount,
             last_frame_at_utc = video.LastFrameAtUtc,
-            last_error = Safe(video.LastError, MaximumBridgeKeys),
+            last_error = Safe(video.LastError, 400),
             capture_notice = Safe(video.CaptureNotice, 64),
             forza_mod_loaders = Safe(video.ForzaModLoaders, 64)
         };

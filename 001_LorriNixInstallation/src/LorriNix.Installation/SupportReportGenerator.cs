@@ -236,12 +236,12 @@ public sealed partial class SupportReportGenerator
     private static void CopyForzaSessionLogs(string logs, HashSet<string> copied, string companionPath)
     {
         if (string.IsNullOrWhiteSpace(companionPath)) return;
-        string[] logs_;
+        string[] sessionLogs;
         try
         {
             var sessions = Path.Combine(companionPath, "sessions");
             if (!Directory.Exists(sessions) || File.GetAttributes(sessions).HasFlag(FileAttributes.ReparsePoint)) return;
-            logs_ = [.. Directory.EnumerateDirectories(sessions)
+            sessionLogs = [.. Directory.EnumerateDirectories(sessions)
                 .Take(512)
                 .Where(directory => ForzaSessionName.IsMatch(Path.GetFileName(directory)))
                 .Select(directory => Path.Combine(directory, "LorriNixForza6.log"))
@@ -255,7 +255,7 @@ public sealed partial class SupportReportGenerator
             return;
         }
 
-        foreach (var source in logs_)
+        foreach (var source in sessionLogs)
         {
             CopyLog(logs, copied, source,
                 "forza-session-" + Path.GetFileName(Path.GetDirectoryName(source)) + "-LorriNixForza6.log",
@@ -280,7 +280,7 @@ public sealed partial class SupportReportGenerator
                 .Where(File.Exists)
                 .OrderByDescending(File.GetLastWriteTimeUtc)
                 .FirstOrDefault();
-            var node = document is null ? null : SafeJson(document, ForzaRegistryHeadBytes);
+            var node = document is null ? null : SafeJson(document, 64 * 1024);
             if (node is not null)
             {
                 File.WriteAllText(Path.Combine(stage, "forza-connection.json"), node.ToJsonString(ReportJson));
@@ -348,27 +348,27 @@ public sealed partial class SupportReportGenerator
                     var value = key?.GetValue(valueName)?.ToString();
                     return value is { Length: > 0 and <= 128 } ? value : null;
                 }
-                var name0 = Value("DriverDesc");
-                if (name0 is null) continue;
+                var adapterName = Value("DriverDesc");
+                if (adapterName is null) continue;
                 // Installed VRAM only (never live headroom). The qword matters: 6 GiB cards
                 // exceed int32, and the legacy MemorySize dword saturates at 4 GiB.
-                long? dedicatedMemoryMiB = null;
+                long? dedicatedMemoryBytes = null;
                 if (key?.GetValue("HardwareInformation.qwMemorySize") is long qword)
-                    dedicatedMemoryMiB = qword;
+                    dedicatedMemoryBytes = qword;
                 else if (key?.GetValue("HardwareInformation.qwMemorySize") is byte[] qwordBytes
-                         && qwordBytes.Length == 8) dedicatedMemoryMiB = BitConverter.ToInt64(qwordBytes);
+                         && qwordBytes.Length == 8) dedicatedMemoryBytes = BitConverter.ToInt64(qwordBytes);
                 else if (key?.GetValue("HardwareInformation.MemorySize") is int memory)
-                    dedicatedMemoryMiB = (uint)memory;
+                    dedicatedMemoryBytes = (uint)memory;
                 else if (key?.GetValue("HardwareInformation.MemorySize") is byte[] bytes && bytes.Length == 4)
-                    dedicatedMemoryMiB = BitConverter.ToUInt32(bytes);
+                    dedicatedMemoryBytes = BitConverter.ToUInt32(bytes);
                 adapters.Add(new
                 {
-                    Name = name0,
+                    Name = adapterName,
                     Provider = Value("ProviderName"),
                     DriverVersion = Value("DriverVersion"),
                     DriverDate = Value("DriverDate"),
                     MatchingDeviceId = Value("MatchingDeviceId"),
-                    DedicatedMemoryMiB = dedicatedMemoryMiB is > 0 ? dedicatedMemoryMiB / (1024 * 1024) : null
+                    DedicatedMemoryMiB = dedicatedMemoryBytes is > 0 ? dedicatedMemoryBytes / (1024 * 1024) : null
                 });
             }
             return adapters;
@@ -409,7 +409,7 @@ public sealed partial class SupportReportGenerator
                 "unavailable");
         }
         File.WriteAllText(Path.Combine(stage, "crash-evidence.json"),
-            JsonSerializer.Serialize(evidence, new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true }));
+            JsonSerializer.Serialize(evidence, ReportJson));
     }
 
     // The most recent Forza attach status from the forza and game-lab log folders, plus the
@@ -430,7 +430,7 @@ public sealed partial class SupportReportGenerator
         File.WriteAllText(Path.Combine(stage, "game-access.json"), JsonSerializer.Serialize(new
         {
             Schema = 1,
-            Status = document ?? (object)new { Unavailable = true, Exception = status is null ? "No Forza attach history (Forza not started with this Hub version)." : "Unreadable or too large." },
+            Status = document ?? new { Unavailable = true, Exception = status is null ? "No Forza attach history (Forza not started with this Hub version)." : "Unreadable or too large." },
             // Launcher state per folder: lock files and inlined state markers.
             Heartbeat = new[] { "forza", "game-lab" }.Select(folder =>
                     LauncherState(Path.Combine(diagnosticPaths.DataRoot, folder)))
@@ -540,9 +540,9 @@ public sealed partial class SupportReportGenerator
         if (diagnosticPaths is null) return;
         var document = Path.Combine(SupportLogLocations.BridgeRuntime(diagnosticPaths.DataRoot), "live-view-sessions.json");
         object node;
-        try { node = File.Exists(document) ? SafeJson(document, ForzaRegistryHeadBytes) : null; }
+        try { node = File.Exists(document) ? SafeJson(document, 64 * 1024) : null; }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { node = null; }
-        File.WriteAllText(Path.Combine(stage, "live-view-sessions.json"), JsonSerializer.Serialize((object)node ?? new
+        File.WriteAllText(Path.Combine(stage, "live-view-sessions.json"), JsonSerializer.Serialize(node ?? new
         {
             Unavailable = true,
             // Counts and an error class only: the OS exception message routinely names the
@@ -560,7 +560,7 @@ public sealed partial class SupportReportGenerator
         object node;
         try { node = File.Exists(document) ? SafeJson(document, 128 * 1024) : null; }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { node = null; }
-        File.WriteAllText(Path.Combine(stage, "record-sessions.json"), JsonSerializer.Serialize((object)node ?? new
+        File.WriteAllText(Path.Combine(stage, "record-sessions.json"), JsonSerializer.Serialize(node ?? new
         {
             Unavailable = true,
             // Counts and an error class only: not the exception text (paths, account).
@@ -743,8 +743,7 @@ public sealed partial class SupportReportGenerator
                 // Support export must never fail because this best-effort diagnostic folder changed.
             }
         }
-        File.WriteAllText(Path.Combine(stage, "records.json"), JsonSerializer.Serialize(items,
-            new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true }));
+        File.WriteAllText(Path.Combine(stage, "records.json"), JsonSerializer.Serialize(items, ReportJson));
     }
 
     private static string[] SafeTiming(JsonDocument document)
