@@ -154,8 +154,8 @@ public static partial class AndroidUsbSwitchQueue
             return 0;
         }
 
-        var reporter = now ?? DateTimeOffset.UtcNow;
-        PruneResults(results, reporter);
+        var currentTime = now ?? DateTimeOffset.UtcNow;
+        PruneResults(results, currentTime);
 
         var io = new JunctionSafeFileSystem(requests);
         var processed = 0;
@@ -184,7 +184,7 @@ public static partial class AndroidUsbSwitchQueue
                 {
                     // Something else is in the queue. Leave it briefly in
                     // case its writer has not finished, then remove it.
-                    if (reporter.UtcDateTime - File.GetLastWriteTimeUtc(path) > TimeSpan.FromMinutes(1))
+                    if (currentTime.UtcDateTime - File.GetLastWriteTimeUtc(path) > TimeSpan.FromMinutes(1))
                     {
                         io.DeleteFile(path);
                     }

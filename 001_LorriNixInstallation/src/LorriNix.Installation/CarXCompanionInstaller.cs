@@ -39,7 +39,7 @@ public sealed class CarXCompanionInstaller
     { _bundle = bundle; _dataRoot = Path.GetFullPath(dataRoot); _stateRoot = Path.Combine(_dataRoot, "carx"); _gameRunning = gameRunning ?? IsGameRunning; _clock = clock ?? (() => DateTimeOffset.UtcNow); }
 
     public string ReceiptPath => Path.Combine(_stateRoot, "install-receipt.json");
-    public static bool IsGameRunning() { var p = Process.GetProcessesByName(ProcessName); foreach (var x in p) x.Dispose(); return p.Length != 0; }
+    public static bool IsGameRunning() { var processes = Process.GetProcessesByName(ProcessName); foreach (var process in processes) process.Dispose(); return processes.Length != 0; }
 
     public CarXCompanionInspection Inspect(string gameRoot)
     {

@@ -5,5 +5,5 @@ public static class CarXGame
     public const string SteamAppId = "635260";
 
     public static SteamAppInstallation? Find(IEnumerable<string> steamLibraries) =>
-        SteamAppLocator.Find(steamLibraries, SteamAppId, "Drift Racing Online.exe");
+        SteamAppLocator.Find(steamLibraries, SteamAppId, CarXCompanionInstaller.GameExecutable);
 }

@@ -70,8 +70,8 @@ public static class ClientInstallationDiagnostics
         {
             NoLinks(allowed, root); exists = Directory.Exists(root);
             if (!exists) return new(false, true, 0, 0, 0, 0, 0, 0, false, 0);
-            var queue = new Stack<(string Path, int Depth)>(); queue.Push((root, 0));
-            while (queue.TryPop(out var item))
+            var pending = new Stack<(string Path, int Depth)>(); pending.Push((root, 0));
+            while (pending.TryPop(out var item))
             {
                 if (item.Depth > 24) { truncated = true; continue; }
                 try
@@ -79,7 +79,7 @@ public static class ClientInstallationDiagnostics
                     NoLinks(allowed, item.Path);
                     foreach (var child in Directory.EnumerateFileSystemEntries(item.Path))
                     {
-                        if (++entries > 8192) { truncated = true; queue.Clear(); break; }
+                        if (++entries > 8192) { truncated = true; pending.Clear(); break; }
                         try
                         {
                             var info = new FileInfo(child); var attributes = info.Attributes;
@@ -89,7 +89,7 @@ public static class ClientInstallationDiagnostics
                                 protectedEntries++;
                                 continue;
                             }
-                            if (attributes.HasFlag(FileAttributes.Directory)) { if (item.Depth == 0) directories++; queue.Push((child, item.Depth + 1)); }
+                            if (attributes.HasFlag(FileAttributes.Directory)) { if (item.Depth == 0) directories++; pending.Push((child, item.Depth + 1)); }
                             else
                             {
                                 files++; bytes += info.Length;
@@ -182,7 +182,7 @@ public static class ClientInstallationDiagnostics
                 !value.Value.TryGetProperty(key, out var next)) return null;
             value = next;
         }
-        return value is { ValueKind: JsonValueKind.String } text && text.GetString() is { Length: <= 128 } turned ? turned : null;
+        return value is { ValueKind: JsonValueKind.String } text && text.GetString() is { Length: <= 128 } content ? content : null;
     }
 
     private static bool? Flag(JsonElement? value, string key) =>

@@ -267,10 +267,10 @@ public sealed class GameInstallationDetector
                 var configured = ReadIniValue(startupIni, "UserPath");
                 if (!string.IsNullOrWhiteSpace(configured))
                 {
-                    var steamRoot = ResolveBeamNgDirectory(Path.GetFullPath(configured!, gameRoot!), allowDirect: true);
-                    return steamRoot is null
+                    var startupRoot = ResolveBeamNgDirectory(Path.GetFullPath(configured!, gameRoot!), allowDirect: true);
+                    return startupRoot is null
                         ? new(null, "BeamNG startup.ini points to an unavailable user folder. Check Manage User Folder in the BeamNG launcher.")
-                        : new(steamRoot, null);
+                        : new(startupRoot, null);
                 }
             }
             catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException or IOException or UnauthorizedAccessException or System.Security.SecurityException)

@@ -21,7 +21,7 @@ public sealed partial class NetworkUpdateClient
             channel != UpdateChannel.Auto && offered != channel ||
             body.CurrentVersion != currentVersion ||
             !TryParsePolicy(body.AdapterPolicy ?? "noChange", out var policy) ||
-            body.ReleaseNotes?.Length > 8000 ||
+            body.ReleaseNotes?.Length > UpdateSnapshotLimits.ReleaseNotesLength ||
             available && (!ProductVersionComparer.IsValid(body.AvailableVersion) ||
                 body.BuildVersion is null || !IsBuildIdentity(body.BuildVersion) ||
                 body.ReleaseSequence is not > 0 || body.PackageSize is not > 0 ||

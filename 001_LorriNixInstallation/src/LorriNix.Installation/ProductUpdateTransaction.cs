@@ -147,9 +147,9 @@ public sealed class ProductUpdateTransaction
         }
         bool productWasMoved = Directory.Exists(rollbackPath);
         var promotedProductExists = productWasMoved && Directory.Exists(_paths.InstallRoot);
-        if (promotedProductExists || (!journal.HadPreviousProduct && (int)journal.Phase >= (int)UpdateTransactionPhase.ProductPromoted && Directory.Exists(_paths.InstallRoot)))
+        if (promotedProductExists || (!journal.HadPreviousProduct && journal.Phase >= UpdateTransactionPhase.ProductPromoted && Directory.Exists(_paths.InstallRoot)))
             await _finalizer.RollbackAsync(_paths, _paths.InstallRoot, cancellationToken).ConfigureAwait(false);
-        if (promotedProductExists || (!journal.HadPreviousProduct && (int)journal.Phase >= (int)UpdateTransactionPhase.ProductPromoted && Directory.Exists(_paths.InstallRoot)))
+        if (promotedProductExists || (!journal.HadPreviousProduct && journal.Phase >= UpdateTransactionPhase.ProductPromoted && Directory.Exists(_paths.InstallRoot)))
         {
             await _runtime.StopOwnedAsync(_paths.InstallRoot, cancellationToken).ConfigureAwait(false);
             _ = Directory.CreateDirectory(operationRoot);
@@ -170,7 +170,7 @@ public sealed class ProductUpdateTransaction
                 _registration.RegisterInstalled(_paths);
             }
         }
-        else if (journal.HadPreviousProduct && !productWasMoved && (int)journal.Phase >= (int)UpdateTransactionPhase.ProductMoved && Directory.Exists(previousRoot))
+        else if (journal.HadPreviousProduct && !productWasMoved && journal.Phase >= UpdateTransactionPhase.ProductMoved && Directory.Exists(previousRoot))
         {
             _shortcuts.CreateOrReplaceOwnedShortcut(previousRoot);
             await _runtime.RestartAsync(previousRoot, cancellationToken).ConfigureAwait(false);

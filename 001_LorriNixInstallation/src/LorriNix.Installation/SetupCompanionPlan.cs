@@ -91,7 +91,7 @@ public static class SetupCompanionPlan
             }
             return new SetupCarXScan(
                 game.InstallPath,
-                File.Exists(Path.Combine(game.InstallPath, "Drift Racing Online_Data/Managed/Assembly-CSharp.dll")));
+                File.Exists(Path.Combine(game.InstallPath, CarXCompanionInstaller.ModdableMarkerRelative)));
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {

@@ -77,8 +77,8 @@ public static partial class SetupErrorReportBuilder
 					publicConnections = networkProfile.PublicConnectedNetworks.Count,
 					privateCandidates = networkProfile.NetworksToMakePrivate.Count
 				},
-				antivirus = context?.Antivirus is { } antivirus ? (object)Antivirus(antivirus) : new { status = "not_collected" },
-				elevated = context?.Elevated is { } elevated ? (object)Elevated(elevated) : new { status = "not_collected" },
+				antivirus = context?.Antivirus is { } antivirus ? Antivirus(antivirus) : new { status = "not_collected" },
+				elevated = context?.Elevated is { } elevated ? Elevated(elevated) : new { status = "not_collected" },
 				diskAvailableBytes = Disk(),
 				systemProxy = Proxy()
 			}, CompressionLevel.Optimal);

@@ -28,7 +28,7 @@ public static class SetupFailureDescriber
         }
         if (exception is SetupAccessException access) return Access(access, category);
         if (exception is InvalidDataException &&
-            exception.Message.StartsWith("The LorriNix folder in Programs holds files that are not part of a LorriNix installation", StringComparison.Ordinal))
+            exception.Message.StartsWith(SetupProductPromoter.UnrecognizedInstallFolder, StringComparison.Ordinal))
         {
             return new SetupFailureDescription(
                 exception.Message + " Setup did not move or change it.",
@@ -335,7 +335,7 @@ public sealed record SetupReportContext(
                 ? elevatedTask.Result
                 : SupportElevatedComponent.NotCollected with { Status = "timeout" },
             ProductDataRoot = paths.DataRoot,
-            RecentLogLines = log.ReadRecentLines(2000)
+            RecentLogLines = log.ReadRecentLines(SetupErrorReportBuilder.MaximumEventLines)
         };
     }
 }

@@ -100,7 +100,7 @@ public sealed partial class SetupReleaseClient : IDisposable
             string.IsNullOrWhiteSpace(grant.SetupGrant) || grant.SetupGrant.Length > 4096 ||
             !InstallIdPattern().IsMatch(installId) || !ProductVersionComparer.IsValid(identity.ProductVersion) ||
             !BuildPattern().IsMatch(identity.BuildVersion) || identity.PackageSize <= 0 ||
-            identity.PackageSize > 8L * 1024 * 1024 * 1024 ||
+            identity.PackageSize > UpdateManifestVerifier.MaximumPackageBytes ||
             !HashPattern().IsMatch(identity.PackageSha256))
         {
             throw new InvalidDataException("Setup release identity is invalid.");

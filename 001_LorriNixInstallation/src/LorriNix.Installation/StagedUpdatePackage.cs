@@ -162,7 +162,7 @@ public sealed class UpdateStagingManager(ProductPaths paths)
             var read = await input.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
             if (read == 0) break;
             total = checked(total + read);
-            if (total > manifest.PackageSize || total > 8L * 1024 * 1024 * 1024)
+            if (total > manifest.PackageSize || total > UpdateManifestVerifier.MaximumPackageBytes)
             {
                 throw new InvalidDataException("Update package is larger than its signed size.");
             }
