@@ -8,11 +8,11 @@ using System.Text.Json.Serialization;
 namespace LorriNix.Installation;
 
 /// <summary>
-/// API が返す最新セットアップの提供情報。
+/// The latest Setup the API offers.
 /// </summary>
 public sealed record SetupUpdateOffer
 {
-    /// <summary>全項目を指定して生成する。</summary>
+    /// <summary>Creates the record from all of its fields.</summary>
     public SetupUpdateOffer(int SchemaVersion, string Channel, string Version, string BuildVersion, long ReleaseSequence, long SetupSize, string SetupSha256, string Endpoint, string Signed, string DownloadTicket, int DownloadTicketExpiresIn)
     {
         this.SchemaVersion = SchemaVersion;
@@ -28,51 +28,51 @@ public sealed record SetupUpdateOffer
         this.DownloadTicketExpiresIn = DownloadTicketExpiresIn;
     }
 
-    /// <summary>応答 schema version。</summary>
+    /// <summary>The response schema version.</summary>
     [JsonPropertyName("schema_version")]
     public int SchemaVersion { get; init; }
 
-    /// <summary>配布 channel。</summary>
+    /// <summary>The release channel.</summary>
     [JsonPropertyName("channel")]
     public string Channel { get; init; }
 
-    /// <summary>表示・互換判定用の product version。</summary>
+    /// <summary>The product version, shown and compared for compatibility.</summary>
     [JsonPropertyName("version")]
     public string Version { get; init; }
 
-    /// <summary>build version。</summary>
+    /// <summary>The build version.</summary>
     [JsonPropertyName("build_version")]
     public string BuildVersion { get; init; }
 
-    /// <summary>release counter。</summary>
+    /// <summary>The release counter.</summary>
     [JsonPropertyName("release_sequence")]
     public long ReleaseSequence { get; init; }
 
-    /// <summary>setup byte size。</summary>
+    /// <summary>The Setup size in bytes.</summary>
     [JsonPropertyName("setup_size")]
     public long SetupSize { get; init; }
 
-    /// <summary>setup の SHA-256。</summary>
+    /// <summary>The Setup's SHA-256.</summary>
     [JsonPropertyName("setup_sha256")]
     public string SetupSha256 { get; init; }
 
-    /// <summary>setup download endpoint。</summary>
+    /// <summary>The Setup download endpoint.</summary>
     [JsonPropertyName("endpoint")]
     public string Endpoint { get; init; }
 
-    /// <summary>署名済み claims。</summary>
+    /// <summary>The signed claims.</summary>
     [JsonPropertyName("signed")]
     public string Signed { get; init; }
 
-    /// <summary>setup download 用 ticket。</summary>
+    /// <summary>The ticket for the Setup download.</summary>
     [JsonPropertyName("download_ticket")]
     public string DownloadTicket { get; init; }
 
-    /// <summary>download_ticket の残り秒数。</summary>
+    /// <summary>Seconds left before the download ticket expires.</summary>
     [JsonPropertyName("download_ticket_expires_in")]
     public int DownloadTicketExpiresIn { get; init; }
 
-    /// <summary>全項目を取り出す。</summary>
+    /// <summary>Deconstructs all of its fields.</summary>
     public void Deconstruct(out int SchemaVersion, out string Channel, out string Version, out string BuildVersion, out long ReleaseSequence, out long SetupSize, out string SetupSha256, out string Endpoint, out string Signed, out string DownloadTicket, out int DownloadTicketExpiresIn)
     {
         SchemaVersion = this.SchemaVersion;
@@ -90,11 +90,11 @@ public sealed record SetupUpdateOffer
 }
 
 /// <summary>
-/// setup 内の claims。
+/// The claims signed into a Setup update offer.
 /// </summary>
 public sealed record SetupUpdateClaims
 {
-    /// <summary>全項目を指定して生成する。</summary>
+    /// <summary>Creates the record from all of its fields.</summary>
     public SetupUpdateClaims(int Version, string Kind, string KeyId, string InstallHash, string AccountId, string Channel, string ProductVersion, string BuildVersion, long ReleaseSequence, long SetupSize, string SetupSha256, long IssuedAt, long ExpiresAt)
     {
         this.Version = Version;
@@ -112,59 +112,59 @@ public sealed record SetupUpdateClaims
         this.ExpiresAt = ExpiresAt;
     }
 
-    /// <summary>claims schema version。</summary>
+    /// <summary>The claims schema version.</summary>
     [JsonPropertyName("v")]
     public int Version { get; init; }
 
-    /// <summary>claims 種別。</summary>
+    /// <summary>The claims kind.</summary>
     [JsonPropertyName("kind")]
     public string Kind { get; init; }
 
-    /// <summary>署名鍵 KID。</summary>
+    /// <summary>The signing key id.</summary>
     [JsonPropertyName("kid")]
     public string KeyId { get; init; }
 
-    /// <summary>install hash。</summary>
+    /// <summary>The install hash.</summary>
     [JsonPropertyName("install_hash")]
     public string InstallHash { get; init; }
 
-    /// <summary>account。</summary>
+    /// <summary>The account.</summary>
     [JsonPropertyName("account_id")]
     public string AccountId { get; init; }
 
-    /// <summary>配布 channel。</summary>
+    /// <summary>The release channel.</summary>
     [JsonPropertyName("channel")]
     public string Channel { get; init; }
 
-    /// <summary>表示用 product version。</summary>
+    /// <summary>The product version shown.</summary>
     [JsonPropertyName("version")]
     public string ProductVersion { get; init; }
 
-    /// <summary>build version。</summary>
+    /// <summary>The build version.</summary>
     [JsonPropertyName("build_version")]
     public string BuildVersion { get; init; }
 
-    /// <summary>release counter。</summary>
+    /// <summary>The release counter.</summary>
     [JsonPropertyName("release_sequence")]
     public long ReleaseSequence { get; init; }
 
-    /// <summary>setup byte size。</summary>
+    /// <summary>The Setup size in bytes.</summary>
     [JsonPropertyName("setup_size")]
     public long SetupSize { get; init; }
 
-    /// <summary>setup の SHA-256。</summary>
+    /// <summary>The Setup's SHA-256.</summary>
     [JsonPropertyName("setup_sha256")]
     public string SetupSha256 { get; init; }
 
-    /// <summary>claims issued-at。</summary>
+    /// <summary>When the claims were issued.</summary>
     [JsonPropertyName("iat")]
     public long IssuedAt { get; init; }
 
-    /// <summary>claims expiry。</summary>
+    /// <summary>When the claims expire.</summary>
     [JsonPropertyName("exp")]
     public long ExpiresAt { get; init; }
 
-    /// <summary>全項目を取り出す。</summary>
+    /// <summary>Deconstructs all of its fields.</summary>
     public void Deconstruct(out int Version, out string Kind, out string KeyId, out string InstallHash, out string AccountId, out string Channel, out string ProductVersion, out string BuildVersion, out long ReleaseSequence, out long SetupSize, out string SetupSha256, out long IssuedAt, out long ExpiresAt)
     {
         Version = this.Version;
@@ -184,24 +184,24 @@ public sealed record SetupUpdateClaims
 }
 
 /// <summary>
-/// download ticket で取得した setup temp file。
+/// The temporary Setup file fetched with a download ticket.
 /// </summary>
 public sealed record SetupUpdateDownload
 {
-    /// <summary>全項目を指定して生成する。</summary>
+    /// <summary>Creates the record from all of its fields.</summary>
     public SetupUpdateDownload(string Path, SetupUpdateClaims Claims)
     {
         this.Path = Path;
         this.Claims = Claims;
     }
 
-    /// <summary>temp setup path。</summary>
+    /// <summary>The temporary Setup path.</summary>
     public string Path { get; init; }
 
-    /// <summary>setup 内 claims。</summary>
+    /// <summary>The Setup's claims.</summary>
     public SetupUpdateClaims Claims { get; init; }
 
-    /// <summary>全項目を取り出す。</summary>
+    /// <summary>Deconstructs all of its fields.</summary>
     public void Deconstruct(out string Path, out SetupUpdateClaims Claims)
     {
         Path = this.Path;
