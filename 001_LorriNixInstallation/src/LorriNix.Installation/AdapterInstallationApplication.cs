@@ -1,5 +1,3 @@
-using LorriNix.PackageContract;
-
 namespace LorriNix.Installation;
 
 public enum AdapterStatus

@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace LorriNix.Installation;
 
 // Snapshot cache for the three files BeamNgModsInspector reads (settings.json,

@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace LorriNix.Installation;
 
 // Session file of the CarX channel. Its path and removal live here so that

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace LorriNix.Installation;
 
 /// <summary>Bounded crash-evidence metadata for a support bundle.</summary>

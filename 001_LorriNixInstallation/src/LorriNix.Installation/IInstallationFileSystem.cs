@@ -1,8 +1,3 @@
-using System.Collections.Generic;
-using System.Text.Json.Serialization;
-using System.Text.Json;
-using System.Security.Cryptography;
-
 namespace LorriNix.Installation;
 
 public interface IInstallationFileSystem

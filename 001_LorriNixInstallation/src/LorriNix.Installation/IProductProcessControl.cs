@@ -1,6 +1,3 @@
-using System.Security.Principal;
-using Microsoft.Win32;
-
 namespace LorriNix.Installation;
 
 public interface IProductProcessControl

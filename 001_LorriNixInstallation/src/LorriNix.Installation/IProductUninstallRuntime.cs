@@ -1,7 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using LorriNix.PackageContract;
-
 namespace LorriNix.Installation;
 
 public interface IProductUninstallRuntime

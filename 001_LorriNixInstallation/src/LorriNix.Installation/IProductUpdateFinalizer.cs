@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace LorriNix.Installation;
 
 public interface IProductUpdateFinalizer

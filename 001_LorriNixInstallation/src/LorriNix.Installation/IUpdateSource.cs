@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using LorriNix.Contracts;
-
 namespace LorriNix.Installation;
 
 public interface IUpdateDeltaSource

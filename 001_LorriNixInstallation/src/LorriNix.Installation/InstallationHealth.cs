@@ -1,6 +1,3 @@
-using System.Text.Json;
-using LorriNix.Contracts;
-
 namespace LorriNix.Installation;
 
 public enum InstallationHealth

@@ -1,9 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using LorriNix.Contracts;
-
 namespace LorriNix.Installation;
 
 public sealed record NetworkUpdateOffer(

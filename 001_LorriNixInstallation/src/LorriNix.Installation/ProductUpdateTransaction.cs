@@ -1,6 +1,3 @@
-using LorriNix.Contracts;
-using System.Text.Json;
-
 namespace LorriNix.Installation;
 
 public sealed class ProductUpdateTransaction

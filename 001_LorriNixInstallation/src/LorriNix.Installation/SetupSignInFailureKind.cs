@@ -1,7 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Win32.SafeHandles;
-
 namespace LorriNix.Installation;
 
 public enum SetupSignInFailureKind

@@ -1,8 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using Microsoft.Win32;
-using LorriNix.Contracts;
-
 namespace LorriNix.Installation;
 
 public sealed record SupportPortListener(string Transport, int Port, int ProcessId, string ProcessName, string LocalScope);

@@ -1,5 +1,3 @@
-using LorriNix.Contracts;
-
 namespace LorriNix.Installation;
 
 public sealed record SupportHubContext(

@@ -1,5 +1,3 @@
-using System;
-
 namespace LorriNix.Installation;
 
 public sealed record SupportLocalIdentity(string? UserProfile, string? UserName, string? MachineName)

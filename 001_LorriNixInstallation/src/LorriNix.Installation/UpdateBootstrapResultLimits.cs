@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace LorriNix.Installation;
 
 /// <summary>The shared persisted pre-swap bootstrap detail ceiling.</summary>

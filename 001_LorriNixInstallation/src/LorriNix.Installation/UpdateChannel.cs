@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Text.Json;
-
 namespace LorriNix.Installation;
 
 public enum UpdateChannel { Stable, Beta, Dev, Auto }
