@@ -25,17 +25,17 @@ public sealed class BeamNgModsWatch
             var key = userDataPath + "|" + installPath;
             var settings = _settings.Read(
                 Path.Combine(userDataPath, "settings", "settings.json"),
-                1_048_576L,
+                BeamNgModsInspector.MaxSettingsBytes,
                 bytes => BeamNgModsInspector.ParseSettings(bytes)!);
             var mods = _modsDatabase.Read(
                 Path.Combine(userDataPath, "mods", "db.json"),
-                67_108_864L,
+                BeamNgModsInspector.MaxModsDatabaseBytes,
                 bytes => BeamNgModsInspector.ParseModsDatabase(bytes)!);
             var installed = string.IsNullOrWhiteSpace(installPath)
                 ? null
                 : _installedVersion.Read(
                     Path.Combine(installPath, "integrity.json"),
-                    67_108_864L,
+                    BeamNgModsInspector.MaxIntegrityBytes,
                     bytes => new InstalledVersion(BeamNgModsInspector.ReadInstalledVersion(bytes)))
                     .Value?.Version;
 

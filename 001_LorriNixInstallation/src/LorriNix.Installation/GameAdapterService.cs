@@ -122,7 +122,7 @@ public sealed class GameAdapterService
         var dedicatedTarget = package.GameId switch
         {
             "assetto-corsa" => Path.Combine("apps", "lua", "rcarkit"),
-            "beamng-drive" => Path.Combine("mods", "unpacked", "lorrinix_beamng"),
+            "beamng-drive" => Path.Combine("mods", "unpacked", BeamNgModsInspector.LorriNixModName),
             _ => throw new InvalidDataException("Unknown LorriNix companion target.")
         };
         var packageRelative = SafePath.NormalizeRelative(package.TargetRelativePath);

@@ -8,7 +8,7 @@ namespace LorriNix.Installation;
 public static class GameProcessUpdateGuard
 {
     /// <summary>The managed game clients' process image names, mapped to their display names.</summary>
-    private static readonly System.Collections.Generic.Dictionary<string, string> GameProcesses = new(System.StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, string> GameProcesses = new(StringComparer.OrdinalIgnoreCase)
     {
         ["acs"] = "Assetto Corsa",
         ["acs_x86"] = "Assetto Corsa",
@@ -23,9 +23,9 @@ public static class GameProcessUpdateGuard
     };
 
     /// <summary>Process image names of known game clients that are running now.</summary>
-    public static System.Collections.Generic.IReadOnlyList<string> FindRunning()
+    public static IReadOnlyList<string> FindRunning()
     {
-        var names = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var process in Process.GetProcesses())
         {
             using (process)
@@ -37,14 +37,14 @@ public static class GameProcessUpdateGuard
                         names.Add(process.ProcessName);
                     }
                 }
-                catch (System.InvalidOperationException)
+                catch (InvalidOperationException)
                 {
                     // The process exited between enumeration and inspection; nothing to report.
                 }
             }
         }
 
-        return names.OrderBy(name => name, System.StringComparer.OrdinalIgnoreCase).ToArray();
+        return names.OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToArray();
     }
 
     /// <summary>Asks every managed game to close (equivalent to clicking its window's close
@@ -64,7 +64,7 @@ public static class GameProcessUpdateGuard
 
     /// <summary>Applies <paramref name="action"/> to every running game process (the shared
     /// snapshot-and-skip-exits enumeration), counting the affected processes.</summary>
-    private static int ForEachRunningGame(System.Func<Process, bool> action)
+    private static int ForEachRunningGame(Func<Process, bool> action)
     {
         var count = 0;
         foreach (var process in Process.GetProcesses())
@@ -78,7 +78,7 @@ public static class GameProcessUpdateGuard
                         count++;
                     }
                 }
-                catch (System.Exception exception) when (exception is System.InvalidOperationException or System.NotSupportedException or System.ComponentModel.Win32Exception)
+                catch (Exception exception) when (exception is InvalidOperationException or NotSupportedException or System.ComponentModel.Win32Exception)
                 {
                     // The process exited mid-request (or rejected it); nothing left to do for it.
                 }
@@ -89,12 +89,12 @@ public static class GameProcessUpdateGuard
     }
 
     /// <summary>Managed game (display) names for any process image names, for the notice.</summary>
-    public static System.Collections.Generic.IReadOnlyList<string> GameNames(System.Collections.Generic.IEnumerable<string> processNames)
-        => processNames.Select(name => GameProcesses.GetValueOrDefault(name, name)).Distinct(System.StringComparer.OrdinalIgnoreCase).OrderBy(name => name, System.StringComparer.OrdinalIgnoreCase).ToArray();
+    public static IReadOnlyList<string> GameNames(IEnumerable<string> processNames)
+        => processNames.Select(name => GameProcesses.GetValueOrDefault(name, name)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToArray();
 
     /// <summary>The wording behind both the exit notice and the confirmation dialog (describes
     /// the real games, all names when several are running).</summary>
-    public static string CloseGamesMessage(System.Collections.Generic.IEnumerable<string> processNames, string action = "installing the update")
+    public static string CloseGamesMessage(IEnumerable<string> processNames, string action = "installing the update")
     {
         var names = GameNames(processNames);
         var text = names.Count switch

@@ -49,7 +49,7 @@ public static class SetupCompanionPlan
         var components = manifest.Components.Select(component => component.Id).ToHashSet(StringComparer.Ordinal);
         if (components.Contains("assetto-adapter") != expected.Assetto ||
             components.Contains("beamng-adapter") != expected.BeamNg ||
-            components.Contains("forza-horizon-6-companion") != expected.Forza)
+            components.Contains(WindowsPrerequisites.ForzaComponentId) != expected.Forza)
         {
             throw new InvalidDataException("Verified package companion inventory does not match the Setup preview.");
         }

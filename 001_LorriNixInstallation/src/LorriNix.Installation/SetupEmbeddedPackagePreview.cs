@@ -133,12 +133,12 @@ public static class SetupEmbeddedPackagePreviewReader
                 beam = true;
             }
 
-            if (id == "forza-horizon-6-companion")
+            if (id == WindowsPrerequisites.ForzaComponentId)
             {
                 forza = true;
             }
 
-            if (id == "carx-drift-racing-online-companion")
+            if (id == SetupPackageInventory.CarXComponentId)
             {
                 carx = true;
             }

@@ -34,7 +34,7 @@ public sealed class SetupErrorReportClient : IDisposable
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(report);
-        if (report.Length is <= 0 or > 1024 * 1024)
+        if (report.Length is <= 0 or > SetupErrorReportBuilder.MaximumBytes)
             return new SetupErrorReportSendResult(false, null, "invalid_report_size");
         if (!_workerBaseUrl.IsAbsoluteUri ||
             _workerBaseUrl.UserInfo.Length > 0 ||

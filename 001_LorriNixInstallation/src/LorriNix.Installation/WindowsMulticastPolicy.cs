@@ -45,7 +45,7 @@ public sealed class WindowsMulticastPolicy
                     null,
                     ReceiveSupported: true,
                     RequiresRepair: false),
-                2 => new WindowsMulticastSnapshot(
+                RequiredLevel => new WindowsMulticastSnapshot(
                     WindowsMulticastState.ReceiveEnabled,
                     level,
                     ReceiveSupported: true,

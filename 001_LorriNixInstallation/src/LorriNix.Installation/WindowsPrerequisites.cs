@@ -99,11 +99,11 @@ public sealed partial class WindowsPrerequisites
         foreach (var file in manifest.Components.SelectMany(component => component.Files))
             owned.TryAdd(Normalize(file.Destination), file.Source);
 
-        IEnumerable<string> required2 = RequiredPackageFiles;
+        IEnumerable<string> requiredFiles = RequiredPackageFiles;
         if (manifest.Components.Any(component => component.Id == ForzaComponentId))
-            required2 = required2.Concat(RequiredForzaPackageFiles);
+            requiredFiles = requiredFiles.Concat(RequiredForzaPackageFiles);
 
-        var missing = required2.Where(relative =>
+        var missing = requiredFiles.Where(relative =>
         {
             if (!owned.TryGetValue(Normalize(relative), out var source)) return true;
             var info = new FileInfo(SafePath.ResolveChild(packageRoot, source));
