@@ -52,7 +52,7 @@ public static class SetupCarXCompanion
             case CarXCompanionState.LoaderConflict:
                 return Skipped(inspection.Status + " in CarX. Nothing was changed. " +
                     inspection.Detail.Replace(
-                        "then install the companion again.",
+                        CarXCompanionInstaller.LoaderConflictRetry,
                         "then select Install on the CarX card in LorriNix Hub.",
                         StringComparison.Ordinal));
             case CarXCompanionState.Installed:

@@ -13,8 +13,8 @@ public sealed record UpdateResultReport(
     UpdateResultBuild To,
     UpdateResultBuild Reporter,
     string Channel,
-    System.DateTimeOffset? StartedAt,
-    System.DateTimeOffset CompletedAt,
+    DateTimeOffset? StartedAt,
+    DateTimeOffset CompletedAt,
     UpdateResultDownload Download,
     UpdateResultBridge Bridge);
 

@@ -54,7 +54,7 @@ public sealed class UpdateResultReportClient : IDisposable
         using var request = new HttpRequestMessage(HttpMethod.Post, _endpoint);
         NetworkUpdateClient.ApplyRequestHeaders(request, accessToken);
         request.Content = new StringContent(
-            System.Text.Json.JsonSerializer.Serialize(
+            JsonSerializer.Serialize(
                 report,
                 SetupJsonContext.Default.UpdateResultReport),
             Encoding.UTF8,

@@ -1,11 +1,5 @@
 namespace LorriNix.Installation;
 
-
-public static class ForzaSupportTrace
-{
-    private static readonly object Gate = new();
-}
-
 /// <summary>
 /// Outcome of synchronizing the bundled LorriNix companion with one game installation.
 /// </summary>
