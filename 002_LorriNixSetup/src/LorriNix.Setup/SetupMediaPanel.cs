@@ -14,13 +14,13 @@ internal sealed class SetupMediaPanel : Grid
 {
     private readonly MediaElement _video = new() { LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Close, IsMuted = true, Stretch = Stretch.UniformToFill };
     private readonly Image _poster = new() { Stretch = Stretch.UniformToFill };
-    private readonly TextBlock _credit = new() { FontSize = 11, Foreground = SetupTheme.Brush("#B4B9BF"), Cursor = Cursors.Hand, Margin = new Thickness(28, 0, 0, 24), VerticalAlignment = VerticalAlignment.Bottom };
+    private readonly TextBlock _credit = new() { FontSize = 11, Foreground = SetupTheme.Brush(SetupTheme.MutedText), Cursor = Cursors.Hand, Margin = new Thickness(28, 0, 0, 24), VerticalAlignment = VerticalAlignment.Bottom };
     private int _clip = -1;
     private bool _stopped;
 
     public SetupMediaPanel()
     {
-        Background = SetupTheme.Brush("#050608");
+        Background = SetupTheme.Brush(SetupTheme.WindowBackground);
         ClipToBounds = true;
         Children.Add(_poster);
         Children.Add(_video);

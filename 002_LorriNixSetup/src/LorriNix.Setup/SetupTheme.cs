@@ -32,7 +32,7 @@ internal static class SetupTheme
     public const string SecondaryButton = "#1B1E22";
     public const string SecondaryButtonBorder = "#2C3036";
 
-    private static readonly Uri FontBase = new("pack://application:,,,/VelraRio;component/");
+    private static readonly Uri FontBase = new("pack://application:,,,/LorriNix.Setup;component/");
 
     public static FontFamily BodyFont { get; } = new(FontBase, "./Fonts/#Inter, Segoe UI");
     public static FontFamily DisplayFont { get; } = new(FontBase, "./Fonts/#Barlow Condensed, Bahnschrift SemiCondensed, Segoe UI");
@@ -191,9 +191,9 @@ internal static class SetupTheme
         return button;
     }
 
-    public static Border Monogram(string text, double size = 36, string background = "#1C1F24", string foreground = "#F7F7F5")
+    public static Border Monogram(string text, double size = 36, string background = "#1C1F24", string foreground = Text)
     {
-        var shape = new Border
+        return new Border
         {
             Width = size,
             Height = size,
@@ -210,7 +210,6 @@ internal static class SetupTheme
                 VerticalAlignment = VerticalAlignment.Center,
             },
         };
-        return shape;
     }
 
     // A focus visual is used verbatim as the control's FocusVisualStyle, so it is a Style that

@@ -203,7 +203,7 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
         {
             Height = 1,
             Margin = new Thickness(0, 14, 0, 12),
-            Background = SetupTheme.Brush("#1A1E23")
+            Background = SetupTheme.Brush(SetupTheme.Divider)
         });
         var keyHeader = new Grid();
         keyHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -225,8 +225,8 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
         _accessKey.MaxLength = 128;
         _accessKey.Height = 40;
         _accessKey.FontSize = 13;
-        _accessKey.Foreground = SetupTheme.Brush("#F7F7F5");
-        _accessKey.CaretBrush = SetupTheme.Brush("#F7F7F5");
+        _accessKey.Foreground = SetupTheme.Brush(SetupTheme.Text);
+        _accessKey.CaretBrush = SetupTheme.Brush(SetupTheme.Text);
         _accessKey.VerticalContentAlignment = VerticalAlignment.Center;
         _accessKey.Template = RoundedPasswordBoxTemplate();
         _accessKey.PasswordChanged += (_, _) =>
@@ -242,7 +242,7 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
         keyRow.Children.Add(_accessKey);
         _accessKeyHint.Text = "Enter your access key";
         _accessKeyHint.FontSize = 13;
-        _accessKeyHint.Foreground = SetupTheme.Brush("#80868E");
+        _accessKeyHint.Foreground = SetupTheme.Brush(SetupTheme.FaintText);
         _accessKeyHint.Margin = new Thickness(14, 0, 0, 0);
         _accessKeyHint.VerticalAlignment = VerticalAlignment.Center;
         _accessKeyHint.IsHitTestVisible = false;
@@ -267,12 +267,12 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
         var text = new StackPanel { Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         _savedName.FontSize = 14;
         _savedName.FontWeight = FontWeights.SemiBold;
-        _savedName.Foreground = SetupTheme.Brush("#F7F7F5");
+        _savedName.Foreground = SetupTheme.Brush(SetupTheme.Text);
         _savedName.TextTrimming = TextTrimming.CharacterEllipsis;
         text.Children.Add(_savedName);
         _savedSource.Margin = new Thickness(0, 3, 0, 0);
         _savedSource.FontSize = 11;
-        _savedSource.Foreground = SetupTheme.Brush("#B4B9BF");
+        _savedSource.Foreground = SetupTheme.Brush(SetupTheme.MutedText);
         _savedSource.TextWrapping = TextWrapping.Wrap;
         text.Children.Add(_savedSource);
         Grid.SetColumn(text, 1);
@@ -324,7 +324,7 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
     {
         var link = new Hyperlink(new Run(text))
         {
-            Foreground = SetupTheme.Brush("#B4B9BF"),
+            Foreground = SetupTheme.Brush(SetupTheme.MutedText),
             TextDecorations = TextDecorations.Underline,
             Cursor = Cursors.Hand,
             FocusVisualStyle = null
@@ -381,14 +381,14 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
             Text = title,
             FontSize = 14,
             FontWeight = FontWeights.SemiBold,
-            Foreground = SetupTheme.Brush("#F7F7F5")
+            Foreground = SetupTheme.Brush(SetupTheme.Text)
         });
         stack.Children.Add(new TextBlock
         {
             Text = caption,
             Margin = new Thickness(0, 3, 0, 0),
             FontSize = 11,
-            Foreground = SetupTheme.Brush("#B4B9BF"),
+            Foreground = SetupTheme.Brush(SetupTheme.MutedText),
             TextWrapping = TextWrapping.Wrap
         });
         return stack;
@@ -443,7 +443,7 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
             VerticalAlignment = VerticalAlignment.Center,
             Stretch = Stretch.Uniform,
             Fill = Brushes.Transparent,
-            Stroke = SetupTheme.Brush("#3AA8FF"),
+            Stroke = SetupTheme.Brush(SetupTheme.AccentText),
             StrokeThickness = 1.8,
             StrokeStartLineCap = PenLineCap.Round,
             StrokeEndLineCap = PenLineCap.Round,
@@ -473,7 +473,7 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
         _stateTitle.FontWeight = FontWeights.SemiBold;
         text.Children.Add(_stateTitle);
         _stateDetail.FontSize = 11;
-        _stateDetail.Foreground = SetupTheme.Brush("#B4B9BF");
+        _stateDetail.Foreground = SetupTheme.Brush(SetupTheme.MutedText);
         _stateDetail.TextWrapping = TextWrapping.Wrap;
         _stateDetail.MaxHeight = 48;
         _stateDetail.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -522,9 +522,9 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
         _copyableText.IsReadOnly = true;
         _copyableText.FontSize = 11;
         _copyableText.FontFamily = new FontFamily("Consolas");
-        _copyableText.Foreground = SetupTheme.Brush("#F7F7F5");
-        _copyableText.Background = SetupTheme.Brush("#0C0E11");
-        _copyableText.BorderBrush = SetupTheme.Brush("#2E333A");
+        _copyableText.Foreground = SetupTheme.Brush(SetupTheme.Text);
+        _copyableText.Background = SetupTheme.Brush(SetupTheme.InputBackground);
+        _copyableText.BorderBrush = SetupTheme.Brush(SetupTheme.InputBorder);
         _copyableText.BorderThickness = new Thickness(1);
         _copyableText.Padding = new Thickness(6, 4, 6, 4);
         _copyableText.VerticalContentAlignment = VerticalAlignment.Center;
@@ -1271,8 +1271,8 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
     {
         var border = new FrameworkElementFactory(typeof(Border));
         border.Name = "InputBorder";
-        border.SetValue(Border.BackgroundProperty, Brush("#0C0E11"));
-        border.SetValue(Border.BorderBrushProperty, Brush("#2E333A"));
+        border.SetValue(Border.BackgroundProperty, Brush(SetupTheme.InputBackground));
+        border.SetValue(Border.BorderBrushProperty, Brush(SetupTheme.InputBorder));
         border.SetValue(Border.BorderThicknessProperty, new Thickness(1));
         border.SetValue(Border.CornerRadiusProperty, new CornerRadius(10));
         var content = new FrameworkElementFactory(typeof(ScrollViewer));
@@ -1285,7 +1285,7 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
             VisualTree = border
         };
         var focus = new Trigger { Property = IsKeyboardFocusWithinProperty, Value = true };
-        focus.Setters.Add(new Setter(Border.BorderBrushProperty, Brush("#3AA8FF"), "InputBorder"));
+        focus.Setters.Add(new Setter(Border.BorderBrushProperty, Brush(SetupTheme.AccentText), "InputBorder"));
         template.Triggers.Add(focus);
         return template;
     }

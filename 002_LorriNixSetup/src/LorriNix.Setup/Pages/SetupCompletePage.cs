@@ -26,15 +26,15 @@ internal sealed class SetupCompletePage : UserControl
             CornerRadius = new CornerRadius(32),
             Margin = new Thickness(0, 4, 0, 18),
             HorizontalAlignment = HorizontalAlignment.Left,
-            Background = SetupTheme.Brush("#0D2519"),
-            BorderBrush = SetupTheme.Brush("#1E6343"),
+            Background = SetupTheme.Brush(SetupTheme.SuccessBackground),
+            BorderBrush = SetupTheme.Brush(SetupTheme.SuccessBorder),
             BorderThickness = new Thickness(1.5),
             Child = new Path
             {
                 Width = 26,
                 Height = 26,
                 Stretch = Stretch.Uniform,
-                Stroke = SetupTheme.Brush("#4CD68E"),
+                Stroke = SetupTheme.Brush(SetupTheme.Success),
                 StrokeThickness = 3,
                 StrokeStartLineCap = PenLineCap.Round,
                 StrokeEndLineCap = PenLineCap.Round,
@@ -105,7 +105,7 @@ internal sealed class SetupCompletePage : UserControl
         {
             Text = label,
             FontSize = 11,
-            Foreground = SetupTheme.Brush("#B4B9BF")
+            Foreground = SetupTheme.Brush(SetupTheme.MutedText)
         });
         inner.Children.Add(new TextBlock
         {
@@ -113,7 +113,7 @@ internal sealed class SetupCompletePage : UserControl
             Margin = new Thickness(0, 4, 0, 0),
             FontSize = 13,
             FontWeight = FontWeights.SemiBold,
-            Foreground = SetupTheme.Brush("#F7F7F5"),
+            Foreground = SetupTheme.Brush(SetupTheme.Text),
             TextWrapping = TextWrapping.Wrap
         });
         return SetupTheme.Card(inner, margin);

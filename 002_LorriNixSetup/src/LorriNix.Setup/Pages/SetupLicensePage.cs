@@ -39,7 +39,7 @@ internal sealed partial class SetupLicensePage : UserControl
             PagePadding = new Thickness(0),
             FontFamily = new FontFamily("Segoe UI"),
             FontSize = 12,
-            Foreground = SetupTheme.Brush("#B4B9BF"),
+            Foreground = SetupTheme.Brush(SetupTheme.MutedText),
             TextAlignment = TextAlignment.Left
         };
         foreach (var block in FormatLicense(_licenseText))
@@ -76,7 +76,7 @@ internal sealed partial class SetupLicensePage : UserControl
             Text = "I have read and accept the LorriNix license.",
             FontSize = 13,
             FontWeight = FontWeights.SemiBold,
-            Foreground = SetupTheme.Brush("#F7F7F5"),
+            Foreground = SetupTheme.Brush(SetupTheme.Text),
             TextWrapping = TextWrapping.Wrap
         });
         acceptanceContent.Children.Add(new TextBlock
@@ -84,7 +84,7 @@ internal sealed partial class SetupLicensePage : UserControl
             Text = "Required to install LorriNix Hub. The full text is also installed in the Documentation folder.",
             Margin = new Thickness(0, 3, 0, 0),
             FontSize = 11,
-            Foreground = SetupTheme.Brush("#80868E"),
+            Foreground = SetupTheme.Brush(SetupTheme.FaintText),
             TextWrapping = TextWrapping.Wrap
         });
         _accept.Content = acceptanceContent;
@@ -170,13 +170,13 @@ internal sealed partial class SetupLicensePage : UserControl
             {
                 paragraph.FontSize = 14;
                 paragraph.FontWeight = FontWeights.Bold;
-                paragraph.Foreground = SetupTheme.Brush("#F7F7F5");
+                paragraph.Foreground = SetupTheme.Brush(SetupTheme.Text);
             }
             else if (SectionHeading().IsMatch(flowed))
             {
                 paragraph.Margin = new Thickness(0, 6, 0, 4);
                 paragraph.FontWeight = FontWeights.SemiBold;
-                paragraph.Foreground = SetupTheme.Brush("#F7F7F5");
+                paragraph.Foreground = SetupTheme.Brush(SetupTheme.Text);
             }
             else if (LetteredItem().IsMatch(flowed))
             {
