@@ -264,7 +264,7 @@ public static partial class OnlineSupportReportBuilder
             partner = supportCase is { PartnerMissing: true } ? "missing" : null,
             includedEntries = Included,
             excluded = new[] { "raw logs", "video", "audio", "account credentials", "unbounded Record journals", "names of people, phones and networks", "IP addresses (class only)", "user paths" },
-            budget = new { level = budget.Level, maximumInflatedBytes = 1024 * 1024, logFiles, candidates, events = kept },
+            budget = new { level = budget.Level, maximumInflatedBytes = MaximumInflatedBytes, logFiles, candidates, events = kept },
             truncated = notes
         }, JsonOptions);
 

@@ -69,6 +69,7 @@ public sealed class ProductUpdateTransaction
             return await RefuseBeforeMovingAsync(staged, previous.ProductRoot, new(UpdateTransactionStatus.FailedBeforePromotion, "product_files_in_use"), cancellationToken).ConfigureAwait(false);
         }
         UpdateHealthCheckResult health;
+        var stateSaved = false;
         try
         {
             _journal.Write(journal = journal with { Phase = UpdateTransactionPhase.ProductPromoted });
@@ -83,6 +84,7 @@ public sealed class ProductUpdateTransaction
                 await _stateStore.SaveAsync(new UpdateInstallationState(verified.Versions.Available,
                     new UpdateRollbackState(before.ProductVersion, before.BuildVersion, before.ReleaseSequence, journal.RollbackDirectoryName),
                     Math.Max(installed.State.HighestAppliedSequence, manifest.ReleaseSequence), manifest.ManifestId), cancellationToken).ConfigureAwait(false);
+                stateSaved = true;
                 await _finalizer.CommitAsync(_paths, cancellationToken).ConfigureAwait(false);
                 _shortcuts.CreateOrReplaceOwnedShortcut(_paths.InstallRoot);
                 _registration.RegisterInstalled(_paths);
@@ -91,12 +93,13 @@ public sealed class ProductUpdateTransaction
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
+            if (stateSaved) await _stateStore.SaveAsync(installed.State, CancellationToken.None).ConfigureAwait(false);
             await RestorePreviousAsync(journal, staged, CancellationToken.None).ConfigureAwait(false);
             return new UpdateTransactionResult(UpdateTransactionStatus.RolledBack, "update_failed");
         }
         if (!health.IsHealthy)
         {
-            await RestorePreviousAsync(journal, staged, cancellationToken).ConfigureAwait(false);
+            await RestorePreviousAsync(journal, staged, CancellationToken.None).ConfigureAwait(false);
             return new UpdateTransactionResult(UpdateTransactionStatus.RolledBack, health.ErrorCode ?? "health_check_failed");
         }
         _journal.Delete();
@@ -167,7 +170,7 @@ public sealed class ProductUpdateTransaction
                 _registration.RegisterInstalled(_paths);
             }
         }
-        else if (journal.HadPreviousProduct && !productWasMoved && journal.Phase >= UpdateTransactionPhase.ProductMoved && Directory.Exists(previousRoot))
+        else if (journal.HadPreviousProduct && !productWasMoved && journal.Phase >= UpdateTransactionPhase.ProductStopped && Directory.Exists(previousRoot))
         {
             _shortcuts.CreateOrReplaceOwnedShortcut(previousRoot);
             await _runtime.RestartAsync(previousRoot, cancellationToken).ConfigureAwait(false);

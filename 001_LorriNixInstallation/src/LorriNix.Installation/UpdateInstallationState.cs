@@ -93,6 +93,7 @@ internal static class JsonFiles
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temporary = $"{path}.{Guid.NewGuid():N}.tmp";
         File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(value, UpdateManifestSerializer.JsonOptions));
-        File.Move(temporary, path, overwrite: true);
+        try { File.Move(temporary, path, overwrite: true); }
+        catch { File.Delete(temporary); throw; }
     }
 }

@@ -174,6 +174,7 @@ public sealed class SupportReportTests
         Assert.Contains("Hub lost the pipe", entries["events.json"]);
         Assert.DoesNotContain("racer@example.com", entries["events.json"]);
         Assert.Matches("\"mobilePlatform\":\\s*\"ios\"", entries["manifest.json"]);
+        Assert.Matches($"\"maximumInflatedBytes\":\\s*{OnlineSupportReportBuilder.MaximumInflatedBytes}", entries["manifest.json"]);
     }
 
     [Fact]

@@ -322,10 +322,23 @@ public sealed class UpdateTransactionRecoveryTests
         /// <summary>The Hub of a version that starts but never becomes healthy.</summary>
         public string? FailingHub { get; init; }
         public bool Stops { get; init; } = true;
+        /// <summary>Cancelled by the first health check, as when the person cancels while the new version is checked.</summary>
+        public CancellationTokenSource? CancelledWhenChecked { get; init; }
         public Task<bool> StopOwnedAsync(string installRoot, CancellationToken cancellationToken = default) => Task.FromResult(Stops);
         public Task RestartAsync(string installRoot, CancellationToken cancellationToken = default) { Restarted.Add(installRoot); return Task.CompletedTask; }
-        public Task<UpdateHealthCheckResult> CheckHealthAsync(string installRoot, CancellationToken cancellationToken = default) =>
-            Task.FromResult(new UpdateHealthCheckResult(File.ReadAllText(Path.Combine(installRoot, "Desktop", "LorriNix.Desktop.exe")) != FailingHub));
+        public Task<UpdateHealthCheckResult> CheckHealthAsync(string installRoot, CancellationToken cancellationToken = default)
+        {
+            CancelledWhenChecked?.Cancel();
+            return Task.FromResult(new UpdateHealthCheckResult(File.ReadAllText(Path.Combine(installRoot, "Desktop", "LorriNix.Desktop.exe")) != FailingHub));
+        }
+    }
+
+    private sealed class CommitFails : IProductUpdateFinalizer
+    {
+        public Task<IReadOnlyList<CompanionSynchronizationResult>> FinalizeAsync(ProductPaths paths, string productRoot, CancellationToken cancellationToken = default) =>
+            Task.FromResult<IReadOnlyList<CompanionSynchronizationResult>>([]);
+        public Task RollbackAsync(ProductPaths paths, string productRoot, CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task CommitAsync(ProductPaths paths, CancellationToken cancellationToken = default) => throw new IOException("companions held");
     }
 
     /// <summary>Version 1.3.0 installed, and a signed 1.4.0 release beside it.</summary>
@@ -365,17 +378,22 @@ public sealed class UpdateTransactionRecoveryTests
     }
 
     [Fact]
-    public async Task An_update_that_starts_unhealthy_is_rolled_back()
+    public async Task An_update_that_starts_unhealthy_or_fails_to_commit_is_rolled_back()
     {
         using var folder = new TestFolder();
         using var keys = new UpdateManifestFixture();
         var (paths, source, manifest) = Installed(folder, keys);
+        using var cancellation = new CancellationTokenSource();
 
-        var result = await new ProductUpdateTransaction(paths, new UpdateManifestVerifier(keys), runtime: new Runtime { FailingHub = "hub" }).ApplyAsync(source, manifest);
-        Assert.Equal(UpdateTransactionStatus.RolledBack, result.Status);
-        Assert.Equal("old hub", File.ReadAllText(Path.Combine(paths.InstallRoot, "Desktop", "LorriNix.Desktop.exe")));
-        Assert.Equal("1.3.0", (await new JsonUpdateStateStore(paths).LoadAsync())!.Installed.ProductVersion);
-        Assert.Null(ProductUpdateTransaction.ReadInterruptedOperationId(paths));
+        async Task RolledBack(ProductUpdateTransaction transaction, CancellationToken cancellationToken)
+        {
+            Assert.Equal(UpdateTransactionStatus.RolledBack, (await transaction.ApplyAsync(source, manifest, cancellationToken)).Status);
+            Assert.Equal("old hub", File.ReadAllText(Path.Combine(paths.InstallRoot, "Desktop", "LorriNix.Desktop.exe")));
+            Assert.Equal("1.3.0", (await new JsonUpdateStateStore(paths).LoadAsync())!.Installed.ProductVersion);
+            Assert.Null(ProductUpdateTransaction.ReadInterruptedOperationId(paths));
+        }
+        await RolledBack(new(paths, new UpdateManifestVerifier(keys), runtime: new Runtime { FailingHub = "hub", CancelledWhenChecked = cancellation }), cancellation.Token);
+        await RolledBack(new(paths, new UpdateManifestVerifier(keys), runtime: new Runtime(), finalizer: new CommitFails()), default);
     }
 
     [Fact]
@@ -426,6 +444,13 @@ public sealed class UpdateTransactionRecoveryTests
         Assert.Equal([paths.InstallRoot], runtime.Restarted);
         Assert.Null(ProductUpdateTransaction.ReadInterruptedOperationId(paths));
         Assert.False(await transaction.RecoverInterruptedAsync());
+
+        using var stopped = new TestFolder();
+        paths = Interrupted(stopped, phase: 1);
+        Directory.Move(stopped["Data/Rollback/product-1"], paths.InstallRoot);
+        runtime = new Runtime();
+        Assert.True(await new ProductUpdateTransaction(paths, new UpdateManifestVerifier(new UpdateManifestFixture()), runtime: runtime).RecoverInterruptedAsync());
+        Assert.Equal([paths.InstallRoot], runtime.Restarted);
     }
 
     [Fact]
