@@ -193,9 +193,9 @@ public sealed partial class SetupLog
             {
                 Directory.CreateDirectory(_directory);
                 var file = Path.Combine(_directory, $"{FilePrefix}{now:yyyyMMdd}.log");
-                if (System.IO.File.Exists(file) && new FileInfo(file).Length > MaximumFileBytes)
+                for (var part = 1; System.IO.File.Exists(file) && new FileInfo(file).Length > MaximumFileBytes; part++)
                 {
-                    file = Path.Combine(_directory, $"{FilePrefix}{now:yyyyMMdd-HHmmss}.log");
+                    file = Path.Combine(_directory, $"{FilePrefix}{now:yyyyMMdd}-{part}.log");
                 }
 
                 using (var stream = new FileStream(
