@@ -36,165 +36,173 @@ public sealed partial class SupportReportGenerator
         Directory.CreateDirectory(outputRoot);
         var stage = Path.Combine(outputRoot, baseName);
         Directory.CreateDirectory(stage);
-        var captureMulticast = new WindowsMulticastPolicy().Inspect();
-        var captureFirewall = new WindowsFirewallPolicy().Inspect();
-        var captureNetworkProfile = new WindowsNetworkProfilePolicy().Inspect();
         try
         {
-            environment = _environmentProbe.Capture();
-        }
-        catch (Exception ex) when (ex is not OutOfMemoryException)
-        {
-            environment = SupportEnvironmentSnapshot.NotCollected with { Status = "failed" };
-        }
-        var completedAtUtc = DateTimeOffset.UtcNow;
-        File.WriteAllText(Path.Combine(stage, "system.json"), JsonSerializer.Serialize(new
-        {
-            ProductVersion = productVersion,
-            ProductBuild = productBuild,
-            OperatingSystem = Environment.OSVersion.VersionString,
-            Windows = WindowsVersion(),
-            DisplayAdapters = DisplayAdapters(),
-            Architecture = RuntimeInformation.OSArchitecture.ToString(),
-            CapturedAtUtc = completedAtUtc,
-            // The mobile client's last reported state (privacy-safe fields only); every field
-            // is null when no engine snapshot is available.
-            Mobile = new
+            var captureMulticast = new WindowsMulticastPolicy().Inspect();
+            var captureFirewall = new WindowsFirewallPolicy().Inspect();
+            var captureNetworkProfile = new WindowsNetworkProfilePolicy().Inspect();
+            try
             {
-                Connected = mobile?.MobileClientConnected,
-                Streaming = mobile?.MobileStreamActive,
-                Platform = MobilePlatformWording.Normalize(mobile?.MobilePlatform),
-                AppVersion = SafeAppIdentity(mobile?.MobileAppVersion),
-                AppBuild = SafeAppIdentity(mobile?.MobileAppBuild),
-                LastPacketAgeMs = mobile?.MobileLastPacketAgeMilliseconds
-            },
-            Multicast = new
-            {
-                State = captureMulticast.State.ToString(),
-                ConfiguredLevel = captureMulticast.ConfiguredLevel,
-                ReceiveSupported = captureMulticast.ReceiveSupported,
-                RequiresRepair = captureMulticast.RequiresRepair
-            },
-            NetworkProfile = new
-            {
-                State = captureNetworkProfile.State.ToString(),
-                IsCompliant = captureNetworkProfile.IsCompliant,
-                RequiresRepair = captureNetworkProfile.RequiresRepair,
-                PublicConnectedNetworks = captureNetworkProfile.PublicConnectedNetworks.Count,
-                NetworksToMakePrivate = captureNetworkProfile.NetworksToMakePrivate.Count
-            },
-            Firewall = new
-            {
-                State = captureFirewall.State.ToString(),
-                IsCompliant = captureFirewall.IsCompliant,
-                RequiresRepair = captureFirewall.RequiresRepair,
-                NonCompliantRuleCount = captureFirewall.NonCompliantRules.Count,
-                NonCompliantRules = captureFirewall.NonCompliantRules
-                    .Take(16).Select(rule => SupportDiagnosticPrivacy.Redact(rule, 120)).ToArray()
-            },
-            VideoPerformance = Section(() => SupportEnvironmentReport.System(environment, mobile)),
-            // Every directly detected game (any title), so we can help without a screenshot.
-            Games = games.Select(g => new
-            {
-                g.GameId,
-                g.DisplayName,
-                InstallPath = RedactUserPath(g.InstallPath),
-                UserDataPath = RedactUserPath(g.UserDataPath),
-                CompanionPath = RedactUserPath(g.CompanionPath),
-                g.DetectedVersion,
-                Adapter = g.AdapterStatus.ToString(),
-                InstalledAdapterVersion = g.InstalledAdapterVersion,
-                Health = g.Health.ToString(),
-                DetectionDiagnostic = RedactText(g.DetectionDiagnostic),
-                UserDataDiagnostic = RedactText(g.UserDataDiagnostic)
-            }),
-            // The Forza companion's state: detected editions, the companion's liveness
-            // signals, and the game process as the OS sees it now.
-            ForzaCompanion = forza is null ? null : new
-            {
-                forza.GameId,
-                forza.DisplayName,
-                InstallPath = RedactUserPath(forza.InstallPath),
-                forza.DetectedVersion,
-                forza.Running,
-                CompanionPath = RedactUserPath(forza.CompanionPath),
-                forza.CompanionAvailable,
-                forza.CompanionVersion,
-                forza.CompanionRunning,
-                forza.CompanionPhase,
-                forza.CompanionDetail,
-                forza.ActiveEdition,
-                forza.StartupMode,
-                forza.StartedUtc,
-                forza.UpdatedUtc,
-                forza.WatcherGamePid,
-                forza.ProcessId,
-                ProcessPath = RedactUserPath(forza.ProcessPath),
-                // Distinguish "game not running" and "exists but OS path is unavailable"
-                // (commonly protected/elevated) without relying on Windows' ambiguous null.
-                ProcessInspection = !forza.ProcessId.HasValue ? "not_running_or_ambiguous"
-                    : forza.ProcessPath is null ? "unavailable_or_protected" : "readable",
-                Editions = forza.Editions?.Select(e => new
-                {
-                    e.Id, e.Name, e.DetectedVersion, InstallPath = RedactUserPath(e.InstallPath)
-                })
-            },
-            // Car X detection, relay and adapter state, with privacy-safe paths and
-            // redacted text.
-            CarX = carX is null ? null : new
-            {
-                InstallPath = RedactUserPath(carX.InstallPath),
-                carX.DetectedVersion,
-                carX.Running,
-                carX.CardState,
-                carX.CompanionState,
-                carX.CompanionStatus,
-                carX.InstalledVersion,
-                carX.BundledVersion,
-                carX.InstalledByLorriNix,
-                carX.RelayRunning,
-                carX.RelayPhase,
-                RelayDetail = RedactText(carX.RelayDetail),
-                RelayProblem = RedactText(carX.RelayProblem),
-                UpdateProblem = RedactText(carX.UpdateProblem),
-                carX.Loader,
-                carX.LoaderVersion,
-                carX.LoaderFiles
+                environment = _environmentProbe.Capture();
             }
-        }, ReportJson));
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                environment = SupportEnvironmentSnapshot.NotCollected with { Status = "failed" };
+            }
+            var completedAtUtc = DateTimeOffset.UtcNow;
+            File.WriteAllText(Path.Combine(stage, "system.json"), JsonSerializer.Serialize(new
+            {
+                ProductVersion = productVersion,
+                ProductBuild = productBuild,
+                OperatingSystem = Environment.OSVersion.VersionString,
+                Windows = WindowsVersion(),
+                DisplayAdapters = DisplayAdapters(),
+                Architecture = RuntimeInformation.OSArchitecture.ToString(),
+                CapturedAtUtc = completedAtUtc,
+                // The mobile client's last reported state (privacy-safe fields only); every field
+                // is null when no engine snapshot is available.
+                Mobile = new
+                {
+                    Connected = mobile?.MobileClientConnected,
+                    Streaming = mobile?.MobileStreamActive,
+                    Platform = MobilePlatformWording.Normalize(mobile?.MobilePlatform),
+                    AppVersion = SafeAppIdentity(mobile?.MobileAppVersion),
+                    AppBuild = SafeAppIdentity(mobile?.MobileAppBuild),
+                    LastPacketAgeMs = mobile?.MobileLastPacketAgeMilliseconds
+                },
+                Multicast = new
+                {
+                    State = captureMulticast.State.ToString(),
+                    ConfiguredLevel = captureMulticast.ConfiguredLevel,
+                    ReceiveSupported = captureMulticast.ReceiveSupported,
+                    RequiresRepair = captureMulticast.RequiresRepair
+                },
+                NetworkProfile = new
+                {
+                    State = captureNetworkProfile.State.ToString(),
+                    IsCompliant = captureNetworkProfile.IsCompliant,
+                    RequiresRepair = captureNetworkProfile.RequiresRepair,
+                    PublicConnectedNetworks = captureNetworkProfile.PublicConnectedNetworks.Count,
+                    NetworksToMakePrivate = captureNetworkProfile.NetworksToMakePrivate.Count
+                },
+                Firewall = new
+                {
+                    State = captureFirewall.State.ToString(),
+                    IsCompliant = captureFirewall.IsCompliant,
+                    RequiresRepair = captureFirewall.RequiresRepair,
+                    NonCompliantRuleCount = captureFirewall.NonCompliantRules.Count,
+                    NonCompliantRules = captureFirewall.NonCompliantRules
+                        .Take(16).Select(rule => SupportDiagnosticPrivacy.Redact(rule, 120)).ToArray()
+                },
+                VideoPerformance = Section(() => SupportEnvironmentReport.System(environment, mobile)),
+                // Every directly detected game (any title), so we can help without a screenshot.
+                Games = games.Select(g => new
+                {
+                    g.GameId,
+                    g.DisplayName,
+                    InstallPath = RedactUserPath(g.InstallPath),
+                    UserDataPath = RedactUserPath(g.UserDataPath),
+                    CompanionPath = RedactUserPath(g.CompanionPath),
+                    g.DetectedVersion,
+                    Adapter = g.AdapterStatus.ToString(),
+                    InstalledAdapterVersion = g.InstalledAdapterVersion,
+                    Health = g.Health.ToString(),
+                    DetectionDiagnostic = RedactText(g.DetectionDiagnostic),
+                    UserDataDiagnostic = RedactText(g.UserDataDiagnostic)
+                }),
+                // The Forza companion's state: detected editions, the companion's liveness
+                // signals, and the game process as the OS sees it now.
+                ForzaCompanion = forza is null ? null : new
+                {
+                    forza.GameId,
+                    forza.DisplayName,
+                    InstallPath = RedactUserPath(forza.InstallPath),
+                    forza.DetectedVersion,
+                    forza.Running,
+                    CompanionPath = RedactUserPath(forza.CompanionPath),
+                    forza.CompanionAvailable,
+                    forza.CompanionVersion,
+                    forza.CompanionRunning,
+                    forza.CompanionPhase,
+                    forza.CompanionDetail,
+                    forza.ActiveEdition,
+                    forza.StartupMode,
+                    forza.StartedUtc,
+                    forza.UpdatedUtc,
+                    forza.WatcherGamePid,
+                    forza.ProcessId,
+                    ProcessPath = RedactUserPath(forza.ProcessPath),
+                    // Distinguish "game not running" and "exists but OS path is unavailable"
+                    // (commonly protected/elevated) without relying on Windows' ambiguous null.
+                    ProcessInspection = !forza.ProcessId.HasValue ? "not_running_or_ambiguous"
+                        : forza.ProcessPath is null ? "unavailable_or_protected" : "readable",
+                    Editions = forza.Editions?.Select(e => new
+                    {
+                        e.Id, e.Name, e.DetectedVersion, InstallPath = RedactUserPath(e.InstallPath)
+                    })
+                },
+                // Car X detection, relay and adapter state, with privacy-safe paths and
+                // redacted text.
+                CarX = carX is null ? null : new
+                {
+                    InstallPath = RedactUserPath(carX.InstallPath),
+                    carX.DetectedVersion,
+                    carX.Running,
+                    carX.CardState,
+                    carX.CompanionState,
+                    carX.CompanionStatus,
+                    carX.InstalledVersion,
+                    carX.BundledVersion,
+                    carX.InstalledByLorriNix,
+                    carX.RelayRunning,
+                    carX.RelayPhase,
+                    RelayDetail = RedactText(carX.RelayDetail),
+                    RelayProblem = RedactText(carX.RelayProblem),
+                    UpdateProblem = RedactText(carX.UpdateProblem),
+                    carX.Loader,
+                    carX.LoaderVersion,
+                    carX.LoaderFiles
+                }
+            }, ReportJson));
 
-        WriteSafeUpdateDiagnostics(stage, updatesRoot, diagnosticPaths, hub?.Update);
-        WriteSafeRecordDiagnostics(stage, recordsDataRoot);
-        WriteCrashEvidence(stage);
-        WriteGameAccess(stage, diagnosticPaths);
-        WriteLiveViewSessions(stage, diagnosticPaths);
-        WriteRecordSessions(stage, diagnosticPaths);
-        File.WriteAllText(Path.Combine(stage, "hub.json"), JsonSerializer.Serialize(Section(
-            () => SupportEnvironmentReport.Hub(hub, environment, mobile,
-                diagnosticPaths is null ? null : SupportLogLocations.BridgeRuntime(diagnosticPaths.DataRoot), completedAtUtc)), ReportJson));
+            WriteSafeUpdateDiagnostics(stage, updatesRoot, diagnosticPaths, hub?.Update);
+            WriteSafeRecordDiagnostics(stage, recordsDataRoot);
+            WriteCrashEvidence(stage);
+            WriteGameAccess(stage, diagnosticPaths);
+            WriteLiveViewSessions(stage, diagnosticPaths);
+            WriteRecordSessions(stage, diagnosticPaths);
+            File.WriteAllText(Path.Combine(stage, "hub.json"), JsonSerializer.Serialize(Section(
+                () => SupportEnvironmentReport.Hub(hub, environment, mobile,
+                    diagnosticPaths is null ? null : SupportLogLocations.BridgeRuntime(diagnosticPaths.DataRoot), completedAtUtc)), ReportJson));
 
-        var logs = Path.Combine(stage, "logs");
-        Directory.CreateDirectory(logs);
-        var copied = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // Canonical, stable-per-installation log directories (independent of where updates live).
-        if (diagnosticPaths is not null)
-        {
-            CopyLogs(logs, copied, "Hub", SupportLogLocations.HubLogs(diagnosticPaths.DataRoot), 6, false);
-            CopyLogs(logs, copied, "Core", SupportLogLocations.CoreLogs(diagnosticPaths.DataRoot), 6, false);
-            CopyLogs(logs, copied, "Engine", SupportLogLocations.EngineLogs(diagnosticPaths.DataRoot), 6, false);
-            CopyLogs(logs, copied, "Video", SupportLogLocations.VideoLogs(diagnosticPaths.DataRoot), 6, false);
+            var logs = Path.Combine(stage, "logs");
+            Directory.CreateDirectory(logs);
+            var copied = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // Canonical, stable-per-installation log directories (independent of where updates live).
+            if (diagnosticPaths is not null)
+            {
+                CopyLogs(logs, copied, "Hub", SupportLogLocations.HubLogs(diagnosticPaths.DataRoot), 6, false);
+                CopyLogs(logs, copied, "Core", SupportLogLocations.CoreLogs(diagnosticPaths.DataRoot), 6, false);
+                CopyLogs(logs, copied, "Engine", SupportLogLocations.EngineLogs(diagnosticPaths.DataRoot), 6, false);
+                CopyLogs(logs, copied, "Video", SupportLogLocations.VideoLogs(diagnosticPaths.DataRoot), 6, false);
+            }
+            CopyForzaSessionLogs(logs, copied, forza?.CompanionPath);
+            WriteForzaConnection(stage, forza?.CompanionPath);
+            // The caller's additional log roots, searched recursively, newest files first.
+            foreach (var root in logRoots.Where(Directory.Exists).Distinct(StringComparer.OrdinalIgnoreCase).Take(8))
+            {
+                CopyLogs(logs, copied, Path.GetFileName(root), root, 20, true);
+            }
+            var destination = Path.Combine(outputRoot, baseName + ".zip");
+            ZipFile.CreateFromDirectory(stage, destination, CompressionLevel.Optimal, false);
+            Directory.Delete(stage, true);
+            return destination;
         }
-        CopyForzaSessionLogs(logs, copied, forza?.CompanionPath);
-        WriteForzaConnection(stage, forza?.CompanionPath);
-        // The caller's additional log roots, searched recursively, newest files first.
-        foreach (var root in logRoots.Where(Directory.Exists).Distinct(StringComparer.OrdinalIgnoreCase).Take(8))
+        catch
         {
-            CopyLogs(logs, copied, Path.GetFileName(root), root, 20, true);
+            if (Directory.Exists(stage)) Directory.Delete(stage, true);
+            throw;
         }
-        var destination = Path.Combine(outputRoot, baseName + ".zip");
-        ZipFile.CreateFromDirectory(stage, destination, CompressionLevel.Optimal, false);
-        Directory.Delete(stage, true);
-        return destination;
     }
 
     private static void CopyLogs(string logs, HashSet<string> copied, string label, string root, int maximumFiles, bool recurse)
@@ -298,7 +306,9 @@ public sealed partial class SupportReportGenerator
             if (File.GetAttributes(source).HasFlag(FileAttributes.ReparsePoint)) return;
             var contents = SupportDiagnosticPrivacy.Redact((read ?? ReadLogSnapshot)(source),
                 LogTailBytes);
-            File.WriteAllText(Path.Combine(logs, name), contents);
+            var target = Path.Combine(logs, name);
+            for (var copy = 2; File.Exists(target); copy++) target = Path.Combine(logs, $"{Path.GetFileNameWithoutExtension(name)}-{copy}{Path.GetExtension(name)}");
+            File.WriteAllText(target, contents);
             copied.Add(Path.GetFullPath(source));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)

@@ -131,11 +131,13 @@ public sealed class SupportReportTests
     {
         var paths = new ProductPaths(folder["Programs"], folder["Data"]);
         folder.Write("Data/Logs/Hub/hub.log", "2026-12-01 [ERROR] Hub lost the pipe for racer@example.com\n2026-12-01 [INFO] started\n");
+        folder.Write("Extra/one/app.log", "first app");
+        folder.Write("Extra/two/app.log", "second app");
         folder.Write("Data/Updates/state.json", JsonSerializer.Serialize(new UpdateInstallationState(new("1.4.0", "sta.4.12", 5), null, 5, null), new JsonSerializerOptions(JsonSerializerDefaults.Web)));
         new UpdateChannelEnrollmentStore(paths.UpdatesRoot).Save(UpdateChannel.Stable, "setup", DateTimeOffset.UnixEpoch);
         SetupAttemptReceipts.Write(paths.InstallationLogsRoot, new SetupAttemptRecord("setup-install", true, TargetVersion: "1.4.0"));
         GameInstallation[] games = [new("assetto-corsa", "Assetto Corsa", folder["AC"], null, "777", AdapterStatus.Installed) { Health = InstallationHealth.InstalledUpToDate }];
-        return new SupportReportGenerator(new Crashes()).Generate(folder["out"], "1.4.0", games, [], paths.UpdatesRoot, productBuild: "sta.4.12", diagnosticPaths: paths);
+        return new SupportReportGenerator(new Crashes()).Generate(folder["out"], "1.4.0", games, [folder["Extra"]], paths.UpdatesRoot, productBuild: "sta.4.12", diagnosticPaths: paths);
     }
 
     [Fact]
@@ -146,6 +148,7 @@ public sealed class SupportReportTests
         Assert.Contains("system.json", entries.Keys);
         Assert.Contains("crash-evidence.json", entries.Keys);
         Assert.Contains(entries.Keys, name => name.StartsWith("logs/Hub-hub.log"));
+        Assert.Equal(2, entries.Count(entry => entry.Key.StartsWith("logs/Extra-app") && entry.Value.EndsWith(" app")));
         Assert.DoesNotContain("racer@example.com", string.Concat(entries.Values));
         using var updates = JsonDocument.Parse(entries["updates.json"]);
         Assert.Equal("1.4.0", updates.RootElement.GetProperty("currentProductVersion").GetString());
