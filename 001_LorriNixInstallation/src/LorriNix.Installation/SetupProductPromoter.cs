@@ -176,7 +176,7 @@ public sealed class SetupProductPromoter
         {
             throw new InvalidDataException("Setup transaction cannot be completed.");
         }
-        loaded = loaded with { Phase = SetupProductPromotionPhase.Completed };
+        loaded = loaded with { Phase = SetupProductPromotionPhase.Completed, InstalledRelease = installedRelease };
         store.Write(loaded);
         // The installed release is recorded before the finalizer commit, registration, shortcut, and retention side effects.
         await RecordInstalledReleaseAsync(paths, installedRelease, cancellationToken).ConfigureAwait(false);
@@ -220,6 +220,7 @@ public sealed class SetupProductPromoter
         {
             await finalizer.CommitAsync(paths, cancellationToken).ConfigureAwait(false);
             if (!Directory.Exists(paths.InstallRoot)) throw new InvalidDataException("Completed Setup product is missing.");
+            await RecordInstalledReleaseAsync(paths, journal.InstalledRelease, cancellationToken).ConfigureAwait(false);
             _shortcuts.CreateOrReplaceOwnedShortcut(paths.InstallRoot);
             _registration.RegisterInstalled(paths);
             await DeleteStagingAsync(staging, waiting, cancellationToken).ConfigureAwait(false);
@@ -289,6 +290,7 @@ public sealed class SetupProductPromoter
         {
             await finalizer.CommitAsync(paths, cancellationToken).ConfigureAwait(false);
             if (!Directory.Exists(paths.InstallRoot)) throw new InvalidDataException("Completed Setup product is missing.");
+            await RecordInstalledReleaseAsync(paths, journal.InstalledRelease, cancellationToken).ConfigureAwait(false);
             _shortcuts.CreateOrReplaceOwnedShortcut(paths.InstallRoot);
             _registration.RegisterInstalled(paths);
             ProductMaintenance.QueueSetupRetention(paths, promotion.RollbackPath);

@@ -10,7 +10,8 @@ internal sealed record SetupProductPromotionJournal(
     string? PreviousProductDirectoryName,
     SetupProductPromotionPhase Phase,
     ProductRegistrationState? PreviousRegistration = null,
-    string? SetAsideDirectoryName = null);
+    string? SetAsideDirectoryName = null,
+    SetupInstalledRelease? InstalledRelease = null);
 
 internal sealed class SetupProductPromotionJournalStore(ProductPaths paths)
 {

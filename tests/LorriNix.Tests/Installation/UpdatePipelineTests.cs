@@ -305,6 +305,15 @@ public sealed class SetupPromotionTests
         Assert.False(Directory.Exists(staging));
         Assert.False(SetupProductPromoter.HasPendingTransaction(paths));
         Assert.False(await Promoter().RecoverInterruptedAsync(paths, new NullProductUpdateFinalizer()));
+
+        using var stopped = new TestFolder();
+        (paths, staging, operation) = Prepare(stopped);
+        var promotion = await Promoter().PromoteAsync(paths, staging, operation);
+        Directory.CreateDirectory(Path.Combine(paths.UpdatesRoot, "state.json"));
+        await Assert.ThrowsAnyAsync<IOException>(() => Promoter().CompleteAsync(paths, promotion, new NullProductUpdateFinalizer(), new SetupInstalledRelease(UpdateChannel.Stable, 5)));
+        Directory.Delete(Path.Combine(paths.UpdatesRoot, "state.json"));
+        Assert.True(await Promoter().RecoverInterruptedAsync(paths, new NullProductUpdateFinalizer()));
+        Assert.Equal(new UpdateVersionIdentity("1.4.0", "sta.4.12", 5), (await new JsonUpdateStateStore(paths).LoadAsync())!.Installed);
     }
 }
 
