@@ -49,7 +49,8 @@ public static class SetupCompanionPlan
         var components = manifest.Components.Select(component => component.Id).ToHashSet(StringComparer.Ordinal);
         if (components.Contains("assetto-adapter") != expected.Assetto ||
             components.Contains("beamng-adapter") != expected.BeamNg ||
-            components.Contains(WindowsPrerequisites.ForzaComponentId) != expected.Forza)
+            components.Contains(WindowsPrerequisites.ForzaComponentId) != expected.Forza ||
+            components.Contains(SetupPackageInventory.CarXComponentId) != expected.CarX)
         {
             throw new InvalidDataException("Verified package companion inventory does not match the Setup preview.");
         }

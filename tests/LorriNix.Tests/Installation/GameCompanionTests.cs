@@ -271,8 +271,9 @@ public sealed class CompanionPlanTests
     {
         var manifest = new ProductManifest(1, "1.4.0", "b", "lorrinix-v1", "win-x64", "Windows 10 19041",
             [new("assetto-adapter", "1", false, "", []), new("beamng-adapter", "1", false, "", [])]);
-        SetupCompanionPlan.ValidateInventory(manifest, Package);
-        Assert.Throws<InvalidDataException>(() => SetupCompanionPlan.ValidateInventory(manifest, Package with { Forza = true }));
+        SetupCompanionPlan.ValidateInventory(manifest, Package with { CarX = false });
+        Assert.Throws<InvalidDataException>(() => SetupCompanionPlan.ValidateInventory(manifest, Package with { CarX = false, Forza = true }));
+        Assert.Throws<InvalidDataException>(() => SetupCompanionPlan.ValidateInventory(manifest, Package));
 
         CompanionSynchronizationResult[] results =
         [
