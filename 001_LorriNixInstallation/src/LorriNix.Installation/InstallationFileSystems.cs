@@ -57,7 +57,8 @@ public sealed class JunctionSafeFileSystem(params string[] allowedRoots) : Physi
     public void DeleteLink(string path)
     {
         var info = new DirectoryInfo(Guard(path, allowLinkAtEnd: true));
-        if (info.Attributes.HasFlag(FileAttributes.ReparsePoint))
+        // A missing entry reads as every attribute set; it falls through to the no-op file delete.
+        if (info.Attributes != (FileAttributes)(-1) && info.Attributes.HasFlag(FileAttributes.ReparsePoint))
         {
             if (info.Attributes.HasFlag(FileAttributes.Directory)) info.Delete();
             else File.Delete(info.FullName);

@@ -213,5 +213,5 @@ public sealed class WindowsProductProcessLauncher : IProductProcessLauncher
         {
             UseShellExecute = true,
             WorkingDirectory = Environment.SystemDirectory,
-        });
+        })?.Dispose();
 }

@@ -15,10 +15,11 @@ public static class WindowsSupportEnvironmentProbe
         try
         {
             using var searcher = new ManagementObjectSearcher(@"root\SecurityCenter2", "SELECT displayName, productState FROM AntiVirusProduct");
-            var products = searcher.Get().Cast<ManagementBaseObject>().Take(8)
-                .Select(product => new SupportAntivirusProduct(
+            using var found = searcher.Get();
+            var products = found.Cast<ManagementBaseObject>().Take(8)
+                .Select(product => { using (product) return new SupportAntivirusProduct(
                     product["displayName"] as string ?? "unknown",
-                    product["productState"] is { } state ? Convert.ToInt32(state) : null))
+                    product["productState"] is { } state ? Convert.ToInt32(state) : null); })
                 .ToArray();
             return new SupportAntivirus(products.Length == 0 ? "empty" : "collected", products);
         }

@@ -41,7 +41,8 @@ public sealed class WindowsUserProfileResolver
 
     public static string CurrentUserSid()
     {
-        var sid = WindowsIdentity.GetCurrent().User?.Value;
+        using var identity = WindowsIdentity.GetCurrent();
+        var sid = identity.User?.Value;
         if (sid is null)
             throw new InvalidDataException("Windows user SID is unavailable.");
         return NormalizeUserSid(sid);
