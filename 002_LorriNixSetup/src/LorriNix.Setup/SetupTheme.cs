@@ -172,7 +172,16 @@ internal static class SetupTheme
         }
 
         Apply();
-        ContentDescriptor.AddValueChanged(button, (_, _) => Apply());
+        EventHandler changed = (_, _) => Apply();
+        void Listen()
+        {
+            ContentDescriptor.RemoveValueChanged(button, changed);
+            ContentDescriptor.AddValueChanged(button, changed);
+        }
+        // The descriptor holds the button strongly, so it listens only while the button is loaded.
+        if (button.IsLoaded) Listen();
+        button.Loaded += (_, _) => { Apply(); Listen(); };
+        button.Unloaded += (_, _) => ContentDescriptor.RemoveValueChanged(button, changed);
     }
 
     public static Button PrimaryButton(string text, string automationName, double height = 44)

@@ -1181,7 +1181,8 @@ internal sealed partial class SetupAccessPage : UserControl, ISetupFailureScreen
             else
                 ShowReportOutcome($"Report not sent. {result.Describe()} You can save a report file and share it instead.", false);
         }
-        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
+        // A window closed mid-send has disposed the lifetime source, so reading its token throws.
+        catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException && _lifetime.IsCancellationRequested)
         {
             return;
         }
