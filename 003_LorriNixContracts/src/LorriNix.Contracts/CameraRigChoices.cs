@@ -348,7 +348,7 @@ public static class CameraRigChoices
         return new CameraRigSettingsPayload(
             Pick(value.CarStyle, CarStyles, DefaultCarStyle),
             Pick(value.Mount, Mounts, DefaultMount),
-            DefaultCarRig,
+            Pick(value.CarRig, CarRigs, DefaultCarRig),
             Pick(value.WalkingRig, WalkingRigs, DefaultWalkingRig),
             double.IsFinite(value.Amount) ? Math.Round(Math.Clamp(value.Amount, 0, 2), 4) : 1,
             values is { Count: > 0 } ? values : null);

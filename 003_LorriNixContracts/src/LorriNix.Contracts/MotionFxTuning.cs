@@ -179,7 +179,7 @@ public static class MotionFxTuning
         }
 
         var normalized = new SortedDictionary<string, double>(StringComparer.Ordinal);
-        foreach (var (key, value) in tuning)
+        foreach (var (key, value) in tuning.OrderBy(static entry => entry.Key, StringComparer.Ordinal))
         {
             if (!IsValidKey(key) || !double.IsFinite(value))
             {

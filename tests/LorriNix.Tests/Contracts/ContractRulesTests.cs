@@ -32,7 +32,7 @@ public sealed class CameraRigChoicesTests
 
         var settings = CameraRigChoices.Normalize(raw)!;
 
-        Assert.Equal(("head", "bumper", "hand", "gimbal", 2.0), (settings.CarStyle, settings.Mount, settings.CarRig, settings.WalkingRig, settings.Amount));
+        Assert.Equal(("head", "bumper", "gimbal", "gimbal", 2.0), (settings.CarStyle, settings.Mount, settings.CarRig, settings.WalkingRig, settings.Amount));
         Assert.Equal(["car.head"], settings.Values!.Keys);
         Assert.Equal(new Dictionary<string, double> { ["fov"] = 1 }, settings.Values["car.head"]);
         Assert.Null(CameraRigChoices.Normalize(null));
@@ -95,6 +95,8 @@ public sealed class MotionFxTuningTests
         Assert.True(MotionFxTuning.IsValid(tuning));
         Assert.False(MotionFxTuning.IsValid(new Dictionary<string, double> { ["air"] = 1.5 }));
         Assert.False(MotionFxTuning.IsValid(Enumerable.Range(0, 129).ToDictionary(i => $"k{i}", _ => 0.2)));
+        var many = Enumerable.Range(0, 129).Select(i => KeyValuePair.Create($"k{i}", 0.2)).ToArray();
+        Assert.Equal(MotionFxTuning.Normalize(new Dictionary<string, double>(many)), MotionFxTuning.Normalize(new Dictionary<string, double>(many.Reverse())));
     }
 
     [Fact]
